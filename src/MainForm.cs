@@ -253,7 +253,7 @@ namespace DiskSpace
         }
 
         // Content type by file extension for files served to the page.
-        private static string Mime(string f)
+        internal static string Mime(string f)
         {
             string x = Path.GetExtension(f).ToLowerInvariant();
             if (x == ".html") return "text/html; charset=utf-8";
