@@ -29,6 +29,12 @@ namespace DiskSpace
             public string[] Proc;
         }
 
+        // The browsers' caches as they are now, after a clean.
+        public static long Recounted()
+        {
+            return Found().Sum(b => Size(Items(b, false, false, false)));
+        }
+
         /// <summary>Installed browsers, found by their user-data folders.</summary>
         public static List<B> Found()
         {

@@ -105,6 +105,47 @@ namespace DiskSpace {
 
     public static string[] Keys={"thumbs","wintemp","dumps","wer"};
 
+    public static string Label(string key) {
+      switch(key) {
+        case "thumbs": return "Thumbnail and icon caches";
+        case "wintemp": return "Windows' temporary files";
+        case "dumps": return "Crash dumps";
+        case "wer": return "Crash reports";
+      }
+      return key;
+    }
+
+    // A helper's report "freed<TAB>deleted<TAB>skipped", as --clean-junk writes it.
+    public static bool Parse(string r, out long freed, out long deleted) { long skipped; return Parse(r, out freed, out deleted, out skipped); }
+    public static bool Parse(string r, out long freed, out long deleted, out long skipped) {
+      var p=(r??"").Trim().Split('\t');
+      freed=deleted=skipped=0;
+      return p.Length>=3 && long.TryParse(p[0],out freed) && long.TryParse(p[1],out deleted) && long.TryParse(p[2],out skipped);
+    }
+
+    // A file outside the Windows folder and off the desktop can go for good ("FULL"); the others go
+    // to the Recycle Bin ("LIGHT").
+    public static bool PastWindows(string path, string desktop) {
+      var win=Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+      Func<string,bool> under=d=>!string.IsNullOrEmpty(d) && path.StartsWith(d.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase);
+      return !under(win) && !under(desktop);
+    }
+
+    // One junk file: its size when it went, else why it stayed.
+    public static string CleanFile(string path, string mode, bool explorer) {
+      try {
+        long len=new FileInfo(path).Length;
+        if(mode=="FULL") File.Delete(path);
+        else { string err=Win.Recycle(path); if(err!=null) return err; }
+        return len.ToString();
+      } catch(Exception e) { return e.Message; }
+    }
+
+    public static bool ParseFile(string re, out long freed, out string why) {
+      why=long.TryParse(re,out freed) ? null : (re ?? "");
+      return why==null;
+    }
+
     public class Part { public string Path; public bool Admin; public bool Dir; public string Pattern; public int MinAgeDays; }
 
     static IEnumerable<FileInfo> Files(Part p) {

@@ -32,6 +32,8 @@ namespace DiskSpace
                 if (!graceOk)
                 {
                     App.Log("free mode: needs a key - " + S(m, "cmd"));
+                    // The clear asked for runs by itself once a key is activated (see "activate").
+                    if (S(m, "cmd") == "privClear") Program.FixAfter = true;
                     // The reply names the blocked command and carries the current trial state, so
                     // the page can ask for a key for that command.
                     Send(new { type = "needKey", cmd = S(m, "cmd"), trial = Trial.Info() });
@@ -91,7 +93,7 @@ namespace DiskSpace
                     ThreadPool.QueueUserWorkItem(_ => {
                         if (Trial.Check(false)) UI(() => Send(new { type = "trialKey", ok = true, changed = true, trial = Trial.Info() }));
                     });
-                    if (Store.Get("privAuto", "0") == "1") PrivClear(string.Join(",", Privacy.Keys), false);
+                    if (Store.Get("privAuto", "0") == "1") ClearPrivacy(string.Join(",", Privacy.Keys), false);
                     string root = Path.GetPathRoot(Environment.SystemDirectory);
                     // With no drive in the message, this is the Windows drive's root, such as
                     // "C:\".
@@ -111,12 +113,7 @@ namespace DiskSpace
                 {
                     // how much changed on the drive, marked right on the ring - never touches disk
                     string l = drive != null ? drive.Letter : "C";
-                    ThreadPool.QueueUserWorkItem(_ => {
-                        List<object> cs; long net;
-                        try { Snaps.Changes(l, 14, out cs, out net); }
-                        catch (Exception ex) { App.Log("changes: " + ex.Message); return; }
-                        UI(() => Send("changes", l, net, cs));
-                    });
+                    CompareSnapshot(l);
                     break;
                 }
                 case "deepInfo":
@@ -155,7 +152,7 @@ namespace DiskSpace
                     PrivInfo();
                     break;
                 case "privClear":
-                    PrivClear(S(m, "keys"), false);
+                    ClearPrivacy(S(m, "keys"), false);
                     break;
                 case "privStop":
                 {
@@ -194,10 +191,11 @@ namespace DiskSpace
                     break;
 
                 case "junkClean":
-                    JunkJob(S(m, "keys"), S(m, "explorer") == "true" || S(m, "explorer") == "True");
+                    CleanJunk(S(m, "keys").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Where(k => JunkClean.Keys.Contains(k) || k == "types").ToList(), S(m, "explorer") == "true" || S(m, "explorer") == "True");
                     break;
                 case "browserClean":
-                    BrowserJob(S(m, "keys"), S(m, "mode") == "full",
+                    CleanBrowsers(new HashSet<string>(S(m, "keys").Split(','), StringComparer.OrdinalIgnoreCase), S(m, "mode") == "full",
                         S(m, "autofill") == "true" || S(m, "autofill") == "True",
                         S(m, "pw") == "true" || S(m, "pw") == "True");
                     break;
@@ -553,7 +551,7 @@ namespace DiskSpace
                 }
                 catch (Exception ex) { App.Log("deep: " + ex.Message); }
                 long wu = DeepClean.WuSize();
-                UI(() => Send("deepInfo", total, list, wu));
+                SendDeep(list, total, wu);
             });
         }
 

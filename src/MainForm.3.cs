@@ -385,7 +385,7 @@ namespace DiskSpace
                 }
                 UI(() => {
                     if (err != null) Send(new { type = "notice", text = err });
-                    if (clearAfter != null) PrivClear(clearAfter, false);
+                    if (clearAfter != null) ClearPrivacy(clearAfter, false);
                     else PrivInfo();
                 });
             });
@@ -405,8 +405,8 @@ namespace DiskSpace
                 foreach (string k in (keys ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // ShowFrequent and ShowRecent are never cleared here, even when asked for.
-                    if (!Privacy.Traces.ContainsKey(k) || keepWatch.Contains(k)) continue;
-                    try { Privacy.TraceClear(k); }
+                    if (!Privacy.Keys.Contains(k) || keepWatch.Contains(k)) continue;
+                    try { Privacy.Clear(k, Path.Combine(App.DataDir, "privacy-backup", DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"))); }
                     catch (Exception e) { err = e.Message; }
                 }
                 privBusy = false;

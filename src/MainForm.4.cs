@@ -166,12 +166,14 @@ partial class MainForm:Form{
             }
             // files sitting directly in this folder
             long fb=0; int fc=0; var fl=new List<Dictionary<string,object>>();
+            // the Windows-folder flag, as the scanner sets it for this folder
+            bool inWin=(path.TrimEnd('\\')+"\\").ToLowerInvariant().StartsWith(Path.Combine(scan.Top.Name,"Windows").ToLowerInvariant());
             try{ foreach(var f in Directory.EnumerateFiles(path)){
                 // A file that can't be read counts as 0 bytes.
                 long sz=0; try{sz=new FileInfo(f).Length;}catch{}
                 fb+=sz; fc++;
                 fl.Add(new Dictionary<string,object>{{"name",Path.GetFileName(f)},{"path",f},{"dir",false},{"size",sz},
-                    {"cat",Cats.Of(Path.GetFileName(f))},{"protected",Safety.Protected(f)}});
+                    {"cat",Cats.Of(Path.GetFileName(f),inWin)},{"protected",Safety.Protected(f)}});
             }}catch{}
             items.AddRange(fl.OrderByDescending(f=>(long)f["size"]).Take(200));
             o["size"]=n.Size; o["filesHere"]=fc; o["bytesHere"]=fb;
@@ -317,7 +319,7 @@ partial class MainForm:Form{
     void Forget(string path,long size,DateTime? changed=null){
         var s=scan; if(s==null)return;
         var parent=Scanner.Find(s,Path.GetDirectoryName(path));
-        int c=Cats.Of(Path.GetFileName(path));
+        int c=Cats.Of(Path.GetFileName(path),(Path.GetDirectoryName(path)+"\\").ToLowerInvariant().StartsWith(Path.Combine(s.Top.Name,"Windows").ToLowerInvariant()));
         // The size comes off every folder up to the top. If the parent is not in the tree, only
         // the drive totals change.
         for(Node n=parent;n!=null;n=n.Parent){ n.Size-=size;n.Files--;n.Cat[c]-=size; }

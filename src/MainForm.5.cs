@@ -140,22 +140,11 @@ namespace DiskSpace {
       // Places that Dupes.PlaceProblem objects to are dropped without a message. Repeats are
       // removed regardless of case.
       var pl = places.Split('|').Where(p => p.Length > 0 && Dupes.PlaceProblem(p) == null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-      new System.Threading.Thread(delegate() {
-        // The finally block clears dupeBusy even if the search throws, so the pages never stay
-        // locked.
-        try {
-          int n = 0;
-          var found = Dupes.Find(S => Send(new { type = "dupeBad", message = S }),
-                                 f => { if (++n % 20 == 0) Send(new { type = "dupeProgress", text = f }); },
-                                 () => dupeStop, kinds, pl);
-          var items = found.items.Select(it => {
-            // Each file's length and write time at scan time are kept, so AsSeen can later refuse
-            // anything that has changed since.
-            for (int i = 0; i < it.files.Count; i++) dupSeen[(string)it.files[i]["path"]] = (long[])it.files[i]["seen"];
-            return (object)new Dictionary<string, object> { { "topic", it.topic }, { "files", it.files } }; }).ToList();
-          UI(() => Send(new { type = "dupes", topics = found.topics, singles = found.singles, items = items, done = !dupeStop }));
-        } finally { dupeBusy = false; }
-      }) { IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal }.Start();
+      // The search (DupeSearch, MainForm.8.cs) records each file's length and write time in
+      // dupSeen, so AsSeen can later refuse anything that has changed since; its finally clears
+      // dupeBusy even if it throws, so the pages never stay locked.
+      new System.Threading.Thread(new DupeSearch { kinds = kinds, pl = pl, form = this }.Run)
+        { IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal }.Start();
     }
 
     /// <summary>
@@ -228,19 +217,9 @@ namespace DiskSpace {
       if (dupeBusy) return;
       dupeBusy = true; dupeStop = false;
       var pl = places.Split('|').Where(p => p.Length > 0 && Dupes.PlaceProblem(p) == null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-      var t = new System.Threading.Thread(delegate() {
-        try {
-          int n = 0;
-          var found = Dupes.FindSimilar(close, S => Send(new { type = "dupeBad", message = S }),
-                                        f => { if (++n % 20 == 0) Send(new { type = "dupeSimProgress", text = f }); },
-                                        () => dupeStop, pl);
-          var items = found.items.Select(it => {
-            for (int i = 0; i < it.files.Count; i++) simSeen[(string)it.files[i]["path"]] = (long[])it.files[i]["seen"];
-            return (object)new Dictionary<string, object> { { "topic", it.topic }, { "kept", it.kept }, { "files", it.files } }; }).ToList();
-          UI(() => Send(new { type = "dupesim", looked = found.looked, widest = found.widest, judged = found.judged,
-                              items = items, done = !dupeStop }));
-        } finally { dupeBusy = false; }
-      }) { IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal };
+      // SimilarSearch (MainForm.8.cs) fills simSeen for SimRecycle and clears dupeBusy when it ends.
+      var t = new System.Threading.Thread(new SimilarSearch { pl = pl, close = close, form = this }.Run)
+        { IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal };
       // The apartment state must be set before Start; afterwards it can no longer be changed.
       t.SetApartmentState(System.Threading.ApartmentState.STA);
       t.Start();
@@ -294,12 +273,14 @@ namespace DiskSpace {
       var pl = places.Split('|').Where(p => p.Length > 0 && Dupes.PlaceProblem(p) == null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
       new System.Threading.Thread(delegate() {
         try {
-          int n = 0;
-          var found = EmptyDirs.Find(S => Send(new { type = "dupeBad", message = S }),
-                                     d => { if (++n % 100 == 0) Send(new { type = "dupeEmptyProgress", text = d }); },
-                                     () => dupeStop, pl);
-          UI(() => Send(new { type = "dupeEmpty", topics = found.topics, failed = found.failed, items = found.items, done = !dupeStop }));
-        } finally { dupeBusy = false; }
+          // Find reports at most every 250 ms, with the number of folders looked at so far.
+          var found = EmptyDirs.Find(pl, (n, d) => UI(() => Send(new { type = "dupeEmptyProgress", looked = n, text = d })), () => dupeStop);
+          // found stops at 5000 folders; EmptyDirs.Found counts them all.
+          int all = EmptyDirs.Found;
+          var items = found.Select(h => new { path = h.Path, name = Path.GetFileName(h.Path), made = h.Made.ToString("d MMM yyyy"), note = h.Note, inside = h.Inside }).ToList();
+          UI(() => Send(new { type = "dupeEmpty", found = all, items = items, done = !dupeStop }));
+        } catch (Exception ex) { App.Log("empty folders: " + ex); UI(() => Send(new { type = "dupeBad", message = ex.Message })); }
+        finally { dupeBusy = false; }
       }) { IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal }.Start();
     }
 

@@ -176,6 +176,9 @@ namespace DiskSpace
 
         void ClearPrivacy(string keys, bool quiet)
         {
+            // one pass at a time: privBusy is cleared below once this one is done
+            if (privBusy) return;
+            privBusy = true;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 int n = 0;
@@ -234,6 +237,9 @@ namespace DiskSpace
 
         void CleanJunk(List<string> ks, bool explorer)
         {
+            // deepBusy is shared with CleanBrowsers and DeepJob, so only one of them runs at a time.
+            if (deepBusy) return;
+            deepBusy = true;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 long freed = 0, deleted = 0, skipped = 0;
@@ -336,6 +342,8 @@ namespace DiskSpace
 
         void CleanBrowsers(HashSet<string> want, bool full, bool autofill, bool pw)
         {
+            if (deepBusy) return;
+            deepBusy = true;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 long freed = 0, deleted = 0, skipped = 0;

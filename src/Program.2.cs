@@ -68,6 +68,7 @@ namespace DiskSpace {
     public static bool BaseOff;          // --base-off
     public static bool HunterMode;       // --hunter
     public static string WelcomeTest = null;       // --welcome-test
+    public static bool FixAfter;         // a privacy clear waited for the key: run it once the key is in
     /// <summary>Run this program again with the given arguments as the
     /// administrator and wait for its exit code.</summary>
     /// <remarks><paramref name="stop"/> is asked on every poll: when it says

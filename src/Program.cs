@@ -170,6 +170,15 @@ namespace DiskSpace
             catch { }
         }
 
+        // Scans running in this process, counted in and out by whoever runs one.
+        public static int Scans;
+        // Waits until no scan runs, or ms milliseconds at most.
+        public static void WaitForScans(int ms)
+        {
+            for (var sw = System.Diagnostics.Stopwatch.StartNew(); System.Threading.Volatile.Read(ref Scans) > 0 && sw.ElapsedMilliseconds < ms; )
+                System.Threading.Thread.Sleep(50);
+        }
+
         // A tiny record of what the program did. Best effort, never allowed to break anything.
         public static void Log(string s)
         {

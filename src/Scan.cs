@@ -38,5 +38,11 @@ namespace DiskSpace
         public string Kind, Path, Value, Place, Why, Note, When;
         public long Size;
         public bool Admin;
+        // File: the file or folder on disk - the item itself, or the file a registry entry names
+        // ("" when none). Key: the registry key of a registry entry, "" for the others. Items
+        // made without them (the remembered ones) get these from Kind and Path.
+        string file, key;
+        public string File { get { return file ?? (Kind == "reg" ? "" : Path); } set { file = value; } }
+        public string Key { get { return key ?? (Kind == "reg" ? Path : ""); } set { key = value; } }
     }
 }

@@ -103,6 +103,19 @@ namespace DiskSpace
             return def;
         }
 
+        // A setting read as a number; a missing or unreadable one is 0.
+        public static long GetI(string key)
+        {
+            long v;
+            return long.TryParse(Get(key, "0"), out v) ? v : 0;
+        }
+
+        // A file the user chose to leave alone is kept as "skip:<key>=1".
+        public static bool WasSkipped(string key)
+        {
+            return Get("skip:" + key, "0") == "1";
+        }
+
         public static void Set(string key, string value)
         {
             try
