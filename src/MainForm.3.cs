@@ -439,6 +439,8 @@ namespace DiskSpace
                 catch (Exception e) { App.Log("hunter select: " + e.Message); }
                 UI(() => Send(new { type = "hunterSelect", keys = sel ?? "", exe = pick }));
             });
+            // the installed program it belongs to
+            PickApp(exe, nm);
         }
 
         // how much each kind of junk holds, plus the junk-type files found

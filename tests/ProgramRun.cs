@@ -38,8 +38,10 @@ namespace DiskSpace.Tests
         {
             var until = DateTime.Now.AddSeconds(seconds);
             string line;
-            while (lines.TryTake(out line, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
+            while (DateTime.Now < until)
             {
+                // A program that ended has nothing more to say.
+                if (!lines.TryTake(out line, 200)) { if (p.HasExited && p.WaitForExit(5000) && lines.Count == 0) break; continue; }
                 Dictionary<string, object> m;
                 try { m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line); } catch { continue; }
                 if (m != null && m.ContainsKey("type") && (string)m["type"] == type) return m;
