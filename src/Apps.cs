@@ -34,7 +34,8 @@ namespace DiskSpace
             "Microsoft", "Microsoft.NET", "Windows", "WindowsApps", "Windows NT", "Common Files", "Packages", "Temp",
             "Package Cache", "Installer", "Programs", "Start Menu", "Desktop", "Documents", "Templates", "Classes",
             "Policies", "Wow6432Node", "Clients", "RegisteredApplications", "Intel", "AMD", "NVIDIA", "Google", "Mozilla",
-            "Apple", "Adobe", "Oracle", "Python", "JavaSoft", "VirtualStore", "CrashDumps", "D3DSCache", "_binned" };
+            "Apple", "Adobe", "Oracle", "Python", "JavaSoft", "VirtualStore", "CrashDumps", "D3DSCache", "Application Data",
+            "AppDataLow", "ODBC", "Setup", "_binned" };
 
         // ---------------------------------------------------------------- the installed list
 
@@ -217,7 +218,7 @@ namespace DiskSpace
 
         // A drive root, the profile, Windows' own folders, the places themselves or a folder
         // holding one of them: never offered and never deleted.
-        static bool Main(string p)
+        static bool MainFolder(string p)
         {
             p = N(p);
             if (p.Length <= 3) return true;
@@ -281,12 +282,12 @@ namespace DiskSpace
                 if (k.Length < 3 || Shared.Contains(nm) || otherNames.Contains(k)) return 0;
                 if (names.Contains(k)) return 1;
                 if (level >= 1 && names.Any(n => k.StartsWith(n))) return 2;
-                if (level >= 2 && k.Length >= 4 && names.Any(n => n.Length >= 4 && (k.Contains(n) || n.Contains(k)))) return 3;
+                if (level >= 2 && names.Any(n => n.Length >= 4 && k.Contains(n))) return 3;
                 return 0;
             };
             Action<string, string, int> dir = (p, place, s) =>
             {
-                if (Main(p) || l.Any(x => x.Kind == "dir" && (Same(x.Path, p) || Under(p, x.Path)))) return;
+                if (MainFolder(p) || l.Any(x => x.Kind == "dir" && (Same(x.Path, p) || Under(p, x.Path)))) return;
                 // Another program's folder, or one holding it, stays.
                 if (others.Any(o => (o.Location ?? "").Length > 3 && (Same(o.Location, p) || Under(o.Location, p) || Under(p, o.Location)))) return;
                 l.RemoveAll(x => x.Kind != "reg" && Under(x.Path, p));
@@ -303,6 +304,8 @@ namespace DiskSpace
                 string[] ds; try { ds = Directory.GetDirectories(r[0]); } catch { continue; }
                 foreach (string d in ds)
                 {
+                    // A junction leads elsewhere: what it shows is not in this place.
+                    try { if ((File.GetAttributes(d) & FileAttributes.ReparsePoint) != 0) continue; } catch { continue; }
                     string nm = Path.GetFileName(d);
                     int s = sure(nm);
                     if (s > 0) { dir(d, r[1], s); continue; }
@@ -443,7 +446,8 @@ namespace DiskSpace
         // Machine-wide places: only an administrator may delete there.
         public static bool NeedsAdmin(string path)
         {
-            if ((path ?? "").StartsWith("HKLM", StringComparison.OrdinalIgnoreCase) || path.StartsWith("HKCR", StringComparison.OrdinalIgnoreCase)) return true;
+            path = path ?? "";
+            if (path.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase) || path.StartsWith("HKCR", StringComparison.OrdinalIgnoreCase)) return true;
             string place = PlaceOf(path);
             return place == "ProgramData" || place == "Program Files"
                 || (place == "Start Menu" && Menus().Skip(1).Any(m => Under(path, m)));
@@ -667,7 +671,7 @@ namespace DiskSpace
                     if (lo.Kind == "dir" || lo.Kind == "file")
                     {
                         bool isDir = lo.Kind == "dir";
-                        if (Main(lo.Path)) why = "Windows' or one of your main folders - it stays.";
+                        if (MainFolder(lo.Path)) why = "Windows' or one of your main folders - it stays.";
                         else if (FakeRoot != null && !Under(lo.Path, FakeRoot)) why = "Not a file of the test PC.";
                         else if (isDir ? !Directory.Exists(lo.Path) : !File.Exists(lo.Path)) why = "It is not there any more.";
                         else
