@@ -30,12 +30,15 @@ namespace DiskSpace
         const string Label = "Uninstall leftovers";   // what LeftRecs.Present reads in the deleted log
 
         // Windows' own folders and those many programs share: never one program's leftovers.
-        static readonly HashSet<string> Shared = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
-            "Microsoft", "Microsoft.NET", "Windows", "WindowsApps", "Windows NT", "Common Files", "Packages", "Temp",
-            "Package Cache", "Installer", "Programs", "Start Menu", "Desktop", "Documents", "Templates", "Classes",
-            "Policies", "Wow6432Node", "Clients", "RegisteredApplications", "Intel", "AMD", "NVIDIA", "Google", "Mozilla",
-            "Apple", "Adobe", "Oracle", "Python", "JavaSoft", "VirtualStore", "CrashDumps", "D3DSCache", "Application Data",
-            "AppDataLow", "ODBC", "Setup", "_binned" };
+        internal static readonly HashSet<string> Shared = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
+            "Microsoft", "Microsoft.NET", "Microsoft Help", "Microsoft Office", "Windows", "WindowsApps", "ModifiableWindowsApps",
+            "Windows Defender", "Windows Mail", "Windows Media Player", "Windows NT", "Windows Photo Viewer", "Windows Sidebar",
+            "Windows Security", "WindowsPowerShell", "Internet Explorer", "Common Files", "Reference Assemblies", "MSBuild", "dotnet",
+            "Packages", "Temp", "Package Cache", "Installer", "Uninstall Information", "Programs", "Start Menu", "Desktop",
+            "Documents", "Templates", "Favorites", "Classes", "Policies", "Wow6432Node", "Clients", "RegisteredApplications",
+            "Intel", "AMD", "NVIDIA", "Google", "Mozilla", "Apple", "Adobe", "Oracle", "Python", "JavaSoft", "VirtualStore",
+            "Comms", "ConnectedDevicesPlatform", "CrashDumps", "D3DSCache", "PeerDistRepub", "SoftwareDistribution", "ssh",
+            "USOPrivate", "USOShared", "Publishers", "Application Data", "AppDataLow", "ODBC", "Setup", "_binned" };
 
         // ---------------------------------------------------------------- the installed list
 
@@ -185,7 +188,7 @@ namespace DiskSpace
 
         // Where leftovers are looked for, each with its place name: AppData, ProgramData and
         // Program Files, or their stand-ins on a test PC.
-        static List<string[]> Roots()
+        internal static List<string[]> Roots()
         {
             var r = new List<string[]>();
             if (FakeRoot != null)

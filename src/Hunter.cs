@@ -256,37 +256,6 @@ namespace DiskSpace
     // Left page.
     internal static class AppHunt
     {
-        // Windows' own folders and those many programs share: never the leftovers of one.
-        static readonly HashSet<string> Shared = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
-            "Microsoft", "Microsoft.NET", "Microsoft Help", "Microsoft Office", "Windows", "WindowsApps", "ModifiableWindowsApps",
-            "Windows Defender", "Windows Mail", "Windows Media Player", "Windows NT", "Windows Photo Viewer", "Windows Sidebar",
-            "Windows Security", "WindowsPowerShell", "Internet Explorer", "Common Files", "Reference Assemblies", "MSBuild", "dotnet",
-            "Package Cache", "Packages", "Temp", "Uninstall Information", "Application Data", "Desktop", "Documents", "Start Menu",
-            "Templates", "Favorites", "Comms", "ConnectedDevicesPlatform", "CrashDumps", "D3DSCache", "PeerDistRepub", "Programs",
-            "SoftwareDistribution", "ssh", "USOPrivate", "USOShared", "VirtualStore", "Publishers", "_binned" };
-
-        // Where Apps.Scan looks for a program's folders: AppData, ProgramData and Program Files,
-        // or their stand-ins on a test PC.
-        static List<string> Roots()
-        {
-            var r = new List<string>();
-            if (Apps.FakeRoot != null)
-                foreach (var p in new[] { @"AppData\Roaming", @"AppData\Local", @"AppData\LocalLow", "ProgramData", "Program Files", "Program Files (x86)" })
-                    r.Add(Path.Combine(Apps.FakeRoot, p));
-            else
-            {
-                string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                r.Add(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-                r.Add(local);
-                r.Add(local.Length > 0 ? Path.Combine(Path.GetDirectoryName(local) ?? "", "LocalLow") : "");
-                r.Add(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-                r.Add(Environment.GetEnvironmentVariable("ProgramW6432") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-                r.Add(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
-            }
-            // A root that can't be found (an empty path) is no place to look.
-            return r.Where(x => x.Length > 3).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        }
-
         // An installed program's own folder, or one named after it or its maker: not a leftover.
         static bool Owned(string name, string dir, List<AppInfo> inst)
         {
@@ -310,7 +279,7 @@ namespace DiskSpace
             List<AppInfo> inst = Apps.List();
             // One program for each name, wherever its folders are.
             var gone = new Dictionary<string, AppInfo>();
-            foreach (string root in Roots())
+            foreach (string root in Apps.Roots().Select(r => r[0]))
             {
                 if (Apps.StopNow) break;
                 string[] dirs;
@@ -321,7 +290,7 @@ namespace DiskSpace
                     string nm = Path.GetFileName(d), k = LeftRecs.KeyOf(nm);
                     if (filter.Length > 0 && nm.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
                     // This program's own folders are not a program that left.
-                    if (k.Length < 3 || Shared.Contains(nm) || k.StartsWith("diskspace") || Owned(nm, d, inst)) continue;
+                    if (k.Length < 3 || Apps.Shared.Contains(nm) || k.StartsWith("diskspace") || Owned(nm, d, inst)) continue;
                     AppInfo a;
                     if (!gone.TryGetValue(k, out a))
                     {
