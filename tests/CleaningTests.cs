@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
@@ -18,9 +16,7 @@ namespace DiskSpace.Tests
     {
         readonly string home = ProgramRun.TempDir();
         string Data { get { return P("data"); } }
-        Process p;
-        readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-        readonly System.Text.StringBuilder err = new System.Text.StringBuilder();
+        ProgramRun run;
         readonly bool dataGiven = App.DataGiven;
         readonly string dataWas = App.DataGiven ? App.DataDir : null;
 
@@ -47,33 +43,11 @@ namespace DiskSpace.Tests
 
         void Run(params string[] args)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + new Uri(typeof(MainForm).Assembly.CodeBase).LocalPath + "\" --data \"" + Data + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = home };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["HOME"] = home;
-            psi.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(P("Temp")).FullName;
-            psi.EnvironmentVariables.Remove("XDG_DATA_HOME"); psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-            p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
-            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (err) err.AppendLine(e.Data); };
-            p.BeginOutputReadLine(); p.BeginErrorReadLine();
+            run = new ProgramRun(new Dictionary<string, string> { { "HOME", home }, { "TMPDIR", Directory.CreateDirectory(P("Temp")).FullName },
+                { "XDG_DATA_HOME", null }, { "XDG_CONFIG_HOME", null } }, home, new[] { "--data", Data }.Concat(args).ToArray());
         }
 
-        // Sends one message and waits for the first reply of that type.
-        Dictionary<string, object> Ask(object msg, string type)
-        {
-            var js = new JavaScriptSerializer();
-            p.StandardInput.WriteLine(js.Serialize(msg)); p.StandardInput.Flush();
-            var until = DateTime.Now.AddSeconds(60);
-            string line;
-            while (lines.TryTake(out line, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
-            {
-                Dictionary<string, object> m;
-                try { m = js.Deserialize<Dictionary<string, object>>(line); } catch { continue; }
-                if (m != null && m.ContainsKey("type") && (string)m["type"] == type) return m;
-            }
-            lock (err) throw new Exception("no " + type + " reply: " + err);
-        }
+        Dictionary<string, object> Ask(object msg, string type) { return run.Ask(msg, type); }
 
         static List<Dictionary<string, object>> Rows(object list) { return ((IEnumerable)list).Cast<Dictionary<string, object>>().ToList(); }
         static Dictionary<string, object> Row(object list, string key, string value) { return Rows(list).Single(r => (string)r[key] == value); }
@@ -81,7 +55,7 @@ namespace DiskSpace.Tests
 
         public void Dispose()
         {
-            try { if (p != null && !p.HasExited) p.Kill(); } catch { }
+            if (run != null) run.Dispose();
             if (dataGiven) App.DataDir = dataWas;
             else { typeof(App).GetField("dataDir", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null); App.DataGiven = false; }
             try { Directory.Delete(home, true); } catch { }
@@ -131,8 +105,7 @@ namespace DiskSpace.Tests
             Directory.CreateDirectory(Data);
             string io = Path.Combine(Data, "junk-1");
             Run("--clean-junk", "wintemp", io);
-            Assert.True(p.WaitForExit(60000));
-            Assert.Equal(0, p.ExitCode);
+            Assert.Equal(0, run.Exit());
             Assert.Equal("5\t1\t0", File.ReadAllText(io + ".txt"));
             Assert.True(File.Exists(P("Temp/today.log")));
         }

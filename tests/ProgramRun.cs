@@ -17,12 +17,20 @@ namespace DiskSpace.Tests
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         readonly StringBuilder err = new StringBuilder();
 
-        public ProgramRun(params string[] args)
+        public ProgramRun(params string[] args) : this(null, null, args) { }
+
+        // env: variables set for the program (null removes one), such as a HOME of the test's own;
+        // dir: the folder it starts in.
+        public ProgramRun(IDictionary<string, string> env, string dir, params string[] args)
         {
             string exe = new Uri(typeof(DiskSpace.MainForm).Assembly.CodeBase).LocalPath;
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (dir != null) psi.WorkingDirectory = dir;
+            if (env != null)
+                foreach (var kv in env)
+                    if (kv.Value == null) psi.EnvironmentVariables.Remove(kv.Key); else psi.EnvironmentVariables[kv.Key] = kv.Value;
             p = Process.Start(psi);
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (err) err.AppendLine(e.Data); };
@@ -32,6 +40,13 @@ namespace DiskSpace.Tests
         public string Errors { get { lock (err) return err.ToString(); } }
 
         public void Say(string line) { p.StandardInput.WriteLine(line); p.StandardInput.Flush(); }
+
+        // Sends one message as the page does and waits for the first reply of that type.
+        public Dictionary<string, object> Ask(object msg, string type)
+        {
+            Say(new JavaScriptSerializer().Serialize(msg));
+            return Reply(type);
+        }
 
         // The first reply of this type; it fails with the program's notes when none came in time.
         public Dictionary<string, object> Reply(string type, int seconds = 60)
@@ -57,6 +72,7 @@ namespace DiskSpace.Tests
             return false;
         }
 
+        // The exit code, once the program ended by itself.
         public int Exit(int seconds = 60)
         {
             if (!p.WaitForExit(seconds * 1000)) { p.Kill(); return int.MinValue; }
