@@ -121,17 +121,23 @@ namespace DiskSpace
                 if (p.Length == 0 || !File.Exists(p) || (FakeRoot != null && !Under(p, FakeRoot))) return fallback;
                 string x = Path.GetExtension(p).ToLowerInvariant();
                 using (Image img = x == ".ico" ? new Icon(p, 48, 48).ToBitmap() : x == ".png" || x == ".jpg" || x == ".bmp" ? Image.FromFile(p) : Icon.ExtractAssociatedIcon(p).ToBitmap())
-                using (var bmp = new Bitmap(48, 48))
-                using (var g = Graphics.FromImage(bmp))
-                using (var ms = new MemoryStream())
-                {
-                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(img, 0, 0, 48, 48);
-                    bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                    return "data:image/png;base64," + Convert.ToBase64String(ms.ToArray());
-                }
+                    return Png48(img);
             }
             catch { return fallback; }
+        }
+
+        // An image scaled to 48x48, as a PNG data URI.
+        internal static string Png48(Image img)
+        {
+            using (var bmp = new Bitmap(48, 48))
+            using (var g = Graphics.FromImage(bmp))
+            using (var ms = new MemoryStream())
+            {
+                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                g.DrawImage(img, 0, 0, 48, 48);
+                bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                return "data:image/png;base64," + Convert.ToBase64String(ms.ToArray());
+            }
         }
 
         // Bytes in a folder tree. The budget caps how many entries are looked at; past it the sum

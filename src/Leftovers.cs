@@ -340,15 +340,7 @@ namespace DiskSpace
                     {
                         // The image is scaled to 48x48 and embedded as a PNG data URI.
                         using (var img = Image.FromFile(path))
-                        using (var bmp = new Bitmap(48, 48))
-                        using (var gg = Graphics.FromImage(bmp))
-                        using (var ms = new MemoryStream())
-                        {
-                            gg.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                            gg.DrawImage(img, 0, 0, 48, 48);
-                            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                            p.Icon = "data:image/png;base64," + Convert.ToBase64String(ms.ToArray());
-                        }
+                            p.Icon = Apps.Png48(img);
                     }
                 }
             }
