@@ -181,7 +181,7 @@ namespace DiskSpace
         // Paths are compared with every separator as a backslash, so "a/b" and "a\\b" match.
         static string N(string p) { return (p ?? "").Replace(Path.AltDirectorySeparatorChar, '\\').Replace(Path.DirectorySeparatorChar, '\\').TrimEnd('\\'); }
         // True when p lies inside dir (not dir itself).
-        static bool Under(string p, string dir)
+        internal static bool Under(string p, string dir)
         {
             p = N(p); dir = N(dir);
             return dir.Length > 0 && p.Length > dir.Length + 1 && p[dir.Length] == '\\' && p.StartsWith(dir, StringComparison.OrdinalIgnoreCase);
@@ -351,9 +351,11 @@ namespace DiskSpace
                 foreach (string sub in subs)
                 {
                     int s = sure(sub);
-                    if (s > 0) { using (RegistryKey k = Open(sw + "\\" + sub, false)) AddKey(l, sw + "\\" + sub, "Registry", s, k); continue; }
+                    // A whole key when it is taken, else a publisher's subkeys as below: a level
+                    // never offers less than the one below it.
+                    if (s > 0) using (RegistryKey k = Open(sw + "\\" + sub, false)) if (AddKey(l, sw + "\\" + sub, "Registry", s, k)) continue;
                     if (pub.Length < 3 || PubKey(sub) != pub || Shared.Contains(sub)) continue;
-                    if (level >= 2 && pubOwn) { using (RegistryKey k = Open(sw + "\\" + sub, false)) AddKey(l, sw + "\\" + sub, "Registry", 3, k); continue; }
+                    if (level >= 2 && pubOwn) using (RegistryKey k = Open(sw + "\\" + sub, false)) if (AddKey(l, sw + "\\" + sub, "Registry", 3, k)) continue;
                     string[] subs2;
                     using (RegistryKey k = Open(sw + "\\" + sub, false)) { if (k == null) continue; try { subs2 = k.GetSubKeyNames(); } catch { continue; } }
                     foreach (string s2 in subs2)
@@ -382,14 +384,16 @@ namespace DiskSpace
         }
 
         // A whole key. On a test PC only a key that names a path inside its folder is its own.
-        static void AddKey(List<Leftover> l, string path, string place, int s, RegistryKey k)
+        // True when the key is among the leftovers, taken now or before.
+        static bool AddKey(List<Leftover> l, string path, string place, int s, RegistryKey k)
         {
-            if (k == null || l.Any(x => x.Kind == "reg" && (x.Path.Equals(path, StringComparison.OrdinalIgnoreCase) || path.StartsWith(x.Path + "\\", StringComparison.OrdinalIgnoreCase)))) return;
+            if (k == null || l.Any(x => x.Kind == "reg" && (x.Path.Equals(path, StringComparison.OrdinalIgnoreCase) || path.StartsWith(x.Path + "\\", StringComparison.OrdinalIgnoreCase)))) return k != null;
             string file = "";
             try { file = k.GetValueNames().Select(v => Str(k, v)).FirstOrDefault(v => Rooted(Exe(v)) && (FakeRoot == null || Under(Exe(v), FakeRoot))) ?? ""; } catch { }
-            if (FakeRoot != null && file.Length == 0) return;
+            if (FakeRoot != null && file.Length == 0) return false;
             l.RemoveAll(x => x.Kind == "reg" && x.Path.StartsWith(path + "\\", StringComparison.OrdinalIgnoreCase));
             l.Add(new Leftover { Kind = "reg", Path = path, Value = "", Place = place, Sure = s, Why = WhyText[s], File = file, Key = path });
+            return true;
         }
         static bool Rooted(string p) { try { return p.Length > 3 && Path.IsPathRooted(p) && !p.StartsWith("\\\\"); } catch { return false; } }
 

@@ -142,10 +142,26 @@ namespace DiskSpace.Tests
             // Advanced: names that hold it, and the publisher's whole folder as it has no other program
             Assert.Equal(3, adv.Single(x => x.Path.EndsWith("MyFooqzAppData")).Sure);
             Assert.True(Has(adv, P(@"ProgramData\Fooqz Corp")) && !Has(adv, P(@"ProgramData\Fooqz Corp\Fooqz App")));
+            // but never less than Safe: the publisher's key names nothing on the test PC, so its program's key stays
+            Assert.Contains(adv, x => x.Kind == "reg" && x.Path.Equals(key.Path, StringComparison.OrdinalIgnoreCase));
             var dir = adv.Single(x => x.Path.EndsWith("Roaming" + Path.DirectorySeparatorChar + "Fooqz App"));
             Assert.Equal(1000, dir.Size);
             Assert.Equal(dir.Path, dir.File);
             Assert.Equal("AppData", dir.Place);
+        }
+
+        [Fact]
+        public void AProgramsKeyUnderAPublisherKeyNamedLikeItStaysAtAdvanced()
+        {
+            // "Quxq Corp" starts with the program's name, and its key names nothing on the test PC
+            Put(@"Program Files\Quxq\quxq.exe", 100);
+            Reg(Uninst + "dsp-" + tag + "-qux", "DisplayName", "Quxq", "Publisher", "Quxq Corp", "InstallLocation", P(@"Program Files\Quxq"), "UninstallString", "x");
+            Reg(@"Software\Quxq Corp\Quxq", "Path", P(@"Program Files\Quxq\quxq.exe"));
+            keys.Add(@"Software\Quxq Corp");
+            Apps.FakeRoot = pc;
+            var apps = Apps.List();
+            foreach (int level in new[] { 0, 2 })
+                Assert.Contains(Apps.Scan(apps.Single(x => x.Name == "Quxq"), level, apps), x => x.Kind == "reg" && x.Path.EndsWith(@"Software\Quxq Corp\Quxq", StringComparison.OrdinalIgnoreCase));
         }
 
         [Fact]
