@@ -91,7 +91,7 @@ namespace DiskSpace
                 if (icon.Equals(exe, StringComparison.OrdinalIgnoreCase)) return a;
                 // A drive root is nobody's folder.
                 string loc = (a.Location ?? "").Trim().Trim('"').TrimEnd('\\');
-                if (loc.Length > 3 && loc.Length > len && exe.StartsWith(loc + "\\", StringComparison.OrdinalIgnoreCase)) { best = a; len = loc.Length; }
+                if (loc.Length > 3 && loc.Length > len && Apps.Under(exe, loc)) { best = a; len = loc.Length; }
             }
             return best;
         }

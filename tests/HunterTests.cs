@@ -76,10 +76,13 @@ namespace DiskSpace.Tests
             var vendor = A("Vendq", @"C:\Program Files\Vendq");
             var prod = A("Vendq Prod", @"C:\Program Files\Vendq\Prod\");
             var icon = A("Iconq", "", "\"C:\\Tools\\iconq.exe\",0");
-            var all = new List<AppInfo> { vendor, prod, icon, A("Rootq", @"C:\") };
+            var slash = A("Slashq", "C:/Tools/Slashq/", @"C:\Tools\Slashq\other.exe");
+            var all = new List<AppInfo> { vendor, prod, icon, slash, A("Rootq", @"C:\") };
             Assert.Same(prod, Hunter.Owner(@"C:\Program Files\Vendq\Prod\bin\p.exe", all));
             Assert.Same(vendor, Hunter.Owner(@"C:\Program Files\Vendq\other.exe", all));
             Assert.Same(icon, Hunter.Owner(@"C:\TOOLS\iconq.exe", all));
+            // a folder written with "/" holds the same exe as one written with "\"
+            Assert.Same(slash, Hunter.Owner(@"C:\Tools\Slashq\slashq.exe", all));
             // a name that only starts like a program's folder, and a folder only a drive root holds
             Assert.Null(Hunter.Owner(@"C:\Program Files\Vendqx\v.exe", all));
             Assert.Null(Hunter.Owner(@"C:\Other\y.exe", all));
