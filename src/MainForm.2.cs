@@ -33,7 +33,7 @@ namespace DiskSpace
                 {
                     App.Log("free mode: needs a key - " + S(m, "cmd"));
                     // The clear asked for runs by itself once a key is activated (see "activate").
-                    if (S(m, "cmd") == "privClear") Program.FixAfter = true;
+                    if (S(m, "cmd") == "privClear") { Program.FixAfter = true; Program.FixKeys = S(m, "keys"); }
                     // The reply names the blocked command and carries the current trial state, so
                     // the page can ask for a key for that command.
                     Send(new { type = "needKey", cmd = S(m, "cmd"), trial = Trial.Info() });

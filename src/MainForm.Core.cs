@@ -174,10 +174,10 @@ namespace DiskSpace
             foreach (Pane p in panes) if (!p.Dead && WindowState != FormWindowState.Minimized) p.Show();
         }
 
-        // The clean-up that waited for the key.
+        // The clean-up that waited for the key: the privacy kinds that clear was asked for.
         void Fix()
         {
-            ClearPrivacy(string.Join(",", Privacy.Keys), false);
+            ClearPrivacy(Program.FixKeys, false);
         }
 
         // A junk file is remembered by its full path in lower case.

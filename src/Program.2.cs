@@ -69,6 +69,7 @@ namespace DiskSpace {
     public static bool HunterMode;       // --hunter
     public static string WelcomeTest = null;       // --welcome-test
     public static bool FixAfter;         // a privacy clear waited for the key: run it once the key is in
+    public static string FixKeys = "";   // the privacy kinds that clear was asked for
     /// <summary>Run this program again with the given arguments as the
     /// administrator and wait for its exit code.</summary>
     /// <remarks><paramref name="stop"/> is asked on every poll: when it says
