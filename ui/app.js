@@ -76,7 +76,7 @@
   var PREFIX = [['dupe', 'dupes'], ['twins', 'dupes'], ['app', 'apps'], ['left', 'apps'], ['store', 'store'],
     ['junk', 'junk'], ['browser', 'browsers'], ['priv', 'privacy'], ['deep', 'deep'], ['hunter', 'hunter'],
     ['temp', 'temp'], ['start', 'startup'], ['hj', 'effect']];
-  var OWN = {}, LOGS = {};
+  var OWN = {}, LOGS = {}, START = {};
 
   function $(id) { return document.getElementById(id); }
   function el(tag, text) { var e = document.createElement(tag); if (text != null) e.textContent = text; return e; }
@@ -98,6 +98,7 @@
       if (k == 'b' || k == 'o') inp.type = 'checkbox';
       else { inp.value = def; inp.size = k == 'n' ? 5 : 30; }
     }
+    inp.name = name; inp.dataset.k = k;
     var lab = el('label', name + (k == 'c' ? ' (a,b)' : k == 'p' ? ' (a|b)' : '') + ' ');
     lab.appendChild(inp);
     return { name: name, lab: lab, get: function () {
@@ -161,6 +162,11 @@
     while (log.childNodes.length > 40) log.removeChild(log.lastChild);
   }
 
+  // Puts a value into the fields of a section that the selector names.
+  function fill(sec, sel, v) {
+    Array.prototype.forEach.call($('s-' + sec).querySelectorAll(sel), function (x) { x.value = v; });
+  }
+
   function keyBox(text) {
     $('keymsg').textContent = text; $('keystat').textContent = ''; $('keybox').hidden = false;
   }
@@ -173,7 +179,19 @@
       document.body.className = d.theme == 'light' ? 'light' : 'dark';
       $('title').textContent = (d.title || d.app) + ' ' + d.version;
       $('info').textContent = d.trial ? 'Licence: ' + JSON.stringify(d.trial) : '';
+      // The start switches: the page opens on that section, program, level or browser.
+      START = d;
+      var go = $('s-' + (d.appsAuto ? 'apps' : d.browserAuto ? 'browsers' : d.open));
+      if (go) go.scrollIntoView();
+      if (d.appsLevel >= 0) fill('apps', '[name=level]', d.appsLevel);
+      if (d.appsAuto) post({ cmd: 'apps' });
+      if (d.browserAuto) post({ cmd: 'browserInfo' });
     }
+    if (d.type == 'apps' && START.appsAuto) (d.items || []).forEach(function (a) {
+      if (String(a.name).toLowerCase() == START.appsAuto.toLowerCase()) fill('apps', '[name=id][data-k=t]', a.id);
+    });
+    if (d.type == 'browsers' && START.browserAuto && (d.list || []).some(function (b) { return b.key == START.browserAuto; }))
+      fill('browsers', '[name=key],[name=keys]', START.browserAuto);
     if (d.type == 'needKey') keyBox('"' + d.cmd + '" needs a key. ' + JSON.stringify(d.trial || {}));
     if (d.type == 'activated') {
       keyBox(d.args && d.args[0] ? 'Activated.' : 'Not activated.');
