@@ -7,6 +7,10 @@ using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
 
+// One program at a time: Mono's X11 layer loops or stalls when another process's window, lying
+// under the pointer, goes away while this one's window opens or closes.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DiskSpace.Tests
 {
     // The program run as a user starts it: under Mono, the page's side of the conversation on
@@ -82,7 +86,7 @@ namespace DiskSpace.Tests
 
         public void Dispose()
         {
-            try { if (!p.HasExited) p.Kill(); } catch { }
+            try { if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch { }
             p.Dispose();
         }
 
