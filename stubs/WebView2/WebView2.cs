@@ -5,9 +5,12 @@
 // raised as WebMessageReceived on the UI thread. Each PostWebMessageAsJson is written to standard
 // output as one line. The stand-in's own notes (each page request with its status) go to standard
 // error. The control lists the lines it passed, so the window shows the conversation.
+// Input is awaited with poll and only the bytes already there are read, so the reader never sits in
+// a read that the runtime must break at exit: a break that comes just before such a read is lost.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -182,7 +185,7 @@ namespace Microsoft.Web.WebView2.Core
         static void ReadInput()
         {
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = NextLine()) != null)
             {
                 if (line.Trim().Length == 0) continue;
                 CoreWebView2 to = null;
@@ -204,6 +207,35 @@ namespace Microsoft.Web.WebView2.Core
                 }
                 catch (InvalidOperationException) { Note("page gone for: " + msg); }
             }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct PollFd { public int Fd; public short Events, Revents; }
+        [DllImport("libc", SetLastError = true)] static extern int poll(ref PollFd fds, UIntPtr count, int timeout);
+        [DllImport("libc", SetLastError = true)] static extern IntPtr read(int fd, byte[] buffer, UIntPtr count);
+        static readonly byte[] bytes = new byte[4096];
+        static Decoder decoder;
+        static string rest = "";
+
+        // The next line of standard input, or null at its end.
+        static string NextLine()
+        {
+            if (decoder == null) decoder = Console.InputEncoding.GetDecoder();
+            int end;
+            while ((end = rest.IndexOf('\n')) < 0)
+            {
+                var fd = new PollFd { Fd = 0, Events = 1 /* POLLIN */ };
+                int ready = poll(ref fd, (UIntPtr)1, 200);
+                long n = ready > 0 ? (long)read(0, bytes, (UIntPtr)bytes.Length) : ready;
+                if (ready == 0 || n < 0 && Marshal.GetLastWin32Error() == 4 /* EINTR */) continue;
+                if (n <= 0) { string last = rest; rest = ""; return last.Length > 0 ? last : null; }
+                var chars = new char[decoder.GetCharCount(bytes, 0, (int)n)];
+                decoder.GetChars(bytes, 0, (int)n, chars, 0);
+                rest += new string(chars);
+            }
+            string line = rest.Substring(0, end).TrimEnd('\r');
+            rest = rest.Substring(end + 1);
+            return line;
         }
     }
 }
