@@ -101,7 +101,7 @@ namespace DiskSpace
             try
             {
                 string cmd = ud + ".cmd";
-                File.WriteAllText(cmd, "@echo off\r\nset n=0\r\n:again\r\ntimeout /t 2 /nobreak >nul\r\nrmdir /s /q \"" + Bat(ud) + "\" 2>nul\r\nset /a n+=1\r\nif exist \"" + Bat(ud) + "\" if %n% lss 20 goto again\r\n(goto) 2>nul & del \"%~f0\"\r\n");
+                File.WriteAllText(cmd, "@echo off\r\nchcp 65001 >nul\r\nset n=0\r\n:again\r\ntimeout /t 2 /nobreak >nul\r\nrmdir /s /q \"" + Bat(ud) + "\" 2>nul\r\nset /a n+=1\r\nif exist \"" + Bat(ud) + "\" if %n% lss 20 goto again\r\n(goto) 2>nul & del \"%~f0\"\r\n");
                 Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + cmd + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() });
             }
             catch { }
@@ -154,7 +154,7 @@ namespace DiskSpace
                 try
                 {
                     string bat = ud + ".cmd";
-                    File.WriteAllText(bat, "@echo off\r\nset n=0\r\n:again\r\ntimeout /t 2 /nobreak >nul\r\nrmdir /s /q \"" + FxTemp.Bat(ud) + "\" 2>nul\r\nset /a n+=1\r\nif exist \"" + FxTemp.Bat(ud) + "\" if %n% lss 20 goto again\r\n(goto) 2>nul & del \"%~f0\"\r\n");
+                    File.WriteAllText(bat, "@echo off\r\nchcp 65001 >nul\r\nset n=0\r\n:again\r\ntimeout /t 2 /nobreak >nul\r\nrmdir /s /q \"" + FxTemp.Bat(ud) + "\" 2>nul\r\nset /a n+=1\r\nif exist \"" + FxTemp.Bat(ud) + "\" if %n% lss 20 goto again\r\n(goto) 2>nul & del \"%~f0\"\r\n");
                     Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() });
                 }
                 catch { }

@@ -268,8 +268,8 @@ namespace DiskSpace
             var halfAgo = now.AddMonths(-6);
             int nowMonths = now.Year * 12 + now.Month;
             string root = s.Root.EndsWith("\\") ? s.Root : s.Root + "\\";
-            string winLow = System.IO.Path.Combine(root, "Windows").ToLowerInvariant();
-            string dlLow = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads").ToLowerInvariant();
+            string winLow = System.IO.Path.Combine(root, "Windows\\").ToLowerInvariant();
+            string dlLow = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads\\").ToLowerInvariant();
 
             int n = m.Count;
             // Record 5 must exist to root the tree.

@@ -13,19 +13,28 @@ namespace DiskSpace
     {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct SHQUERYRBINFO { public int cbSize; public long Size; public long Items; }
+        // A 32-bit shell32 packs the same struct to 1 byte: 20 bytes, with no gap after cbSize.
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        private struct SHQUERYRBINFO32 { public int cbSize; public long Size; public long Items; }
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHQueryRecycleBin(string root, ref SHQUERYRBINFO info);
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+        private static extern int SHQueryRecycleBin(string root, ref SHQUERYRBINFO32 info);
 
         // Asks Windows how full the Recycle Bin of one drive is.
         // { size, items }; both -1 when it cannot be asked.
         public static long[] RecycleBin(string root)
         {
             var info = new SHQUERYRBINFO();
+            var info32 = new SHQUERYRBINFO32();
             // cbSize must hold the struct's size before the call. A return of 0 means success.
             info.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO));
+            info32.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO32));
             try
             {
+                if (IntPtr.Size == 4)
+                    return SHQueryRecycleBin(root, ref info32) == 0 ? new long[] { info32.Size, info32.Items } : new long[] { -1, -1 };
                 if (SHQueryRecycleBin(root, ref info) == 0)
                     return new long[] { info.Size, info.Items };
             }
@@ -78,10 +87,10 @@ namespace DiskSpace
         public static long FolderSize(string dir)
         {
             long total = 0;
-            // An exception from the enumeration itself ends the count, and the total added so far
-            // is returned.
-            try { foreach (var f in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
-            { try { total += new FileInfo(f).Length; } catch { } } }
+            // A folder that cannot be listed counts as empty; the folders beside it are still counted.
+            try { foreach (var f in Directory.EnumerateFiles(dir))
+            { try { total += new FileInfo(f).Length; } catch { } }
+            foreach (var d in Directory.EnumerateDirectories(dir)) total += FolderSize(d); }
             catch { }
             return total;
         }

@@ -260,8 +260,10 @@ namespace DiskSpace
             string o;
             try
             {
+                // stderr is read alongside stdout, so a full error pipe cannot stall the child.
+                var err = p.StandardError.ReadToEndAsync();
                 o = p.StandardOutput.ReadToEnd();
-                string e = p.StandardError.ReadToEnd();
+                string e = err.Result;
                 p.WaitForExit(60000);
                 code = p.ExitCode;
                 // On failure, stderr is returned when it has text, so Remove can pass the error

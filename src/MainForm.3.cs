@@ -437,7 +437,7 @@ namespace DiskSpace
                 string sel = null;
                 try { sel = Hunter.Select(); }
                 catch (Exception e) { App.Log("hunter select: " + e.Message); }
-                UI(() => Send(new { type = "hunterSelect", keys = sel ?? "", exe = pick }));
+                UI(() => Send(new { type = "hunterSelect", keys = sel ?? "", exe }));
             });
             // the installed program it belongs to
             PickApp(exe, nm);
@@ -566,7 +566,7 @@ namespace DiskSpace
                     {
                         string d = Path.Combine(App.DataDir, "hidden-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);
-                        int code = Program.RunElevated("--clean-hidden " + d);
+                        int code = Program.RunElevated("--clean-hidden \"" + d + "\"");
                         string r = File.Exists(d + ".txt") ? File.ReadAllText(d + ".txt") : "";
                         try { File.Delete(d + ".txt"); } catch { }
                         try { File.Delete(d + ".err"); } catch { }
@@ -600,9 +600,9 @@ namespace DiskSpace
                         else err = "Browser caches could not be cleared.";
                         UI(() => Send(new { type = "recounted", cat = BrowserClean.Recounted() }));
                     }
-                    // The Recycle Bin pass runs only when this process is already elevated,
-                    // whatever keys were chosen.
-                    if (MftScanner.IsAdmin)
+                    // The Recycle Bin pass runs only when it was chosen and this process is
+                    // already elevated.
+                    if (want.Contains("bin") && MftScanner.IsAdmin)
                     {
                         string d = Path.Combine(App.DataDir, "bin-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);

@@ -73,8 +73,9 @@ partial class MainForm:Form{
                 if(!done && !s.Cancel){
                     // A fresh ScanData, so nothing half-built by the fast read mixes with the
                     // folder walk.
-                    s=new ScanData{Root=root};
-                    UI(()=>{ scan=s; });
+                    var old=s; s=new ScanData{Root=root};
+                    // Only while no other scan has started since.
+                    UI(()=>{ if(scan==old) scan=s; });
                     Thread.Sleep(50);
                 }
             }
@@ -167,7 +168,7 @@ partial class MainForm:Form{
             // files sitting directly in this folder
             long fb=0; int fc=0; var fl=new List<Dictionary<string,object>>();
             // the Windows-folder flag, as the scanner sets it for this folder
-            bool inWin=(path.TrimEnd('\\')+"\\").ToLowerInvariant().StartsWith(Path.Combine(scan.Top.Name,"Windows").ToLowerInvariant());
+            bool inWin=(path.TrimEnd('\\')+"\\").ToLowerInvariant().StartsWith(Path.Combine(scan.Top.Name,"Windows\\").ToLowerInvariant());
             try{ foreach(var f in Directory.EnumerateFiles(path)){
                 // A file that can't be read counts as 0 bytes.
                 long sz=0; try{sz=new FileInfo(f).Length;}catch{}
@@ -319,7 +320,7 @@ partial class MainForm:Form{
     void Forget(string path,long size,DateTime? changed=null){
         var s=scan; if(s==null)return;
         var parent=Scanner.Find(s,Path.GetDirectoryName(path));
-        int c=Cats.Of(Path.GetFileName(path),(Path.GetDirectoryName(path)+"\\").ToLowerInvariant().StartsWith(Path.Combine(s.Top.Name,"Windows").ToLowerInvariant()));
+        int c=Cats.Of(Path.GetFileName(path),(Path.GetDirectoryName(path)+"\\").ToLowerInvariant().StartsWith(Path.Combine(s.Top.Name,"Windows\\").ToLowerInvariant()));
         // The size comes off every folder up to the top. If the parent is not in the tree, only
         // the drive totals change.
         for(Node n=parent;n!=null;n=n.Parent){ n.Size-=size;n.Files--;n.Cat[c]-=size; }
@@ -342,10 +343,12 @@ partial class MainForm:Form{
 
     // ---------- clean-up ----------
     void Recycle(string path){
-        // A folder, or a file that can't be read, counts as 0.
-        long sz=0; try{sz=new FileInfo(path).Length;}catch{}
+        // A folder counts as its size in the scan, and a file that can't be read as 0.
+        bool dir=Directory.Exists(path);
+        long sz=0; try{sz=dir?Scanner.Find(scan,path).Size:new FileInfo(path).Length;}catch{}
         string err=Win.Recycle(path);
-        if(err==null){ Forget(path,sz); Store.AddFreed(drive.Letter,sz,Path.GetFileName(path)); DeletedLog.Add(path,sz,"Clean up"); }
+        // A folder leaves the tree with everything under it when its parent is read again.
+        if(err==null){ if(dir){ try{Scanner.Refresh(scan,Path.GetDirectoryName(path.TrimEnd('\\')));}catch{} } else Forget(path,sz); Store.AddFreed(drive.Letter,sz,Path.GetFileName(path)); DeletedLog.Add(path,sz,"Clean up"); }
         Send(new{type="done",what="recycle",ok=err==null,error=err,path,size=sz});
         if(err==null) Send(Summary.Build(scan,drive,true,health));
     }

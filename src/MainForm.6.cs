@@ -415,7 +415,7 @@ namespace DiskSpace
                 {
                     // An item from before the uninstaller ran is listed as removed only when this
                     // search did not find it and it no longer exists.
-                    return !l.Any(delegate (Leftover x) { return x.Kind == p.Kind && x.Path.Equals(p.Path, StringComparison.OrdinalIgnoreCase) && x.Value.Equals(p.Value, StringComparison.OrdinalIgnoreCase); }) && !Apps.Exists(p);
+                    return !l.Any(delegate (Leftover x) { return x.Kind == p.Kind && x.Path.Equals(p.Path, StringComparison.OrdinalIgnoreCase) && (x.Value ?? "").Equals((p.Value ?? ""), StringComparison.OrdinalIgnoreCase); }) && !Apps.Exists(p);
                 })) : new List<Leftover>();
             UI(delegate
             {

@@ -302,6 +302,7 @@ namespace DiskSpace
                                 r[1] += long.Parse(parts[1]);
                                 r[2] += long.Parse(parts[2]);
                             }
+                            else err = "Some of it could not be cleaned" + (File.Exists(io + ".err") ? " (" + File.ReadAllText(io + ".err") + ")" : "") + ".";
                             try { File.Delete(io + ".txt"); } catch { }
                             try { File.Delete(io + ".err"); } catch { }
                         }

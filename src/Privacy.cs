@@ -72,8 +72,8 @@ namespace DiskSpace {
           using(var k=Registry.CurrentUser.OpenSubKey(key2)) { if(k==null) continue; }
           Directory.CreateDirectory(backupDir);
           // The backup is named after the last path segment, such as RunMRU.reg. /y overwrites the
-          // earlier one, and the wait is capped at 15 s.
-          using(var p=Process.Start(new ProcessStartInfo("reg.exe","export \"HKCU\\"+key2+"\" \""+Path.Combine(backupDir,key2.Substring(key2.LastIndexOf('\\')+1)+".reg")+"\" /y"){UseShellExecute=false,CreateNoWindow=true})) p.WaitForExit(15000);
+          // earlier one, and the wait is capped at 15 s. A key whose backup failed is kept.
+          using(var p=Process.Start(new ProcessStartInfo("reg.exe","export \"HKCU\\"+key2+"\" \""+Path.Combine(backupDir,key2.Substring(key2.LastIndexOf('\\')+1)+".reg")+"\" /y"){UseShellExecute=false,CreateNoWindow=true})) if(!p.WaitForExit(15000)||p.ExitCode!=0) continue;
           Registry.CurrentUser.DeleteSubKeyTree(key2,false);
           // The key is recreated empty, so it still exists after clearing.
           Registry.CurrentUser.CreateSubKey(key2).Dispose();
@@ -120,10 +120,10 @@ namespace DiskSpace {
     }
 
     /// <summary>
-    /// In dry mode a recorded value wins over the registry. Reads go to the current user's hive.
+    /// In dry mode a recorded value wins over the registry. Reads go under Root, where the writes go.
     /// </summary>
     static int Dw(string k,string v,int def) { int d; lock(dry) { if(Dry && dry.TryGetValue(k+"|"+v,out d)) return d; }
-      try { using(var kk=Registry.CurrentUser.OpenSubKey(k)) { var x=kk==null?null:kk.GetValue(v); return x==null?def:Convert.ToInt32(x); } } catch { return def; } }
+      try { using(var kk=Root.OpenSubKey(k)) { var x=kk==null?null:kk.GetValue(v); return x==null?def:Convert.ToInt32(x); } } catch { return def; } }
     /// <summary>
     /// Writes go under Root, not straight to the current user's hive.
     /// </summary>

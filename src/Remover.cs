@@ -100,6 +100,8 @@ namespace DiskSpace
             string exe = Path.Combine(dir, OwnFiles()[0]);
             var sb = new StringBuilder();
             sb.AppendLine("@echo off");
+            // The script is written in UTF-8, so the console reads it as UTF-8 from here on.
+            sb.AppendLine("chcp 65001 >nul");
             sb.AppendLine("set n=0");
             sb.AppendLine(":wait");
             // Loops until this process has exited. Spaces around the PID stop it matching inside a
@@ -124,7 +126,7 @@ namespace DiskSpace
             // The script deletes its own file as its last step.
             sb.AppendLine("(goto) 2>nul & del \"%~f0\"");
             string cmd = Path.Combine(Path.GetTempPath(), "DiskSpace-remove-" + pid + ".cmd");
-            File.WriteAllText(cmd, sb.ToString(), Encoding.Default);
+            File.WriteAllText(cmd, sb.ToString(), new UTF8Encoding(false));
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + cmd + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() });
         }
     }

@@ -68,9 +68,9 @@ namespace DiskSpace
             var yearAgo = now.AddYears(-1);
             var halfYear = now.AddMonths(-6);
             string top = s.Top.Name;
-            string winDir = Path.Combine(top, "Windows").ToLowerInvariant();
+            string winDir = Path.Combine(top, "Windows\\").ToLowerInvariant();
             string downloads = Path.Combine(Environment.GetFolderPath(
-                                Environment.SpecialFolder.UserProfile), "Downloads").ToLowerInvariant();
+                                Environment.SpecialFolder.UserProfile), "Downloads\\").ToLowerInvariant();
 
             var stack = new Stack<KeyValuePair<Node, string>>();
             stack.Push(new KeyValuePair<Node, string>(start,
@@ -324,12 +324,12 @@ namespace DiskSpace
             string me = fd.TrimEnd('\\');
             // Only entries directly in this folder are dropped. Entries in unchanged subfolders
             // stay.
-            DropLists(s, f => string.Equals(Path.GetDirectoryName(f), me, StringComparison.OrdinalIgnoreCase));
+            DropLists(s, f => string.Equals(Path.GetDirectoryName(f).TrimEnd('\\'), me, StringComparison.OrdinalIgnoreCase));
             var now = DateTime.Now;
             int nowMonth = now.Year * 12 + now.Month;
-            string winDir = Path.Combine(s.Top.Name, "Windows").ToLowerInvariant();
+            string winDir = Path.Combine(s.Top.Name, "Windows\\").ToLowerInvariant();
             string downloads = Path.Combine(Environment.GetFolderPath(
-                                Environment.SpecialFolder.UserProfile), "Downloads").ToLowerInvariant();
+                                Environment.SpecialFolder.UserProfile), "Downloads\\").ToLowerInvariant();
             bool inWin = fd.ToLowerInvariant().StartsWith(winDir);
             bool inDownloads = fd.ToLowerInvariant().StartsWith(downloads);
             // Snapshot taken after the old share is gone. AddFile grows n itself, and only the

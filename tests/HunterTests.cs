@@ -108,7 +108,7 @@ namespace DiskSpace.Tests
                 run.Say("{\"cmd\":\"ready\"}");
                 var sel = run.Reply("hunterSelect");
                 Assert.True(sel != null, run.Errors);
-                Assert.Equal(pick, sel["exe"]);
+                Assert.Equal(@"C:\Apps\Leftqz\leftqz.exe", sel["exe"]);
                 Assert.Equal("", sel["keys"]);
                 // No installed program owns it, so the page is given the picked name.
                 Assert.Equal("Leftqz App | beta", run.Reply("pick")["name"]);
@@ -144,7 +144,7 @@ namespace DiskSpace.Tests
                     got = said.ToString().Contains("\"type\":\"hunterSelect\"");
                 }
                 Assert.True(got, said.ToString());
-                Assert.Contains("\"exe\":\"C:\\\\Apps\\\\Leftqz\\\\leftqz.exe|Leftqz App\"", said.ToString());
+                Assert.Contains("\"exe\":\"C:\\\\Apps\\\\Leftqz\\\\leftqz.exe\"", said.ToString());
                 Assert.False(File.Exists(Hunter.PickFile));
             }
             finally
