@@ -149,16 +149,7 @@ namespace DiskSpace
             if (failed && !removed) return -1;
             // This cleanup runs only when no real removal script was started, since that script
             // already handles ud.
-            if (demo || !removed)
-            {
-                try
-                {
-                    string bat = ud + ".cmd";
-                    File.WriteAllText(bat, "@echo off\r\nchcp 65001 >nul\r\nset n=0\r\n:again\r\ntimeout /t 2 /nobreak >nul\r\nrmdir /s /q \"" + FxTemp.Bat(ud) + "\" 2>nul\r\nset /a n+=1\r\nif exist \"" + FxTemp.Bat(ud) + "\" if %n% lss 20 goto again\r\n(goto) 2>nul & del \"%~f0\"\r\n");
-                    Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() });
-                }
-                catch { }
-            }
+            if (demo || !removed) FxTemp.Remove(ud);
             return result;
         }
     }

@@ -33,9 +33,8 @@ namespace DiskSpace
             info32.cbSize = Marshal.SizeOf(typeof(SHQUERYRBINFO32));
             try
             {
-                if (IntPtr.Size == 4)
-                    return SHQueryRecycleBin(root, ref info32) == 0 ? new long[] { info32.Size, info32.Items } : new long[] { -1, -1 };
-                if (SHQueryRecycleBin(root, ref info) == 0)
+                if (IntPtr.Size == 4) { if (SHQueryRecycleBin(root, ref info32) == 0) return new long[] { info32.Size, info32.Items }; }
+                else if (SHQueryRecycleBin(root, ref info) == 0)
                     return new long[] { info.Size, info.Items };
             }
             catch { }
