@@ -140,7 +140,7 @@ namespace DiskSpace {
       // Places that Dupes.PlaceProblem objects to are dropped without a message. Repeats are
       // removed regardless of case.
       var pl = places.Split('|').Where(p => p.Length > 0 && Dupes.PlaceProblem(p) == null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-      // The search (DupeSearch, MainForm.8.cs) records each file's length and write time in
+      // The search (DupeSearch, MainForm.Searches.cs) records each file's length and write time in
       // dupSeen, so AsSeen can later refuse anything that has changed since; its finally clears
       // dupeBusy even if it throws, so the pages never stay locked.
       new System.Threading.Thread(new DupeSearch { kinds = kinds, pl = pl, form = this }.Run)
@@ -217,7 +217,7 @@ namespace DiskSpace {
       if (dupeBusy) return;
       dupeBusy = true; dupeStop = false;
       var pl = places.Split('|').Where(p => p.Length > 0 && Dupes.PlaceProblem(p) == null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-      // SimilarSearch (MainForm.8.cs) fills simSeen for SimRecycle and clears dupeBusy when it ends.
+      // SimilarSearch (MainForm.Searches.cs) fills simSeen for SimRecycle and clears dupeBusy when it ends.
       var t = new System.Threading.Thread(new SimilarSearch { pl = pl, close = close, form = this }.Run)
         { IsBackground = true, Priority = System.Threading.ThreadPriority.BelowNormal };
       // The apartment state must be set before Start; afterwards it can no longer be changed.
