@@ -297,7 +297,7 @@ namespace DiskSpace {
           // A new query string each time keeps a cache from handing back an older file.
           var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://updates.example/disk-space.txt?t=" + DateTime.UtcNow.Ticks);
           // 12000 ms is 12 seconds.
-          req.Timeout = 12000; req.UserAgent = "DiskSpace/1.0.0";
+          req.Timeout = 12000; req.UserAgent = "DiskSpace/" + App.Version;
           using (var rsp = req.GetResponse())
           using (var r = new System.IO.StreamReader(rsp.GetResponseStream())) {
             string v = null, line;
@@ -306,7 +306,7 @@ namespace DiskSpace {
             Version n;
             // "1.0.1" comes back as it is, "1.0.0" gives null, and a missing or unparseable value
             // gives "failed".
-            a = v != null && Version.TryParse(v, out n) ? (n > new Version("1.0.0") ? v : null) : "failed";
+            a = v != null && Version.TryParse(v, out n) ? (n > new Version(App.Version) ? v : null) : "failed";
           }
         } catch { a = "failed"; }
         // Every failure is caught above, so done is called exactly once.

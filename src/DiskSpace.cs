@@ -26,7 +26,7 @@ namespace DiskSpace
                 w.Message += (Dictionary<string, object> m) =>
                 {
                     string cmd = Convert.ToString(m["cmd"]);
-                    if (cmd == "ready") { w.Send(new { type = "info", store = true, ver = "1.0.0", prev, news = News, auto = WelcomeAuto }); return; }
+                    if (cmd == "ready") { w.Send(new { type = "info", store = true, ver = App.Version, prev, news = News, auto = WelcomeAuto }); return; }
                     if (cmd == "open" || cmd == "close") w.Close();
                 };
                 // Blocks until the welcome window closes.
@@ -34,7 +34,7 @@ namespace DiskSpace
                 w.Dispose();
             }
             catch (Exception ex) { App.Log("welcome: " + ex.Message); }
-            if (test == null) Store.Set("seenVer", "1.0.0");
+            if (test == null) Store.Set("seenVer", App.Version);
             FxTemp.Remove(ud);
         }
         public static readonly string[] News = new[] { "New: Duplicate finder, similar photos, empty folders", "Light mode (the leaf) for slower or busy PCs", "Your own profile picture or GIF, with a crop tool", "New opening, safer deleting, less memory" };
@@ -59,7 +59,7 @@ namespace DiskSpace
             w.Message += (Dictionary<string, object> m) =>
             {
                 string cmd = Convert.ToString(m["cmd"]);
-                if (cmd == "ready") { w.Send(new { type = "info", version, mine = "1.0.0", store = false }); return; }
+                if (cmd == "ready") { w.Send(new { type = "info", version, mine = App.Version, store = false }); return; }
                 if (cmd == "go")
                 {
                     try { Process.Start(Updates.Link); } catch { }

@@ -77,7 +77,7 @@ namespace DiskSpace
                     show.Start();
                     Send(new
                     {
-                        type = "hello", store = false, app = "Disk Space Pilot", version = "1.0.0", style = "vortex", title = "Disk Space Pilot", creator = "Alex Morgan",
+                        type = "hello", store = false, app = "Disk Space Pilot", version = App.Version, style = "vortex", title = "Disk Space Pilot", creator = "Alex Morgan",
                         theme = Store.Get("theme", "dark"), update = updateVersion, baseOff = Program.BaseOff, open = Program.OpenPage, admin = MftScanner.IsAdmin,
                         appsAuto = Program.AppsAuto, browserAuto = Program.BrowserAuto, browserFake = BrowserClean.FakeRoot != null, startDry = StartupApps.Dry, appsLevel = Program.AppsLevel, fake = Apps.FakeRoot != null,
                         kept = Kept.All(), perfOff = Program.PerfOff, trial = Trial.Info(), fx = Store.Get("fx", "1") != "0", lite = Store.Get("lite", "0") == "1", slowAsk = Store.Get("slowAsk", "1") == "1",

@@ -51,7 +51,7 @@ namespace DiskSpace
         // The effect starts when the reply arrives (JumpReady); a timer gives up without it.
         private void Jump()
         {
-            OpenReport.Begin("Disk Space Pilot 1.0.0, window " + Width + "x" + Height
+            OpenReport.Begin("Disk Space Pilot " + App.Version + ", window " + Width + "x" + Height
                 + ", " + Environment.ProcessorCount + " cores");
             // 2-core machines and huge window-pixel counts skip the check and the effect.
             if (Environment.ProcessorCount <= 2 || (long)Width * Height > 9000000)
