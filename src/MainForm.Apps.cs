@@ -34,7 +34,7 @@ namespace DiskSpace
                 UI(delegate
                 {
                     appList = l;
-                    Send(new { type = "apps", items = System.Linq.Enumerable.Select(l, new Func<AppInfo,object>(AppJson)).ToList() });
+                    Send(new { type = "apps", items = System.Linq.Enumerable.Select(l, AppJson).ToList() });
                 });
                 // measure the ones whose size is not known - by their folder
                 foreach (AppInfo a in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(l, delegate (AppInfo x) { return x.Size == 0 && x.Location.Length > 3 && Directory.Exists(x.Location); })))
@@ -45,9 +45,8 @@ namespace DiskSpace
                     if (kb > 0)
                     {
                         a.Size = kb;
-                        AppInfo ax = a;
                         lock (appSizeKnown) appSizeKnown[a.Id] = kb;
-                        UI(delegate { Send(new { type = "appSize", id = ax.Id, size = ax.Size }); });
+                        UI(delegate { Send(new { type = "appSize", id = a.Id, size = a.Size }); });
                     }
                 }
             });
@@ -126,10 +125,7 @@ namespace DiskSpace
                     if (opened != null)
                     {
                         AppStep("uninst", "run", app.Name + "'s own uninstaller is open - follow its steps, Disk Space Pilot waits");
-                        Process opened2 = opened;
-                        AppInfo app2 = app;
-                        HashSet<int> before2 = before;
-                        Apps.WaitUninstall(opened2, app2, before2, delegate () { return closing || Apps.StopNow; });
+                        Apps.WaitUninstall(opened, app, before, delegate () { return closing || Apps.StopNow; });
                     }
 
                     if (Apps.StopNow)
@@ -137,8 +133,7 @@ namespace DiskSpace
                     // Success is judged by whether the app is still listed, not by the
                     // uninstaller's exit. If it is still listed, the leftover search never runs,
                     // because files of an installed app would be offered for deleting.
-                    bool gone = !Apps.StillListed(app);
-                    if (gone)
+                    if (!Apps.StillListed(app))
                         AppStep("uninst", "ok", app.Name + " removed itself");
                     else
                     {
@@ -345,7 +340,7 @@ namespace DiskSpace
             AppInfo app = appCur;
             if (app == null)
                 return;
-            AppStep("scan", "run", app.Id == "reg" ? string.Concat("Looking for registry entries whose program or file is gone…") : "Looking for leftovers (" + (level == 0 ? "Safe" : level == 1 ? "Moderate" : "Advanced") + ")…");
+            AppStep("scan", "run", app.Id == "reg" ? "Looking for registry entries whose program or file is gone…" : "Looking for leftovers (" + (level == 0 ? "Safe" : level == 1 ? "Moderate" : "Advanced") + ")…");
             // The search is heavy - it runs with its priority lowered so the PC stays usable.
             ThreadPriority was = Thread.CurrentThread.Priority;
             // The old priority is put back in the finally, even if the search throws.
@@ -378,8 +373,7 @@ namespace DiskSpace
                     {
                         // A recorded item counts as found when kind, path and value match without
                         // regard to case. A null value matches an empty one.
-                        bool dup = l.Any(delegate (Leftover x) { return x.Kind == it.Kind && x.Path.Equals(it.Path, StringComparison.OrdinalIgnoreCase) && (x.Value ?? "").Equals((it.Value ?? ""), StringComparison.OrdinalIgnoreCase); });
-                        if (dup) continue;
+                        if (l.Any(delegate (Leftover x) { return x.Kind == it.Kind && x.Path.Equals(it.Path, StringComparison.OrdinalIgnoreCase) && (x.Value ?? "").Equals((it.Value ?? ""), StringComparison.OrdinalIgnoreCase); })) continue;
                         Leftover lo = LeftRecs.AsLeftover(it, l.Count);
                         // Only recorded items that still exist are added back.
                         if (!Apps.Exists(lo)) continue;

@@ -193,35 +193,35 @@ namespace DiskSpace
             if (scan == null || drive == null) return;
             if (binBusy) { binAgain = true; return; }
             binBusy = true;
-            var w = new gw { ars = this, s = scan, letter = drive.Letter };
+            var scope = new BinCheckScope { form = this, scan = scan, letter = drive.Letter };
             ThreadPool.QueueUserWorkItem(delegate
             {
-                var x = new gw.gx { arv = w, b = -1, gone = new List<BigFile>(), resized = new Dictionary<BigFile, long>() };
+                var result = new BinCheckScope.Result { scope = scope, bin = -1, gone = new List<BigFile>(), resized = new Dictionary<BigFile, long>() };
                 try
                 {
-                    x.b = Win.RecycleBin(w.letter + "\\")[0];
-                    x.f = new DriveSnap(w.letter + "\\").Free;
-                    foreach (BigFile bf in w.s.Biggest.Concat(w.s.Installers).ToList())
+                    result.bin = Win.RecycleBin(scope.letter + "\\")[0];
+                    result.free = new DriveSnap(scope.letter + "\\").Free;
+                    foreach (BigFile bf in scope.scan.Biggest.Concat(scope.scan.Installers).ToList())
                     {
                         var fi = new FileInfo(bf.Path);
-                        if (!fi.Exists) x.gone.Add(bf);
-                        else if (fi.Length != bf.Size) x.resized[bf] = fi.Length;
+                        if (!fi.Exists) result.gone.Add(bf);
+                        else if (fi.Length != bf.Size) result.resized[bf] = fi.Length;
                     }
                 }
-                catch (Exception e) { App.Log("bin check: " + e.Message); x.b = -1; }
-                UI(x.Apply);
+                catch (Exception e) { App.Log("bin check: " + e.Message); result.bin = -1; }
+                UI(result.Apply);
             });
         }
 
-        private sealed partial class gw
+        private sealed partial class BinCheckScope
         {
-            public MainForm ars;
-            public ScanData s;
+            public MainForm form;
+            public ScanData scan;
             public string letter;
-            internal sealed partial class gx
+            internal sealed partial class Result
             {
-                public gw arv;
-                public long b, f;
+                public BinCheckScope scope;
+                public long bin, free;
                 public List<BigFile> gone;
                 public Dictionary<BigFile, long> resized;
             }

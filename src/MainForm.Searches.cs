@@ -9,9 +9,9 @@ namespace DiskSpace
 {
     internal partial class MainForm : Form
     {
-        private sealed partial class gw
+        private sealed partial class BinCheckScope
         {
-            internal sealed partial class gx
+            internal sealed partial class Result
             {
                 public void Apply()
                 {
@@ -22,27 +22,27 @@ namespace DiskSpace
                     Node node;
 
                     double since;
-                    arv.ars.binBusy = false;
+                    scope.form.binBusy = false;
                     // Results for a scan, drive or letter that has since been replaced are
                     // dropped. binBusy is already cleared above, so a stale result still frees the
                     // next check.
-                    if (b < 0 || arv.ars.scan != arv.s || arv.ars.drive == null || arv.ars.drive.Letter != arv.letter)
+                    if (bin < 0 || scope.form.scan != scope.scan || scope.form.drive == null || scope.form.drive.Letter != scope.letter)
                     {
                         return;
                     }
                     // Summaries are only rebuilt when something moved: the first reading (binLast
-                    // below zero), a different b, free space shifting by more than 64 MiB
+                    // below zero), a different bin size, free space shifting by more than 64 MiB
                     // (67108864 bytes), or a tree change left pending by an earlier deferred call.
-                    changed = arv.ars.binLast < 0 || b != arv.ars.binLast || Math.Abs(f - arv.ars.freeLast) > 67108864 || arv.ars.treeChanged;
-                    arv.ars.treeChanged = false;
-                    arv.ars.binLast = b;
-                    arv.ars.freeLast = f;
+                    changed = scope.form.binLast < 0 || bin != scope.form.binLast || Math.Abs(free - scope.form.freeLast) > 67108864 || scope.form.treeChanged;
+                    scope.form.treeChanged = false;
+                    scope.form.binLast = bin;
+                    scope.form.freeLast = free;
                     // The same path may be reported more than once, compared without regard to
                     // case. Only the first entry is forgotten, so its size is taken off the totals
                     // once.
                     foreach (BigFile file in gone.GroupBy(g => g.Path, StringComparer.OrdinalIgnoreCase).Select(g => g.First()))
                     {
-                        arv.ars.Forget(file.Path, file.Size, file.Changed);
+                        scope.form.Forget(file.Path, file.Size, file.Changed);
                         changed = true;
                     }
                     foreach (KeyValuePair<BigFile, long> entry in resized)
@@ -51,15 +51,15 @@ namespace DiskSpace
                         // For example, recorded 1000 and now 1500 adds +500 to every ancestor, the
                         // scan total and the category.
                         delta = entry.Value - entry.Key.Size;
-                        folder = Scanner.Find(arv.s, Path.GetDirectoryName(entry.Key.Path));
+                        folder = Scanner.Find(scope.scan, Path.GetDirectoryName(entry.Key.Path));
                         cat = Cats.Of(Path.GetFileName(entry.Key.Path), false);
                         for (node = folder; node != null; node = node.Parent)
                         {
                             node.Size += delta;
                             node.Cat[cat] += delta;
                         }
-                        arv.s.Bytes += delta;
-                        arv.s.Cat[cat] += delta;
+                        scope.scan.Bytes += delta;
+                        scope.scan.Cat[cat] += delta;
                         // Storing the new size makes a later Apply measure from here, so the same
                         // growth is never added twice.
                         entry.Key.Size = entry.Value;
@@ -68,38 +68,38 @@ namespace DiskSpace
                     if (changed)
                     {
                         // No summary is sent while a worker is still alive.
-                        if (arv.ars.worker == null || (arv.ars.worker != null && !arv.ars.worker.IsAlive))
+                        if (scope.form.worker == null || (scope.form.worker != null && !scope.form.worker.IsAlive))
                         {
-                            since = (DateTime.Now - arv.ars.lastSum).TotalMilliseconds;
+                            since = (DateTime.Now - scope.form.lastSum).TotalMilliseconds;
                             // At most one summary per 1500 ms. A call inside that window keeps
                             // treeChanged set and arms a one-shot timer for the rest of the window
                             // plus 20 ms. For example, since = 400 fires after 1120 ms.
                             if (since < 1500)
                             {
-                                arv.ars.treeChanged = true;
-                                if (arv.ars.sumLater == null)
+                                scope.form.treeChanged = true;
+                                if (scope.form.sumLater == null)
                                 {
                                     // Created disarmed (-1, -1) and reused, so repeated deferrals
                                     // just move the single pending firing.
-                                    arv.ars.sumLater = new System.Threading.Timer(new System.Threading.TimerCallback(OnSumTimer), null, -1, -1);
+                                    scope.form.sumLater = new System.Threading.Timer(OnSumTimer, null, -1, -1);
                                 }
-                                arv.ars.sumLater.Change((int)(1500 - since) + 20, -1);
+                                scope.form.sumLater.Change((int)(1500 - since) + 20, -1);
                             }
                             else
                             {
-                                arv.ars.lastSum = DateTime.Now;
+                                scope.form.lastSum = DateTime.Now;
                                 // A fresh drive snapshot is taken so the summary carries current
                                 // free space.
-                                arv.ars.drive = new DriveSnap(arv.letter + "\\");
-                                arv.ars.Send(Summary.Build(arv.s, arv.ars.drive, true, arv.ars.health));
+                                scope.form.drive = new DriveSnap(scope.letter + "\\");
+                                scope.form.Send(Summary.Build(scope.scan, scope.form.drive, true, scope.form.health));
                             }
                         }
                     }
                     // A check requested while this one was busy is rerun now.
-                    if (arv.ars.binAgain)
+                    if (scope.form.binAgain)
                     {
-                        arv.ars.binAgain = false;
-                        arv.ars.Soon();
+                        scope.form.binAgain = false;
+                        scope.form.Soon();
                     }
                 }
 
@@ -108,12 +108,12 @@ namespace DiskSpace
                     // The timer fires on a pool thread, so the check is marshalled to the UI
                     // thread. It runs a full BinCheck rather than sending a summary, and the
                     // pending treeChanged makes that pass count as changed.
-                    arv.ars.UI(new Action(RunBinCheck));
+                    scope.form.UI(RunBinCheck);
                 }
 
                 private void RunBinCheck()
                 {
-                    arv.ars.BinCheck();
+                    scope.form.BinCheck();
                 }
             }
 
@@ -150,7 +150,6 @@ namespace DiskSpace
 
                 string hash;
                 List<Dupes.Hit> equal;
-                Action<long> onRead;
                 FileRead reader;
 
                 bool taken;
@@ -170,16 +169,16 @@ namespace DiskSpace
                     state.wasted = 0;
                     cloud = 0;
                     hard = 0;
-                    state.P = new Action<int, double, string, bool>(state.Report);
-                    stop = new Func<bool>(IsStopped);
-                    hits = Dupes.List(pl, kinds, new Action<long, string>(state.OnListed), stop, ref cloud, 102400);
+                    state.progress = state.Report;
+                    stop = IsStopped;
+                    hits = Dupes.List(pl, kinds, state.OnListed, stop, ref cloud, Dupes.Min);
                     state.files = hits.Count;
-                    state.P(1, 1, "", true);
+                    state.progress(1, 1, "", true);
                     // Only sizes shared by at least two files can hold identical content. same
                     // counts the files in those groups and is the denominator for stage 2
                     // progress.
-                    sizeGroups = hits.GroupBy<Dupes.Hit, long>(new Func<Dupes.Hit, long>(SizeOf)).Where<IGrouping<long, Dupes.Hit>>(new Func<IGrouping<long, Dupes.Hit>, bool>(HasMany)).ToList<IGrouping<long, Dupes.Hit>>();
-                    state.same = sizeGroups.Sum(new Func<IGrouping<long, Dupes.Hit>, long>(CountOf));
+                    sizeGroups = hits.GroupBy(SizeOf).Where(HasMany).ToList();
+                    state.same = sizeGroups.Sum(CountOf);
                     done = 0;
                     candidates = new List<List<Dupes.Hit>>();
                     foreach (IGrouping<long, Dupes.Hit> sized in sizeGroups)
@@ -198,7 +197,7 @@ namespace DiskSpace
                             }
                             print = Dupes.Print(hit.Path, hit.Size, out id);
                             done += 1;
-                            state.P(2, (state.same > 0 ? (double)done / (double)state.same : 1), hit.Path, false);
+                            state.progress(2, (state.same > 0 ? (double)done / (double)state.same : 1), hit.Path, false);
                             // Files whose print comes back null take no further part.
                             if (print != null)
                             {
@@ -230,10 +229,10 @@ namespace DiskSpace
                             candidates.Add(printed);
                         }
                     }
-                    state.P(2, 1, "", true);
+                    state.progress(2, 1, "", true);
                     // Only candidates above 131072 bytes are read in full, so only they count
                     // toward stage 3 bytes. For example, three files of 200000 bytes add 600000.
-                    state.toRead = candidates.Where<List<Dupes.Hit>>(new Func<List<Dupes.Hit>, bool>(IsLarge)).Sum(new Func<List<Dupes.Hit>, long>(BytesToRead));
+                    state.toRead = candidates.Where(IsLarge).Sum(BytesToRead);
                     state.readB = 0;
                     groups = new List<List<Dupes.Hit>>();
                     foreach (List<Dupes.Hit> candidate in candidates)
@@ -265,9 +264,8 @@ namespace DiskSpace
                                 reader = new FileRead();
                                 reader.state = state;
 
-                                reader.h = hit;
-                                onRead = new Action<long>(reader.OnRead);
-                                hash = Dupes.Full(reader.h.Path, onRead, stop);
+                                reader.hit = hit;
+                                hash = Dupes.Full(reader.hit.Path, reader.OnRead, stop);
                                 // A null hash leaves the file out of every group.
                                 if (hash == null)
                                 {
@@ -277,7 +275,7 @@ namespace DiskSpace
                                 {
                                     byHash[hash] = equal = new List<Dupes.Hit>();
                                 }
-                                equal.Add(reader.h);
+                                equal.Add(reader.hit);
                             }
                             foreach (List<Dupes.Hit> hashed in byHash.Values)
                             {
@@ -289,10 +287,10 @@ namespace DiskSpace
                                 state.match += hashed.Count - 1;
                                 state.wasted += hashed[0].Size * (hashed.Count - 1);
                             }
-                            state.P(3, (state.toRead > 0 ? (double)state.readB / (double)state.toRead : 1), "", false);
+                            state.progress(3, (state.toRead > 0 ? (double)state.readB / (double)state.toRead : 1), "", false);
                         }
                     }
-                    state.P(3, 1, "", true);
+                    state.progress(3, 1, "", true);
                     taken = false;
                     try
                     {
@@ -316,16 +314,16 @@ namespace DiskSpace
                     }
                     // Only the 3000 groups with the most wasted bytes are sent, but match and
                     // wasted still cover every group found.
-                    state.list = groups.OrderByDescending<List<Dupes.Hit>, long>(new Func<List<Dupes.Hit>, long>(WastedBytes)).Take<List<Dupes.Hit>>(3000).Select<List<Dupes.Hit>, Dictionary<string, object>>(new Func<List<Dupes.Hit>, Dictionary<string, object>>(ToGroup)).ToList<Dictionary<string, object>>();
+                    state.list = groups.OrderByDescending(WastedBytes).Take(3000).Select(ToGroup).ToList();
                     // Results are copied into the state before marshalling, so the UI action sends
                     // these values.
                     state.stopped = form.dupeStop;
-                    state.fF = state.files;
-                    state.mM = state.match;
-                    state.wW = state.wasted;
-                    state.cC = cloud;
-                    state.hH = hard;
-                    form.UI(new Action(state.SendResult));
+                    state.sentFiles = state.files;
+                    state.sentMatches = state.match;
+                    state.sentWasted = state.wasted;
+                    state.sentCloud = cloud;
+                    state.sentHard = hard;
+                    form.UI(state.SendResult);
                 }
                 catch (Exception ex)
                 {
@@ -334,8 +332,8 @@ namespace DiskSpace
                     failure.search = this;
 
                     failure.ex = ex;
-                    App.Log(String.Concat("dupes: ", failure.ex));
-                    form.UI(new Action(failure.SendError));
+                    App.Log("dupes: " + failure.ex);
+                    form.UI(failure.SendError);
                 }
                 finally
                 {
@@ -356,12 +354,12 @@ namespace DiskSpace
 
             private static bool HasMany(IGrouping<long, Dupes.Hit> g)
             {
-                return g.Count<Dupes.Hit>() > 1;
+                return g.Count() > 1;
             }
 
             private static long CountOf(IGrouping<long, Dupes.Hit> g)
             {
-                return g.Count<Dupes.Hit>();
+                return g.Count();
             }
 
             private static bool IsLarge(List<Dupes.Hit> l)
@@ -385,12 +383,12 @@ namespace DiskSpace
                     { "kind", Dupes.KindOf(g[0].Path) },
                     { "size", g[0].Size },
                     { "keep", Dupes.KeepIndex(g) },
-                    { "files", g.Select<Dupes.Hit, Dictionary<string, object>>((Dupes.Hit h) => new Dictionary<string, object>() {
+                    { "files", g.Select(h => new Dictionary<string, object>() {
                         { "path", h.Path },
                         { "name", Path.GetFileName(h.Path) },
                         { "folder", Path.GetDirectoryName(h.Path) },
                         { "made", h.Made.ToString("d MMM yyyy") }
-                    }).ToList<Dictionary<string, object>>() }
+                    }).ToList() }
                 };
             }
 
@@ -408,7 +406,7 @@ namespace DiskSpace
 
                 public long wasted;
 
-                public Action<int, double, string, bool> P;
+                public Action<int, double, string, bool> progress;
 
                 public long toRead;
 
@@ -418,15 +416,15 @@ namespace DiskSpace
 
                 public bool stopped;
 
-                public long fF;
+                public long sentFiles;
 
-                public long mM;
+                public long sentMatches;
 
-                public long wW;
+                public long sentWasted;
 
-                public int cC;
+                public int sentCloud;
 
-                public int hH;
+                public int sentHard;
 
                 /// <summary>
                 /// Progress is throttled to one message per 200 ms unless forced. Counters are
@@ -451,23 +449,23 @@ namespace DiskSpace
                     long matchNow = match;
 
                     long wastedNow = wasted;
-                    search.form.UI(new Action(() =>
+                    search.form.UI(() =>
                     {
                         search.form.Send(new { type = "dupeProg", stage = stage, frac = frac, files = filesNow, same = sameNow, matches = matchNow, wasted = wastedNow, now = now ?? "" });
 
-                    }));
+                    });
                 }
 
                 public void OnListed(long n, string dir)
                 {
                     // n is the number of files listed so far.
                     files = n;
-                    P(1, 0, dir, false);
+                    progress(1, 0, dir, false);
                 }
 
                 public void SendResult()
                 {
-                    search.form.Send(new { type = "dupes", groups = list, files = fF, matches = mM, wasted = wW, cloud = cC, hard = hH, stopped = stopped });
+                    search.form.Send(new { type = "dupes", groups = list, files = sentFiles, matches = sentMatches, wasted = sentWasted, cloud = sentCloud, hard = sentHard, stopped = stopped });
                 }
             }
 
@@ -475,12 +473,12 @@ namespace DiskSpace
             {
                 public State state;
 
-                public Dupes.Hit h;
+                public Dupes.Hit hit;
 
                 public void OnRead(long n)
                 {
                     state.readB += n;
-                    state.P(3, (state.toRead > 0 ? (double)state.readB / (double)state.toRead : 1), this.h.Path, false);
+                    state.progress(3, (state.toRead > 0 ? (double)state.readB / (double)state.toRead : 1), this.hit.Path, false);
                 }
             }
 
@@ -521,9 +519,6 @@ namespace DiskSpace
                 long wasted;
                 Dictionary<string, object> row;
 
-                Func<Similar.Pic, int> bitsOf;
-                Func<Similar.Pic, double> aspectOf;
-
                 Func<Similar.Pic, Dictionary<string, object>> toItem = null;
 
                 try
@@ -532,7 +527,7 @@ namespace DiskSpace
                     int files = 0;
                     int looked = 0;
                     int cloud = 0;
-                    Action<int, double, string, bool> P = (int stage, double frac, string now, bool force) =>
+                    Action<int, double, string, bool> progress = (int stage, double frac, string now, bool force) =>
                     {
                         if (!force)
                         {
@@ -546,35 +541,35 @@ namespace DiskSpace
                         int filesNow = files;
 
                         int lookedNow = looked;
-                        form.UI(new Action(() =>
+                        form.UI(() =>
                         {
                             form.Send(new { type = "dupeSimProg", stage = stage, frac = frac, files = filesNow, looked = lookedNow, now = now ?? "" });
 
-                        }));
+                        });
                     };
-                    stop = (stop == null ? new Func<bool>(() => form.dupeStop || form.closing) : stop);
+                    stop = (stop == null ? () => form.dupeStop || form.closing : stop);
                     HashSet<string> kinds = new HashSet<string>();
                     kinds.Add("image");
                     hits = Dupes.List(pl, kinds, (long n, string dir) =>
                     {
                         files = (int)n;
-                        P(1, 0, dir, false);
-                    }, stop, ref cloud, 20480).Where<Dupes.Hit>((Dupes.Hit h) => Similar.IsPhoto(h.Path)).ToList<Dupes.Hit>();
-                    files = hits.Count<Dupes.Hit>();
-                    P(1, 1, "", true);
+                        progress(1, 0, dir, false);
+                    }, stop, ref cloud, Similar.Min).Where(h => Similar.IsPhoto(h.Path)).ToList();
+                    files = hits.Count();
+                    progress(1, 1, "", true);
                     pics = Similar.LookAll(hits, (int n) =>
                     {
                         looked = n;
-                        P(2, (files > 0 ? (double)n / (double)files : 1), null, false);
+                        progress(2, (files > 0 ? (double)n / (double)files : 1), null, false);
                     }, stop);
-                    P(2, 1, "", true);
+                    progress(2, 1, "", true);
                     groups = Similar.Group(pics, close, stop);
-                    P(3, 1, "", true);
+                    progress(3, 1, "", true);
                     total = 0;
                     List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
                     // Groups are ranked by the bytes of every picture except the first, and only
                     // the top 400 are built.
-                    foreach (List<Similar.Pic> g in groups.OrderByDescending<List<Similar.Pic>, long>((List<Similar.Pic> x) => x.Skip<Similar.Pic>(1).Sum<Similar.Pic>((Similar.Pic p) => p.Size)).Take<List<Similar.Pic>>(400))
+                    foreach (List<Similar.Pic> g in groups.OrderByDescending(x => x.Skip(1).Sum(p => p.Size)).Take(400))
                     {
                         if (stop())
                         {
@@ -582,14 +577,12 @@ namespace DiskSpace
                         }
                         // Counts differing bits between the first picture's P and each other
                         // picture. maxBits is the worst case in the group.
-                        bitsOf = new Func<Similar.Pic, int>((Similar.Pic p) => Similar.Bits(g[0].P ^ p.P));
-                        maxBits = g.Skip<Similar.Pic>(1).Max<Similar.Pic>(bitsOf);
-                        aspectOf = new Func<Similar.Pic, double>((Similar.Pic p) => Math.Abs(p.Aspect / g[0].Aspect - 1));
-                        maxAspect = g.Skip<Similar.Pic>(1).Max<Similar.Pic>(aspectOf);
+                        maxBits = g.Skip(1).Max(p => Similar.Bits(g[0].P ^ p.P));
+                        maxAspect = g.Skip(1).Max(p => Math.Abs(p.Aspect / g[0].Aspect - 1));
                         // Very close requires at most 6 differing bits and aspect ratios within 3%
                         // of the first picture.
                         veryClose = (maxBits > 6 ? false : maxAspect <= 0.03);
-                        wasted = g.Skip<Similar.Pic>(1).Sum<Similar.Pic>((Similar.Pic p) => p.Size);
+                        wasted = g.Skip(1).Sum(p => p.Size);
                         total += wasted;
                         // pc scales differing bits against 64, with a floor of 1. For example, 6
                         // bits gives 100 - 9.375, which rounds to 91.
@@ -602,7 +595,7 @@ namespace DiskSpace
                         // Built once and reused for every group, since it does not depend on g.
                         // Each listed picture's size and modified ticks are recorded under the
                         // simSeen lock.
-                        toItem = (toItem == null ? new Func<Similar.Pic, Dictionary<string, object>>((Similar.Pic p) => {
+                        toItem = (toItem == null ? p => {
                             bool taken = false;
                             Dictionary<string, long[]> seen = null;
                             try
@@ -628,30 +621,30 @@ namespace DiskSpace
                                 { "src", Similar.Source(p.Path) },
                                 { "img", Similar.Thumb(p.Path, p.Orient) }
                             };
-                        }) : toItem);
-                        row.Add("files", g.Select<Similar.Pic, Dictionary<string, object>>(toItem).ToList<Dictionary<string, object>>());
+                        } : toItem);
+                        row.Add("files", g.Select(toItem).ToList());
                         list.Add(row);
                     }
                     // stopped reflects dupeStop only, not closing.
                     bool stopped = form.dupeStop;
-                    int fF = files;
+                    int fileCount = files;
                     // unread counts listed photos that LookAll returned no picture for.
-                    int uL = files - pics.Count;
-                    long wW = total;
-                    form.UI(new Action(() =>
+                    int unread = files - pics.Count;
+                    long wastedTotal = total;
+                    form.UI(() =>
                     {
-                        form.Send(new { type = "dupeSimRes", groups = list, files = fF, unread = uL, wasted = wW, close = close, cloud = cloud, stopped = stopped });
+                        form.Send(new { type = "dupeSimRes", groups = list, files = fileCount, unread = unread, wasted = wastedTotal, close = close, cloud = cloud, stopped = stopped });
 
-                    }));
+                    });
                 }
                 catch (Exception ex)
                 {
-                    App.Log(String.Concat("similar: ", ex));
-                    form.UI(new Action(() =>
+                    App.Log("similar: " + ex);
+                    form.UI(() =>
                     {
                         form.Send(new { type = "dupeSimRes", groups = new List<object>(), error = ex.Message });
 
-                    }));
+                    });
                 }
                 finally
                 {
