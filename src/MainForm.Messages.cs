@@ -44,8 +44,7 @@ namespace DiskSpace
             switch (S(m, "cmd"))
             {
                 case "shape":
-                    var rects = m.ContainsKey("rects") ? m["rects"] as System.Collections.IList : null;
-                    Shape(rects);
+                    Shape(m.ContainsKey("rects") ? m["rects"] as System.Collections.IList : null);
                     SetPanes(m.ContainsKey("panes") ? m["panes"] as System.Collections.IList : null);
                     break;
 
@@ -94,10 +93,9 @@ namespace DiskSpace
                         if (Trial.Check(false)) UI(() => Send(new { type = "trialKey", ok = true, changed = true, trial = Trial.Info() }));
                     });
                     if (Store.Get("privAuto", "0") == "1") ClearPrivacy(string.Join(",", Privacy.Keys), false);
-                    string root = Path.GetPathRoot(Environment.SystemDirectory);
                     // With no drive in the message, this is the Windows drive's root, such as
                     // "C:\".
-                    StartScan(S(m, "drive").Length > 0 ? S(m, "drive") : root, false);
+                    StartScan(S(m, "drive").Length > 0 ? S(m, "drive") : Path.GetPathRoot(Environment.SystemDirectory), false);
                     break;
 
                 case "fastScan":
@@ -112,8 +110,7 @@ namespace DiskSpace
                 case "changes":
                 {
                     // how much changed on the drive, marked right on the ring - never touches disk
-                    string l = drive != null ? drive.Letter : "C";
-                    CompareSnapshot(l);
+                    CompareSnapshot(drive != null ? drive.Letter : "C");
                     break;
                 }
                 case "deepInfo":
@@ -159,18 +156,17 @@ namespace DiskSpace
                     string[] one = new[] { S(m, "key") };
                     // Only "true" or "True" turns the switch on; any other value, missing
                     // included, means off. The same rule is used by every on/off flag here.
-                    bool st = S(m, "on") == "true" || S(m, "on") == "True";
-                    PrivStop(one, st, null);
+                    bool on = S(m, "on") == "true" || S(m, "on") == "True";
+                    PrivStop(one, on, null);
                     break;
                 }
                 case "privShield":
                 {
                     // ONE switch for the whole set
-                    bool meet = S(m, "on") == "true" || S(m, "on") == "True";
-                    bool every = meet;
+                    bool on = S(m, "on") == "true" || S(m, "on") == "True";
                     // The "jump" key is never switched by the shield. The full key list, "jump"
                     // included, is passed only when turning it on; off passes null.
-                    PrivStop(Privacy.Keys.Where(k => k != "jump").ToArray(), every, every ? string.Join(",", Privacy.Keys) : null);
+                    PrivStop(Privacy.Keys.Where(k => k != "jump").ToArray(), on, on ? string.Join(",", Privacy.Keys) : null);
                     break;
                 }
                 case "privAuto":
@@ -290,28 +286,28 @@ namespace DiskSpace
                 case "dupePlaces":
                 {
                     // the places: this drive when they're only on the one, EVERY drive the moment there's more than one
-                    string ds = S(m, "drives");
+                    string drives = S(m, "drives");
                     // The fallback order is "drives", then "drive", then the current drive's
-                    // letter; if all are missing, ds stays empty.
-                    if (ds == "") ds = S(m, "drive");
-                    if (ds == "" && drive != null) ds = drive.Letter;
+                    // letter; if all are missing, drives stays empty.
+                    if (drives == "") drives = S(m, "drive");
+                    if (drives == "" && drive != null) drives = drive.Letter;
                     // Entries are split on '|' and cut to their first two characters, uppercased;
                     // shorter entries are dropped. Example: "c:\|D:\|c:" gives "C:", "D:", since
                     // duplicates are removed and the rest sorted.
-                    var scanned = ds.Split('|')
+                    var scanned = drives.Split('|')
                         .Where(x => x.Length >= 2).Select(x => x.Substring(0, 2).ToUpperInvariant()).Distinct().OrderBy(x => x).ToList();
                     string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                     bool many = scanned.Count > 1;
-                    var o = new List<object>();
+                    var items = new List<object>();
                     // DefaultIfEmpty(null) makes the loop run once with a null drive when none is
                     // known, so Dupes.Places(null) still gets asked.
                     foreach (var d in scanned.DefaultIfEmpty(null))
                         foreach (var p in Dupes.Places(d))
-                            o.Add(new { name = (many ? d + " " : "") + p[0], path = p[1] });
+                            items.Add(new { name = (many ? d + " " : "") + p[0], path = p[1] });
                     // own is true with no drive at all, under a fake root, or for one drive whose
                     // letter matches the user profile's. The Count == 0 test comes first, so
                     // scanned[0] is never read on an empty list.
-                    Send(new { type = "dupePlaces", drive = string.Join("+", scanned), own = scanned.Count == 0 || Apps.FakeRoot != null || (!many && home.StartsWith(scanned[0].Substring(0, 1), StringComparison.OrdinalIgnoreCase)), items = o });
+                    Send(new { type = "dupePlaces", drive = string.Join("+", scanned), own = scanned.Count == 0 || Apps.FakeRoot != null || (!many && home.StartsWith(scanned[0].Substring(0, 1), StringComparison.OrdinalIgnoreCase)), items = items });
                     break;
                 }
                 case "dupeAdd":
@@ -320,8 +316,8 @@ namespace DiskSpace
                         {
                             // A null problem means the folder is accepted. Otherwise path is sent
                             // empty and error carries the reason.
-                            string pbad = Dupes.PlaceProblem(dlg.SelectedPath);
-                            Send(new { type = "dupeAdded", path = pbad == null ? dlg.SelectedPath : "", name = Path.GetFileName(dlg.SelectedPath.TrimEnd('\\')), error = pbad });
+                            string problem = Dupes.PlaceProblem(dlg.SelectedPath);
+                            Send(new { type = "dupeAdded", path = problem == null ? dlg.SelectedPath : "", name = Path.GetFileName(dlg.SelectedPath.TrimEnd('\\')), error = problem });
                         }
                     break;
                 case "dupeScan":
@@ -399,12 +395,12 @@ namespace DiskSpace
                         ThreadPool.QueueUserWorkItem(_ => {
                             // NEVER touches the registry - only the files, and only
                             // when the app's own folder is known.
-                            string fold = "";
+                            string folder = "";
                             if (rpick.Kind == "reg" && rpick.File.Length > 0)
-                                try { string fs = rpick.File.Split(';')[0].Trim().Replace("\"", ""); if (System.IO.Path.IsPathRooted(fs)) fold = System.IO.Path.GetDirectoryName(fs) ?? ""; }
+                                try { string file = rpick.File.Split(';')[0].Trim().Replace("\"", ""); if (System.IO.Path.IsPathRooted(file)) folder = System.IO.Path.GetDirectoryName(file) ?? ""; }
                                 catch { }
-                            var o = Apps.LeftBy(null, fold, null, rpick.Key);
-                            UI(() => Send("regPeek", rid, o));
+                            var found = Apps.LeftBy(null, folder, null, rpick.Key);
+                            UI(() => Send("regPeek", rid, found));
                         });
                     }
                     break;
@@ -431,20 +427,20 @@ namespace DiskSpace
                     break;
                 case "appPeek":
                 {
-                    int pid; int.TryParse(S(m, "id"), out pid);
-                    var pk = appLeft.FirstOrDefault(l => l.Id == pid);
-                    if (pk != null && pk.Kind == "dir")
+                    int id; int.TryParse(S(m, "id"), out id);
+                    var left = appLeft.FirstOrDefault(l => l.Id == id);
+                    if (left != null && left.Kind == "dir")
                     {
                         // a peek at the folder: the page knows which id it asked for. Runs on its own
                         // thread, NOT as a pool item, because a tree read waits on the disk and the
                         // shared background pool must not be held up for that.
                         var th = new Thread(() => {
-                            var o = Apps.PeekDir(pk.File, 0, 5000);
+                            var info = Apps.PeekDir(left.File, 0, 5000);
                             // When the first read returns no size, it is retried once after 900
                             // ms, with 10000 in place of 5000; the second result is sent whatever
                             // it holds.
-                            if (o["size"] == null) { Thread.Sleep(900); o = Apps.PeekDir(pk.File, 0, 10000); }
-                            UI(() => Send("appPeek", pid, o));
+                            if (info["size"] == null) { Thread.Sleep(900); info = Apps.PeekDir(left.File, 0, 10000); }
+                            UI(() => Send("appPeek", id, info));
                         }); th.IsBackground = true; th.Start();
                     }
                     break;
@@ -456,7 +452,7 @@ namespace DiskSpace
                     // This is set on the UI thread before the new thread exists, so a stop left
                     // over from appStop can never end the fresh scan at its start.
                     Apps.StopNow = false;
-                    var th = new Thread(() => { var n = AppHunt.Scan("", lv); UI(() => Send("appScan", n.ToArray())); });
+                    var th = new Thread(() => { var found = AppHunt.Scan("", lv); UI(() => Send("appScan", found.ToArray())); });
                     th.IsBackground = true; th.Start();
                     break;
                 }
@@ -474,13 +470,13 @@ namespace DiskSpace
                     AppDelete(m.ContainsKey("ids") ? m["ids"] as System.Collections.IList : null);
                     break;
                 case "appOpen":
-                    string pa = S(m, "path");
+                    string path = S(m, "path");
                     // Folders open in Explorer, files are shown in their folder, and a path that
                     // is neither does nothing.
-                    if (Directory.Exists(pa))
-                        try { System.Diagnostics.Process.Start("explorer.exe", "\"" + pa + "\""); } catch { }
-                    else if (File.Exists(pa))
-                        Win.ShowInFolder(pa);
+                    if (Directory.Exists(path))
+                        try { System.Diagnostics.Process.Start("explorer.exe", "\"" + path + "\""); } catch { }
+                    else if (File.Exists(path))
+                        Win.ShowInFolder(path);
                     break;
 
                 case "updateWin":
@@ -542,11 +538,11 @@ namespace DiskSpace
                 {
                     foreach (var kv in DeepClean.BrowserCaches())
                     {
-                        var w = DeepClean.Measure(kv.Value);
-                        // The total covers browser caches only; wu is sent on its own. w[0] is
-                        // bytes, w[1] is files.
-                        total += w[0];
-                        list.Add(new Dictionary<string, object> { { "name", kv.Key }, { "bytes", w[0] }, { "files", w[1] } });
+                        var measured = DeepClean.Measure(kv.Value);
+                        // The total covers browser caches only; wu is sent on its own. measured[0] is
+                        // bytes, measured[1] is files.
+                        total += measured[0];
+                        list.Add(new Dictionary<string, object> { { "name", kv.Key }, { "bytes", measured[0] }, { "files", measured[1] } });
                     }
                 }
                 catch (Exception ex) { App.Log("deep: " + ex.Message); }
@@ -565,15 +561,15 @@ namespace DiskSpace
                 {
                     foreach (var b in BrowserClean.Found())
                     {
-                        string ic;
+                        string icon;
                         // BrowserInfo can run on several pool threads at once, so the shared icon
                         // map is read and filled under its lock.
                         lock (browserIcons)
-                            if (!browserIcons.TryGetValue(b.Key, out ic))
-                            { ic = BrowserClean.Icon(b); browserIcons[b.Key] = ic; }
+                            if (!browserIcons.TryGetValue(b.Key, out icon))
+                            { icon = BrowserClean.Icon(b); browserIcons[b.Key] = icon; }
                         list.Add(new Dictionary<string, object>
                         {
-                            { "key", b.Key }, { "name", b.Name }, { "running", BrowserClean.Running(b) }, { "icon", ic },
+                            { "key", b.Key }, { "name", b.Name }, { "running", BrowserClean.Running(b) }, { "icon", icon },
                             { "firefox", b.Firefox },
                             { "cache", BrowserClean.Size(BrowserClean.Items(b, false, false, false)) },
                             { "full", BrowserClean.Size(BrowserClean.Items(b, true, true, false)) },
@@ -636,10 +632,10 @@ namespace DiskSpace
                         }
 
                         // files
-                        var found2 = sc.Names.Find(q, 600);
-                        found = found2.Count;
+                        var nameHits = sc.Names.Find(q, 600);
+                        found = nameHits.Count;
                         DateTime now = DateTime.Now;
-                        foreach (var h in found2)
+                        foreach (var h in nameHits)
                         {
                             if (files.Count >= 200)
                                 break;

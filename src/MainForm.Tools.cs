@@ -23,7 +23,7 @@ namespace DiskSpace
             ScanData sc = scan;
             // Only categories 0 to 7 are served; anything else returns at once and no reply is
             // sent.
-            if (!int.TryParse(catS, out c) || c < 0 || c >= 8) return;
+            if (!int.TryParse(catS, out c) || c < 0 || c >= Cats.N) return;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 var files = new List<Dictionary<string, object>>();
@@ -33,24 +33,24 @@ namespace DiskSpace
                 {
                     // A folder that cannot be resolved becomes "" and is dropped by the empty
                     // check below.
-                    Func<Environment.SpecialFolder, string> fp = f =>
+                    Func<Environment.SpecialFolder, string> folderPath = f =>
                     {
                         try { return Environment.GetFolderPath(f); }
                         catch { return ""; }
                     };
-                    string profile = fp(Environment.SpecialFolder.UserProfile);
-                    string localApp = fp(Environment.SpecialFolder.LocalApplicationData);
+                    string profile = folderPath(Environment.SpecialFolder.UserProfile);
+                    string localApp = folderPath(Environment.SpecialFolder.LocalApplicationData);
 
                     // places worth browsing, named the way people think of them
                     var wanted = new List<string[]>();
-                    if (c == 0) wanted.Add(new[] { "Videos", fp(Environment.SpecialFolder.MyVideos) });
-                    else if (c == 1) wanted.Add(new[] { "Pictures", fp(Environment.SpecialFolder.MyPictures) });
-                    else if (c == 2) wanted.Add(new[] { "Music", fp(Environment.SpecialFolder.MyMusic) });
-                    else if (c == 3) wanted.Add(new[] { "Documents", fp(Environment.SpecialFolder.Personal) });
+                    if (c == 0) wanted.Add(new[] { "Videos", folderPath(Environment.SpecialFolder.MyVideos) });
+                    else if (c == 1) wanted.Add(new[] { "Pictures", folderPath(Environment.SpecialFolder.MyPictures) });
+                    else if (c == 2) wanted.Add(new[] { "Music", folderPath(Environment.SpecialFolder.MyMusic) });
+                    else if (c == 3) wanted.Add(new[] { "Documents", folderPath(Environment.SpecialFolder.Personal) });
                     else if (c == 4)
                     {
-                        wanted.Add(new[] { "Program Files", fp(Environment.SpecialFolder.ProgramFiles) });
-                        wanted.Add(new[] { "Program Files (x86)", fp(Environment.SpecialFolder.ProgramFilesX86) });
+                        wanted.Add(new[] { "Program Files", folderPath(Environment.SpecialFolder.ProgramFiles) });
+                        wanted.Add(new[] { "Program Files (x86)", folderPath(Environment.SpecialFolder.ProgramFilesX86) });
                         wanted.Add(new[] { "Apps just for you", Path.Combine(localApp, "Programs") });
                         try
                         {
@@ -58,24 +58,24 @@ namespace DiskSpace
                             {
                                 // Forward slashes in the stored value are turned into backslashes
                                 // before the path is combined.
-                                string sp = k == null ? null : k.GetValue("SteamPath") as string;
-                                if (!string.IsNullOrEmpty(sp))
-                                    wanted.Add(new[] { "Steam games", Path.Combine(sp.Replace('/', '\\'), "steamapps", "common") });
+                                string steamPath = k == null ? null : k.GetValue("SteamPath") as string;
+                                if (!string.IsNullOrEmpty(steamPath))
+                                    wanted.Add(new[] { "Steam games", Path.Combine(steamPath.Replace('/', '\\'), "steamapps", "common") });
                             }
                         }
                         catch { }
                     }
-                    else if (c == 6) wanted.Add(new[] { "Windows", fp(Environment.SpecialFolder.Windows) });
+                    else if (c == 6) wanted.Add(new[] { "Windows", folderPath(Environment.SpecialFolder.Windows) });
                     // Downloads is offered for categories 0 to 3, 5 and 7.
                     if (c <= 3 || c == 5 || c == 7) wanted.Add(new[] { "Downloads", Path.Combine(profile, "Downloads") });
-                    if (c == 1 || c == 3 || c == 7) wanted.Add(new[] { "Desktop", fp(Environment.SpecialFolder.DesktopDirectory) });
+                    if (c == 1 || c == 3 || c == 7) wanted.Add(new[] { "Desktop", folderPath(Environment.SpecialFolder.DesktopDirectory) });
 
                     // Entries that resolve to the same folder, ignoring case, are listed once,
                     // under the first name.
-                    var haveP = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var w in wanted)
-                        if (!string.IsNullOrEmpty(w[1]) && Directory.Exists(w[1]) && haveP.Add(w[1]))
-                            places.Add(new Dictionary<string, object> { { "name", w[0] }, { "path", w[1] } });
+                    var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    foreach (var place in wanted)
+                        if (!string.IsNullOrEmpty(place[1]) && Directory.Exists(place[1]) && seen.Add(place[1]))
+                            places.Add(new Dictionary<string, object> { { "name", place[0] }, { "path", place[1] } });
 
                     if (sc != null && sc.Top != null)
                     {
@@ -86,8 +86,8 @@ namespace DiskSpace
                         // as outside.
                         Func<Node, bool> inWin = d =>
                         {
-                            for (Node dw = d; dw != null; dw = dw.Parent)
-                                if (dw.Parent == sc.Top) return win.Contains(dw);
+                            for (Node node = d; node != null; node = node.Parent)
+                                if (node.Parent == sc.Top) return win.Contains(node);
                             return false;
                         };
 
@@ -149,10 +149,10 @@ namespace DiskSpace
                         foreach (var h in hits)
                         {
                             if (files.Count >= 100) break;
-                            string dp = h.Dir.FullPath();
+                            string folder = h.Dir.FullPath();
                             // This avoids a doubled backslash when the folder is a drive root such
                             // as "C:\".
-                            string p = (dp.EndsWith("\\") ? dp : dp + "\\") + h.Name;
+                            string p = (folder.EndsWith("\\") ? folder : folder + "\\") + h.Name;
                             FileInfo fi;
                             try
                             {
@@ -161,8 +161,8 @@ namespace DiskSpace
                                 // Listing the folder with the exact name returns the entry as it
                                 // is stored on disk, so the name and path shown use its real
                                 // casing.
-                                var m = fi.Directory.GetFiles(fi.Name);
-                                if (m.Length > 0) fi = m[0];
+                                var real = fi.Directory.GetFiles(fi.Name);
+                                if (real.Length > 0) fi = real[0];
                             }
                             catch { continue; }
                             bool prot = Safety.Protected(fi.FullName);
@@ -209,9 +209,9 @@ namespace DiskSpace
         // the program folders, the Recycle Bin and System Volume Information
         List<string[]> JunkTypes(int max)
         {
-            var outv = new List<string[]>();
+            var found = new List<string[]>();
             ScanData sc = scan;
-            if (sc == null) return outv;
+            if (sc == null) return found;
             // The trailing backslash makes the prefix match "C:\Windows\..." but not a sibling
             // such as "C:\WindowsApps".
             string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd('\\') + "\\";
@@ -224,8 +224,8 @@ namespace DiskSpace
             // At most 5000 names are examined, and max caps how many are returned.
             foreach (var h in sc.Names.Find(null, 5000, junkRx))
             {
-                string dp = h.Dir.FullPath();
-                string path = (dp.EndsWith("\\") ? dp : dp + "\\") + h.Name;
+                string folder = h.Dir.FullPath();
+                string path = (folder.EndsWith("\\") ? folder : folder + "\\") + h.Name;
                 string low = path.ToLowerInvariant();
                 // Entries that start with a backslash match anywhere in the path, on any drive.
                 // The others must match as a prefix. Both sides are lowercased.
@@ -236,12 +236,12 @@ namespace DiskSpace
                     if (!fi.Exists || fi.LastWriteTime > cut || Safety.Protected(path)) continue;
                     // The size travels as text; callers turn it back into a number with
                     // long.Parse.
-                    outv.Add(new[] { path, fi.Length.ToString() });
-                    if (outv.Count >= max) break;
+                    found.Add(new[] { path, fi.Length.ToString() });
+                    if (found.Count >= max) break;
                 }
                 catch { }
             }
-            return outv;
+            return found;
         }
 
         // ---------------------------------------------------------------------
@@ -296,13 +296,12 @@ namespace DiskSpace
                     // Ids look like "M|group|name". The name may itself contain '|', so the
                     // remaining parts are joined back together. An id with no '|' throws here, and
                     // that message is sent back as the error.
-                    string[] p = (id ?? "").Split('|');
-                    bool machine = p[0] == "M";
-                    string group = p[1];
-                    string nm = string.Join("|", p.Skip(2).ToArray());
+                    string[] parts = (id ?? "").Split('|');
+                    bool machine = parts[0] == "M";
+                    string group = parts[1];
+                    string name = string.Join("|", parts.Skip(2).ToArray());
                     // The locked check uses the list as it is now, not anything the page sent.
-                    var locked = StartupApps.List();
-                    if (locked.Any(x => x.Id == id && x.Locked))
+                    if (StartupApps.List().Any(x => x.Id == id && x.Locked))
                         err = "Windows needs this one - it stays on.";
                     else if (machine && !MftScanner.IsAdmin && !StartupApps.Dry)
                     {
@@ -314,7 +313,7 @@ namespace DiskSpace
                         // The settings go as Base64 so that a group or name with spaces or quotes
                         // stays a single argument.
                         var tok = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
-                            "M|" + group + "|" + nm + "|" + (on ? "1" : "0")));
+                            "M|" + group + "|" + name + "|" + (on ? "1" : "0")));
                         int code = Program.RunElevated("--startup-set " + tok + " \"" + rep + "\"");
                         // -2 is treated as the user declining the elevation prompt.
                         if (code == -2) err = "Nothing was changed - you said no in Windows' permission window.";
@@ -322,7 +321,7 @@ namespace DiskSpace
                         try { File.Delete(rep + ".txt"); } catch { }
                         try { File.Delete(rep + ".err"); } catch { }
                     }
-                    else StartupApps.Set(machine, group, nm, on);
+                    else StartupApps.Set(machine, group, name, on);
                 }
                 catch (Exception e) { err = e.Message; App.Log("startup set: " + e); }
                 // The list is reloaded after every attempt, so the page shows the real state.
@@ -341,10 +340,10 @@ namespace DiskSpace
                 var list = new List<Dictionary<string, object>>();
                 foreach (string k in Privacy.Keys)
                 {
-                    int n = -1; bool s = false;
-                    try { n = Privacy.Count(k); s = Privacy.Stopped(k); } catch { }
+                    int count = -1; bool stopped = false;
+                    try { count = Privacy.Count(k); stopped = Privacy.Stopped(k); } catch { }
                     list.Add(new Dictionary<string, object> {
-                        { "key", k }, { "count", n }, { "stopped", s } });
+                        { "key", k }, { "count", count }, { "stopped", stopped } });
                 }
                 UI(() => Send(new {
                     type = "privacy", list = list,
@@ -427,10 +426,10 @@ namespace DiskSpace
         // a chosen program, as "exe|name" or just the exe
         void Pick(string pick)
         {
-            string nm = null, exe = pick;
+            string name = null, exe = pick;
             int bar = pick.IndexOf('|');
             // Only the first '|' splits, so the name part may contain more bars.
-            if (bar >= 0) { exe = pick.Substring(0, bar); nm = pick.Substring(bar + 1); }
+            if (bar >= 0) { exe = pick.Substring(0, bar); name = pick.Substring(bar + 1); }
             if (exe == "") exe = null;
             ThreadPool.QueueUserWorkItem(delegate
             {
@@ -440,7 +439,7 @@ namespace DiskSpace
                 UI(() => Send(new { type = "hunterSelect", keys = sel ?? "", exe }));
             });
             // the installed program it belongs to
-            PickApp(exe, nm);
+            PickApp(exe, name);
         }
 
         // how much each kind of junk holds, plus the junk-type files found
@@ -454,10 +453,10 @@ namespace DiskSpace
                 {
                     // Each measure is read as bytes, files, an "unknown" flag and an "admin" flag,
                     // in that order.
-                    long[] m = JunkClean.Measure(k);
+                    long[] measure = JunkClean.Measure(k);
                     list.Add(new Dictionary<string, object> {
-                        { "key", k }, { "bytes", m[0] }, { "files", m[1] },
-                        { "unknown", m[2] == 1 }, { "admin", m[3] == 1 } });
+                        { "key", k }, { "bytes", measure[0] }, { "files", measure[1] },
+                        { "unknown", measure[2] == 1 }, { "admin", measure[3] == 1 } });
                 }
                 try
                 {
@@ -497,35 +496,35 @@ namespace DiskSpace
                         if (k == "types")
                         {
                             var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                            long tf = 0, td = 0;
+                            long fileFreed = 0, typesDeleted = 0;
                             foreach (var f in JunkTypes(5000))
                             {
                                 // Files the user chose to skip, and files gone since listing, are
                                 // counted as skipped.
                                 if (Store.WasSkipped(typeFileKey(f[0])) || !File.Exists(f[0])) { skipped++; continue; }
-                                string src = typeFileKey(f[0]);
-                                string re = JunkClean.CleanFile(f[0],
-                                    DiskSpace.JunkClean.PastWindows(src, desktop) ? "FULL" : "LIGHT", explorer);
+                                string key = typeFileKey(f[0]);
+                                string result = JunkClean.CleanFile(f[0],
+                                    DiskSpace.JunkClean.PastWindows(key, desktop) ? "FULL" : "LIGHT", explorer);
                                 string why;
                                 // A file adds at most 1 to the count, and a file that freed 0
                                 // bytes adds nothing.
-                                if (JunkClean.ParseFile(re, out tf, out why)) { freed += tf; td += deleted += Math.Min(tf, 1); }
+                                if (JunkClean.ParseFile(result, out fileFreed, out why)) { freed += fileFreed; typesDeleted += deleted += Math.Min(fileFreed, 1); }
                                 else { skipped++; DeletedLog.Add(f[0], 0, "Not deleted - " + why); }
                             }
                             did.Add(k);
                             continue;
                         }
-                        string d = Path.Combine(App.DataDir, "job-" + Process.GetCurrentProcess().Id);
+                        string job = Path.Combine(App.DataDir, "job-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);
-                        int code = Program.RunElevated("--clean-junk " + k + " " + (explorer ? "1" : "0") + " \"" + d + "\"");
+                        int code = Program.RunElevated("--clean-junk " + k + " " + (explorer ? "1" : "0") + " \"" + job + "\"");
                         // A refusal stops the keys that are left; other failures collect into one
                         // message joined with "; ".
                         if (code == -2) { err = "Nothing was changed - you said no in Windows' permission window."; break; }
-                        string r = File.Exists(d + ".txt") ? File.ReadAllText(d + ".txt") : null;
-                        try { File.Delete(d + ".txt"); } catch { }
-                        try { File.Delete(d + ".err"); } catch { }
-                        long fr, dl;
-                        if (code == 0 && r != null && JunkClean.Parse(r, out fr, out dl)) { freed += fr; deleted += dl; did.Add(k); }
+                        string report = File.Exists(job + ".txt") ? File.ReadAllText(job + ".txt") : null;
+                        try { File.Delete(job + ".txt"); } catch { }
+                        try { File.Delete(job + ".err"); } catch { }
+                        long keyFreed, keyDeleted;
+                        if (code == 0 && report != null && JunkClean.Parse(report, out keyFreed, out keyDeleted)) { freed += keyFreed; deleted += keyDeleted; did.Add(k); }
                         else err = (err == null ? "" : err + "; ") + JunkClean.Label(k) + " could not be cleared.";
                     }
                     // Running scans are given time to settle, with 15000 as the limit.
@@ -564,39 +563,38 @@ namespace DiskSpace
                     }
                     if (want.Contains("explorer"))
                     {
-                        string d = Path.Combine(App.DataDir, "hidden-" + Process.GetCurrentProcess().Id);
+                        string job = Path.Combine(App.DataDir, "hidden-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);
-                        int code = Program.RunElevated("--clean-hidden \"" + d + "\"");
-                        string r = File.Exists(d + ".txt") ? File.ReadAllText(d + ".txt") : "";
-                        try { File.Delete(d + ".txt"); } catch { }
-                        try { File.Delete(d + ".err"); } catch { }
+                        int code = Program.RunElevated("--clean-hidden \"" + job + "\"");
+                        string report = File.Exists(job + ".txt") ? File.ReadAllText(job + ".txt") : "";
+                        try { File.Delete(job + ".txt"); } catch { }
+                        try { File.Delete(job + ".err"); } catch { }
                         if (code == 2) for (int ms = 0; ms < 5000 && deepBusy; ms += 50) Thread.Sleep(50);
                         if (code == 0) done.Add("explorer");
                         UI(() => Send(new { type = "recounted", cat = BrowserClean.Recounted() }));
-                        UI(() => Send(new { type = "need", phase = "hidden", count = (r == "cleared" ? 1 : 0) }));
+                        UI(() => Send(new { type = "need", phase = "hidden", count = (report == "cleared" ? 1 : 0) }));
                     }
                     if (want.Contains("languages") || want.Contains("extensions"))
                     {
-                        string d = Path.Combine(App.DataDir, "chrome-" + Process.GetCurrentProcess().Id);
+                        string job = Path.Combine(App.DataDir, "chrome-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);
-                        string args = "--clean-chrome \"" + d + "\"" + (want.Contains("languages") ? " languages" : "") + (want.Contains("extensions") ? " extensions" : "");
-                        int code = Program.RunElevated(args);
-                        string r = File.Exists(d + ".txt") ? File.ReadAllText(d + ".txt") : "";
-                        try { File.Delete(d + ".txt"); } catch { }
-                        try { File.Delete(d + ".err"); } catch { }
+                        int code = Program.RunElevated("--clean-chrome \"" + job + "\"" + (want.Contains("languages") ? " languages" : "") + (want.Contains("extensions") ? " extensions" : ""));
+                        string report = File.Exists(job + ".txt") ? File.ReadAllText(job + ".txt") : "";
+                        try { File.Delete(job + ".txt"); } catch { }
+                        try { File.Delete(job + ".err"); } catch { }
                         if (code == 2) for (int ms = 0; ms < 5000 && deepBusy; ms += 50) Thread.Sleep(50);
                         done.Add("chrome");
                     }
                     if (full || autofill)
                     {
-                        string d = Path.Combine(App.DataDir, "browsers-" + Process.GetCurrentProcess().Id);
+                        string job = Path.Combine(App.DataDir, "browsers-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);
-                        int code = Program.RunElevated("--clean-browsers " + (full ? "1" : "0") + " \"" + d + "\"" + (autofill ? " autofill" : "") + (pw ? " passwords" : ""));
-                        string r = File.Exists(d + ".txt") ? File.ReadAllText(d + ".txt") : null;
-                        try { File.Delete(d + ".txt"); } catch { }
-                        try { File.Delete(d + ".err"); } catch { }
-                        long f, dl, sk;
-                        if (code == 0 && r != null && JunkClean.Parse(r, out f, out dl, out sk)) { freed += f; deleted += dl; skipped += sk; done.Add("browsers"); }
+                        int code = Program.RunElevated("--clean-browsers " + (full ? "1" : "0") + " \"" + job + "\"" + (autofill ? " autofill" : "") + (pw ? " passwords" : ""));
+                        string report = File.Exists(job + ".txt") ? File.ReadAllText(job + ".txt") : null;
+                        try { File.Delete(job + ".txt"); } catch { }
+                        try { File.Delete(job + ".err"); } catch { }
+                        long browserFreed, browserDeleted, browserSkipped;
+                        if (code == 0 && report != null && JunkClean.Parse(report, out browserFreed, out browserDeleted, out browserSkipped)) { freed += browserFreed; deleted += browserDeleted; skipped += browserSkipped; done.Add("browsers"); }
                         else err = "Browser caches could not be cleared.";
                         UI(() => Send(new { type = "recounted", cat = BrowserClean.Recounted() }));
                     }
@@ -604,17 +602,17 @@ namespace DiskSpace
                     // already elevated.
                     if (want.Contains("bin") && MftScanner.IsAdmin)
                     {
-                        string d = Path.Combine(App.DataDir, "bin-" + Process.GetCurrentProcess().Id);
+                        string job = Path.Combine(App.DataDir, "bin-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);
-                        int code = Program.RunElevated("--clean-bin \"" + d + "\"");
-                        string r = File.Exists(d + ".txt") ? File.ReadAllText(d + ".txt") : null;
-                        try { File.Delete(d + ".txt"); } catch { }
-                        try { File.Delete(d + ".err"); } catch { }
+                        int code = Program.RunElevated("--clean-bin \"" + job + "\"");
+                        string report = File.Exists(job + ".txt") ? File.ReadAllText(job + ".txt") : null;
+                        try { File.Delete(job + ".txt"); } catch { }
+                        try { File.Delete(job + ".err"); } catch { }
                         long binFreed, binDeleted;
                         if (code == 2) for (int ms = 0; ms < 5000 && deepBusy; ms += 50) Thread.Sleep(50);
                         // The first tab-separated field of the report is the number of bytes
                         // freed.
-                        if (code == 0 && r != null && long.TryParse(r.Split('\t')[0], out binFreed)) { freed += binFreed; done.Add("bin"); }
+                        if (code == 0 && report != null && long.TryParse(report.Split('\t')[0], out binFreed)) { freed += binFreed; done.Add("bin"); }
                         else err = "The Recycle Bin could not be emptied.";
                     }
                 }
@@ -665,29 +663,29 @@ namespace DiskSpace
                     {
                         var all = new List<string>();
                         foreach (var kv in DeepClean.BrowserCaches()) all.AddRange(kv.Value);
-                        long[] r = DeepClean.Clean(all);
-                        freed = r[0]; deleted = r[1]; skipped = r[2];
+                        long[] counts = DeepClean.Clean(all);
+                        freed = counts[0]; deleted = counts[1]; skipped = counts[2];
                     }
                     else
                     {
-                        string d = Path.Combine(App.DataDir, "job-" + Process.GetCurrentProcess().Id);
+                        string job = Path.Combine(App.DataDir, "job-" + Process.GetCurrentProcess().Id);
                         Directory.CreateDirectory(App.DataDir);
                         // Any value other than "wu" or "browsers" runs the restore-point clean-up.
-                        int code = Program.RunElevated((what == "wu" ? "--clean-wu" : "--restore-clean") + " \"" + d + "\"");
+                        int code = Program.RunElevated((what == "wu" ? "--clean-wu" : "--restore-clean") + " \"" + job + "\"");
                         if (code == -2)
                             err = "Nothing was changed - you said no in Windows' permission window.";
-                        else if (code != 0 || !File.Exists(d + ".txt"))
-                            err = "That did not work" + (File.Exists(d + ".err") ? ": " + File.ReadAllText(d + ".err") : ".");
+                        else if (code != 0 || !File.Exists(job + ".txt"))
+                            err = "That did not work" + (File.Exists(job + ".err") ? ": " + File.ReadAllText(job + ".err") : ".");
                         else
                         {
-                            string[] p = File.ReadAllText(d + ".txt").Split('\t');
+                            string[] parts = File.ReadAllText(job + ".txt").Split('\t');
                             // The two reports order their fields differently: Windows Update gives
                             // freed, deleted, skipped; restore points give deleted, kept, freed.
-                            if (what == "wu") { freed = long.Parse(p[0]); deleted = long.Parse(p[1]); skipped = long.Parse(p[2]); }
-                            else { deleted = long.Parse(p[0]); kept = long.Parse(p[1]); freed = long.Parse(p[2]); }
+                            if (what == "wu") { freed = long.Parse(parts[0]); deleted = long.Parse(parts[1]); skipped = long.Parse(parts[2]); }
+                            else { deleted = long.Parse(parts[0]); kept = long.Parse(parts[1]); freed = long.Parse(parts[2]); }
                         }
-                        try { File.Delete(d + ".txt"); } catch { }
-                        try { File.Delete(d + ".err"); } catch { }
+                        try { File.Delete(job + ".txt"); } catch { }
+                        try { File.Delete(job + ".err"); } catch { }
                     }
                 }
                 catch (Exception e) { err = e.Message; App.Log("deep job: " + e); }
@@ -695,9 +693,9 @@ namespace DiskSpace
                 string letter = Path.GetPathRoot(Environment.SystemDirectory).Substring(0, 2);
                 if (freed > 0)
                 {
-                    string what2 = what == "browsers" ? "Browser caches" : what == "wu" ? "Windows Update leftovers" : "Old restore points";
-                    Store.AddFreed(letter, freed, what2);
-                    DeletedLog.Add("", freed, what2 + (what == "restore" ? " - removed by Windows" : " - " + deleted + " files deleted for good (not in the Recycle Bin)"));
+                    string label = what == "browsers" ? "Browser caches" : what == "wu" ? "Windows Update leftovers" : "Old restore points";
+                    Store.AddFreed(letter, freed, label);
+                    DeletedLog.Add("", freed, label + (what == "restore" ? " - removed by Windows" : " - " + deleted + " files deleted for good (not in the Recycle Bin)"));
                 }
                 deepBusy = false;
                 UI(() => {
