@@ -131,27 +131,27 @@ namespace DiskSpace
             });
         }
 
-        void RegPeek(IEnumerable<Leftover> leftovers, int rid)
+        void RegPeek(IEnumerable<Leftover> leftovers, int id)
         {
             // An unknown id is ignored without a reply.
-            var rq = leftovers.FirstOrDefault(x => x.Id == rid);
-            if (rq == null) return;
+            var lo = leftovers.FirstOrDefault(x => x.Id == id);
+            if (lo == null) return;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 // While Apps.FakeRoot is set, the registry is not read.
-                string info = Apps.FakeRoot != null ? "(test PC)" : Apps.RegInfo(rq.Path, rq.Value, rq.Kind);
-                UI(() => Send(new { type = "regPeek", id = rq.Id, info }));
+                string info = Apps.FakeRoot != null ? "(test PC)" : Apps.RegInfo(lo.Path, lo.Value, lo.Kind);
+                UI(() => Send(new { type = "regPeek", id = lo.Id, info }));
             });
         }
 
-        void AppPeek(IEnumerable<Leftover> leftovers, int pid)
+        void AppPeek(IEnumerable<Leftover> leftovers, int id)
         {
-            var lo = leftovers.FirstOrDefault(x => x.Id == pid);
+            var lo = leftovers.FirstOrDefault(x => x.Id == id);
             if (lo == null) return;
             System.Threading.Tasks.Task.Run(() =>
             {
                 var kids = Apps.Peek(lo.Path);
-                UI(() => Send(new { type = "appPeek", id = pid, items = kids }));
+                UI(() => Send(new { type = "appPeek", id, items = kids }));
             });
         }
 
@@ -235,7 +235,7 @@ namespace DiskSpace
             });
         }
 
-        void CleanJunk(List<string> ks, bool explorer)
+        void CleanJunk(List<string> keys, bool explorer)
         {
             // deepBusy is shared with CleanBrowsers and DeepJob, so only one of them runs at a time.
             if (deepBusy) return;
@@ -246,12 +246,12 @@ namespace DiskSpace
                 string err = null;
                 try
                 {
-                    foreach (var kk in ks)
+                    foreach (var key in keys)
                     {
-                        UI(() => Send(new { type = "junkStep", key = kk, state = "run" }));
+                        UI(() => Send(new { type = "junkStep", key, state = "run" }));
                         var started = DateTime.UtcNow;
                         long[] r;
-                        if (kk == "types")
+                        if (key == "types")
                         {
                             // Same layout as the cleaner results: [0] bytes freed, [1] files
                             // removed, [2] files skipped.
@@ -270,14 +270,14 @@ namespace DiskSpace
                                 else r[2]++;
                             }
                         }
-                        else r = kk == "thumbs" && explorer ? JunkClean.CleanThumbsWithExplorer() : JunkClean.Clean(new[] { kk }, false);
+                        else r = key == "thumbs" && explorer ? JunkClean.CleanThumbsWithExplorer() : JunkClean.Clean(new[] { key }, false);
 
                         // The "types" step has no admin parts. Other steps already ran their
                         // non-admin parts above; this adds the admin parts.
-                        bool needsAdmin = kk != "types" && JunkClean.Parts(kk).Any(x => x.Admin);
+                        bool needsAdmin = key != "types" && JunkClean.Parts(key).Any(x => x.Admin);
                         if (needsAdmin && MftScanner.IsAdmin)
                         {
-                            var more = JunkClean.Clean(new[] { kk }, true);
+                            var more = JunkClean.Clean(new[] { key }, true);
                             for (int i = 0; i < 3; i++) r[i] += more[i];
                         }
                         else if (needsAdmin)
@@ -288,7 +288,7 @@ namespace DiskSpace
                             // The elevated child writes its results into this folder, so it has to
                             // exist first.
                             Directory.CreateDirectory(App.DataDir);
-                            int rc = Program.RunElevated("--clean-junk " + kk + " \"" + io + "\"");
+                            int rc = Program.RunElevated("--clean-junk " + key + " \"" + io + "\"");
                             // -2 means the user declined the elevation prompt. The non-admin
                             // results for this step still count.
                             if (rc == -2)
@@ -316,7 +316,7 @@ namespace DiskSpace
                         // Copied so the posted callback sends this step's numbers, not the later
                         // totals.
                         long fr = r[0], sk = r[2];
-                        UI(() => Send(new { type = "junkStep", key = kk, state = "done", freed = fr, skipped = sk }));
+                        UI(() => Send(new { type = "junkStep", key, state = "done", freed = fr, skipped = sk }));
                     }
                 }
                 catch (Exception x)
@@ -325,10 +325,10 @@ namespace DiskSpace
                     App.Log("junk: " + x);
                 }
                 // The drive letter of the Windows folder, e.g. "C:".
-                string drive = Path.GetPathRoot(Environment.SystemDirectory).Substring(0, 2);
+                string sysDrive = Path.GetPathRoot(Environment.SystemDirectory).Substring(0, 2);
                 if (freed > 0)
                 {
-                    Store.AddFreed(drive, freed, "Junk files");
+                    Store.AddFreed(sysDrive, freed, "Junk files");
                     DeletedLog.Add("", freed, "Junk files - " + deleted + " files deleted for good (not in the Recycle Bin)");
                 }
                 // Cleared even when a step threw, so the next clean isn't blocked.
@@ -352,37 +352,37 @@ namespace DiskSpace
                 var done = new List<string>();
                 try
                 {
-                    foreach (var bb in BrowserClean.Found())
+                    foreach (var browser in BrowserClean.Found())
                     {
-                        if (!want.Contains(bb.Key)) continue;
+                        if (!want.Contains(browser.Key)) continue;
                         // A full clean skips a browser that is running and reports it as blocked.
                         // A cache-only clean goes ahead anyway.
-                        if (full && BrowserClean.Running(bb))
+                        if (full && BrowserClean.Running(browser))
                         {
-                            blocked.Add(bb.Name);
-                            UI(() => Send(new { type = "browserStep", key = bb.Key, state = "running" }));
+                            blocked.Add(browser.Name);
+                            UI(() => Send(new { type = "browserStep", key = browser.Key, state = "running" }));
                             continue;
                         }
-                        UI(() => Send(new { type = "browserStep", key = bb.Key, state = "run" }));
+                        UI(() => Send(new { type = "browserStep", key = browser.Key, state = "run" }));
                         var started = DateTime.UtcNow;
-                        var r = BrowserClean.Clean(BrowserClean.Items(bb, full, autofill, pw), full);
+                        var r = BrowserClean.Clean(BrowserClean.Items(browser, full, autofill, pw), full);
                         freed += r[0];
                         deleted += r[1];
                         skipped += r[2];
-                        done.Add(bb.Name);
+                        done.Add(browser.Name);
                         // Same minimum step time as the junk clean, here 1400 ms.
                         int wait = 1400 - (int)(DateTime.UtcNow - started).TotalMilliseconds;
                         if (wait > 0) Thread.Sleep(wait);
                         long fr = r[0], sk = r[2];
-                        UI(() => Send(new { type = "browserStep", key = bb.Key, state = "done", freed = fr, skipped = sk }));
+                        UI(() => Send(new { type = "browserStep", key = browser.Key, state = "done", freed = fr, skipped = sk }));
                     }
                 }
                 catch (Exception x) { App.Log("browser clean: " + x); }
-                string drive = Path.GetPathRoot(Environment.SystemDirectory).Substring(0, 2);
+                string sysDrive = Path.GetPathRoot(Environment.SystemDirectory).Substring(0, 2);
                 string what = full ? "Browser full clean" : "Browser caches";
                 if (freed > 0)
                 {
-                    Store.AddFreed(drive, freed, what);
+                    Store.AddFreed(sysDrive, freed, what);
                     DeletedLog.Add("", freed, what + " (" + string.Join(", ", done) + ") - " + deleted + " files deleted for good (not in the Recycle Bin)");
                 }
                 // Cleared after every run, including one that threw.

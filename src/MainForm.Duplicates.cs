@@ -17,19 +17,19 @@ namespace DiskSpace {
     // One month back: the folders that grew most then, and the largest files of that month that
     // are still there.  A file's name and date are read only when somebody asks for it.
     void MonthDetail(int ago) {
-      // S is a local copy, so a new scan replacing the field does not change it halfway through.
+      // s is a local copy, so a new scan replacing the field does not change it halfway through.
       // Only months 0 to 11 exist; anything else does nothing.
-      var S = scan; if (S == null || ago < 0 || ago >= 12) return;
+      var s = scan; if (s == null || ago < 0 || ago >= 12) return;
       var now = DateTime.Now;
       // Copied to a list now, because the pool thread below reads it after this method has
       // returned.
-      var picks = S.MonthTop[ago].ToList();
-      long total = S.Month[ago];
+      var picks = s.MonthTop[ago].ToList();
+      long total = s.Month[ago];
 
       var own = new List<KeyValuePair<Node, long>>();
       // An explicit stack rather than recursion, so a very deep folder tree cannot exhaust the
       // call stack. Visiting order does not matter because the list is sorted afterwards.
-      var stk = new Stack<Node>(); stk.Push(S.Top);
+      var stk = new Stack<Node>(); stk.Push(s.Top);
       while (stk.Count > 0) {
         var n = stk.Pop();
         if (n.OwnMonth != null && n.OwnMonth[ago] > 0) own.Add(new KeyValuePair<Node, long>(n, n.OwnMonth[ago]));
@@ -64,18 +64,18 @@ namespace DiskSpace {
 
     // Move one file to a folder the user picks; the original goes to the Recycle Bin.
     void MoveTo(string path) {
-      using (var f = new FolderBrowserDialog {
+      using (var dlg = new FolderBrowserDialog {
         Description = "Move \"" + Path.GetFileName(path) + "\" to which folder? (another drive frees space on this one)",
         ShowNewFolderButton = true }) {
         // A cancel still sends a "done" reply, so the page always hears back after a move request.
-        if (f.ShowDialog(this) != DialogResult.OK) { Send(new { type = "done", what = "move", ok = false, error = "Cancelled.", path = path }); return; }
+        if (dlg.ShowDialog(this) != DialogResult.OK) { Send(new { type = "done", what = "move", ok = false, error = "Cancelled.", path = path }); return; }
         // The size must be read before the move, because the original is gone afterwards. It stays
         // 0 if it cannot be read.
         long size = 0; try { size = new FileInfo(path).Length; } catch {}
         Send(new { type = "busy", text = "Moving " + Path.GetFileName(path) + "..." });
         // Read while the dialog is still alive; the pool thread runs after the using block has
         // disposed it.
-        var dest = f.SelectedPath;
+        var dest = dlg.SelectedPath;
         ThreadPool.QueueUserWorkItem(delegate {
           string err = Win.Move(path, dest);
           UI(delegate {
@@ -97,13 +97,13 @@ namespace DiskSpace {
     // Duplicate finder: files with exactly the same contents, looked for on a pool thread that
     // reports as it goes.  Groups are ranked by the space their extra copies take.
     void Twins() {
-      var S = scan; if (S == null) return;
+      var s = scan; if (s == null) return;
       // Cleared before starting, so a stop left over from an earlier run does not end this one at
       // once.
       twinsStop = false;
       ThreadPool.QueueUserWorkItem(delegate {
         var last = DateTime.MinValue;
-        var groups = DiskSpace.Twins.Find(S, delegate (string f) {
+        var groups = DiskSpace.Twins.Find(s, delegate (string f) {
           // At most one progress message per 300 ms. Because last starts at MinValue, the first
           // file is reported immediately.
           if ((DateTime.Now - last).TotalMilliseconds > 300) { last = DateTime.Now; UI(() => Send(new { type = "twinsProgress", file = f })); }
@@ -154,7 +154,7 @@ namespace DiskSpace {
     static bool AsSeen(Dictionary<string, long[]> seen, string p) {
       long[] s;
       lock (seen) { if (!seen.TryGetValue(p, out s)) return false; }
-      try { var i = new FileInfo(p); return i.Exists && i.Length == s[0] && i.LastWriteTime.Ticks == s[1]; } catch { return false; }
+      try { var fi = new FileInfo(p); return fi.Exists && fi.Length == s[0] && fi.LastWriteTime.Ticks == s[1]; } catch { return false; }
     }
 
     void DupeRecycle(IList items) {
@@ -172,10 +172,10 @@ namespace DiskSpace {
         var gone = new List<string>(); var goneSz = new List<long>(); var fails = new List<object>(); long freed = 0;
         int total = jobs.Sum(j => j.Value.Count), done = 0;
         foreach (var j in jobs) foreach (string f in j.Value) {
-          // dd is a copy, because the queued lambda would otherwise read done after it has moved
+          // doneSoFar is a copy, because the queued lambda would otherwise read done after it has moved
           // on.
-          done++; int dd = done;
-          UI(() => Send(new { type = "dupeRecProg", done = dd, total = total }));
+          done++; int doneSoFar = done;
+          UI(() => Send(new { type = "dupeRecProg", done = doneSoFar, total = total }));
           // The size is read before removal, since the file will not be there afterwards.
           string reason = null; long size = SafeLen(f);
           // If the kept path appears anywhere in the delete list, every file of that group is
@@ -185,10 +185,10 @@ namespace DiskSpace {
           else if (!AsSeen(dupSeen, f) || !AsSeen(dupSeen, j.Key)) reason = "It changed since the scan (or the kept copy did) - left alone.";
           else if (!Dupes.StillSame(j.Key, f)) reason = "Not the same as the kept copy any more (or the kept copy is gone) - left alone.";
           else if (Apps.FakeRoot != null && !f.StartsWith(Apps.FakeRoot, StringComparison.OrdinalIgnoreCase)) reason = "Not a file of the test PC.";
-          else if (Apps.FakeRoot != null) { try { string b2 = Path.Combine(Apps.FakeRoot, "_binned"); Directory.CreateDirectory(b2);
+          else if (Apps.FakeRoot != null) { try { string binned = Path.Combine(Apps.FakeRoot, "_binned"); Directory.CreateDirectory(binned);
             // The six-character GUID prefix keeps files with the same name from clashing in
             // _binned.
-            File.Move(f, Path.Combine(b2, Guid.NewGuid().ToString("N").Substring(0, 6) + "-" + Path.GetFileName(f))); } catch (Exception ex) { reason = ex.Message; } }
+            File.Move(f, Path.Combine(binned, Guid.NewGuid().ToString("N").Substring(0, 6) + "-" + Path.GetFileName(f))); } catch (Exception ex) { reason = ex.Message; } }
           else reason = Win.Recycle(f);
           // Win.Recycle and the test branch leave reason null only on success.
           if (reason == null) { gone.Add(f); goneSz.Add(size); freed += size;
@@ -238,8 +238,8 @@ namespace DiskSpace {
         var gone = new List<string>(); var goneSz = new List<long>(); var fails = new List<object>(); long freed = 0;
         int total = jobs.Sum(j => j.Value.Count), done = 0;
         foreach (var j in jobs) foreach (string f in j.Value) {
-          done++; int dd = done;
-          UI(() => Send(new { type = "dupeSimRecProg", done = dd, total = total }));
+          done++; int doneSoFar = done;
+          UI(() => Send(new { type = "dupeSimRecProg", done = doneSoFar, total = total }));
           string reason = null; long size = SafeLen(f);
           // Read under the lock, because the scan thread fills simSeen.
           long[] s; bool seen; lock (simSeen) seen = simSeen.TryGetValue(f, out s);
@@ -248,8 +248,8 @@ namespace DiskSpace {
           else if (!File.Exists(j.Key)) reason = "The photo being kept is not there any more - left alone.";
           else if (!seen || !File.Exists(f) || size != s[0] || File.GetLastWriteTime(f).Ticks != s[1]) reason = "It changed since the scan - left alone.";
           else if (Apps.FakeRoot != null && !f.StartsWith(Apps.FakeRoot, StringComparison.OrdinalIgnoreCase)) reason = "Not a file of the test PC.";
-          else if (Apps.FakeRoot != null) { try { string b2 = Path.Combine(Apps.FakeRoot, "_binned"); Directory.CreateDirectory(b2);
-            File.Move(f, Path.Combine(b2, Guid.NewGuid().ToString("N").Substring(0, 6) + "-" + Path.GetFileName(f))); } catch (Exception ex) { reason = ex.Message; } }
+          else if (Apps.FakeRoot != null) { try { string binned = Path.Combine(Apps.FakeRoot, "_binned"); Directory.CreateDirectory(binned);
+            File.Move(f, Path.Combine(binned, Guid.NewGuid().ToString("N").Substring(0, 6) + "-" + Path.GetFileName(f))); } catch (Exception ex) { reason = ex.Message; } }
           else reason = Win.Recycle(f);
           if (reason == null) { gone.Add(f); goneSz.Add(size); freed += size;
             DeletedLog.Add(f, size, "Similar photos");
@@ -303,8 +303,8 @@ namespace DiskSpace {
           if (!EmptyDirs.StillEmpty(p)) reason = "Something is in it now - left alone.";
           else if (Dupes.Places(p.Substring(0, 2)).Any(x => string.Equals(x[1].TrimEnd('\\'), p.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) || p.TrimEnd('\\').Length <= 3) reason = "One of your main folders - it stays.";
           else if (Apps.FakeRoot != null && !p.StartsWith(Apps.FakeRoot, StringComparison.OrdinalIgnoreCase)) reason = "Not a folder of the test PC.";
-          else if (Apps.FakeRoot != null) { try { string b = Path.Combine(Apps.FakeRoot, "_binned"); Directory.CreateDirectory(b);
-            Directory.Move(p, Path.Combine(b, Guid.NewGuid().ToString("N").Substring(0, 6) + "-" + Path.GetFileName(p))); } catch (Exception ex) { reason = ex.Message; } }
+          else if (Apps.FakeRoot != null) { try { string binned = Path.Combine(Apps.FakeRoot, "_binned"); Directory.CreateDirectory(binned);
+            Directory.Move(p, Path.Combine(binned, Guid.NewGuid().ToString("N").Substring(0, 6) + "-" + Path.GetFileName(p))); } catch (Exception ex) { reason = ex.Message; } }
           else reason = Win.Recycle(p);
           // Empty folders are logged as freeing 0 bytes.
           if (reason == null) { gone.Add(p); DeletedLog.Add(p, 0, "Empty folders"); }

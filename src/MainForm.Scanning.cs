@@ -235,10 +235,10 @@ partial class MainForm:Form{
     }
     void Quiet(){
         var cur=scan; if(cur==null||quietRunning||closing||(worker!=null&&worker.IsAlive))return;
-        var changedAt=DateTime.Now-changeLast;
+        var sinceChange=DateTime.Now-changeLast;
         // 6 s here against the 7 s timer, so a steady stream of changes keeps pushing the read
         // back.
-        if(changedAt.TotalSeconds<6){ QuietSettle(); return; }   // changed a moment ago - wait until it has settled
+        if(sinceChange.TotalSeconds<6){ QuietSettle(); return; }   // changed a moment ago - wait until it has settled
         quietRunning=true; quietLast=DateTime.Now;
         string root=cur.Root;
         // Cleared before the read starts, so dirtyQuiet holds only changes made while this read
@@ -306,9 +306,9 @@ partial class MainForm:Form{
                 FileSystemEventHandler ch=(o,e)=>{ try{ if(own==null||!e.FullPath.StartsWith(own,StringComparison.OrdinalIgnoreCase)){Dirty(e.FullPath);Soon();} }catch{} };
                 // Renamed gives names relative to the watched folder. This builds the prefix with
                 // exactly one backslash.
-                string top2=t.Key.TrimEnd('\\')+"\\";
+                string prefix=t.Key.TrimEnd('\\')+"\\";
                 w.Deleted+=ch; w.Created+=ch; w.Changed+=ch;
-                w.Renamed+=(o,e)=>{ try{ Dirty(top2+e.OldName);Dirty(top2+e.Name);Soon();}catch{} };
+                w.Renamed+=(o,e)=>{ try{ Dirty(prefix+e.OldName);Dirty(prefix+e.Name);Soon();}catch{} };
                 // Windows gives no detail here, so the whole drive is marked for a fresh read.
                 w.Error+=(o,e)=>{ lock(dirty){dirtyAll=true;} Soon(); };
                 w.EnableRaisingEvents=true;
@@ -325,12 +325,12 @@ partial class MainForm:Form{
         // the drive totals change.
         for(Node n=parent;n!=null;n=n.Parent){ n.Size-=size;n.Files--;n.Cat[c]-=size; }
         s.Bytes-=size;s.Files--;s.Cat[c]-=size;s.CatCount[c]--;
-        if(changed==null){ var rec0=s.Biggest.Concat(s.Installers).FirstOrDefault(f=>string.Equals(f.Path,path,StringComparison.OrdinalIgnoreCase)); if(rec0!=null)changed=rec0.Changed; }
+        if(changed==null){ var rec=s.Biggest.Concat(s.Installers).FirstOrDefault(f=>string.Equals(f.Path,path,StringComparison.OrdinalIgnoreCase)); if(rec!=null)changed=rec.Changed; }
         if(changed!=null){
             // This is the number of calendar months back: a file changed four months ago goes in
             // slot 4. Future dates and dates 12 or more months back are skipped.
-            var now0=DateTime.Now; int mi0=now0.Year*12+now0.Month-(changed.Value.Year*12+changed.Value.Month);
-            if(mi0>=0&&mi0<12)s.Month[mi0]=Math.Max(0,s.Month[mi0]-size);
+            var now=DateTime.Now; int monthsBack=now.Year*12+now.Month-(changed.Value.Year*12+changed.Value.Month);
+            if(monthsBack>=0&&monthsBack<12)s.Month[monthsBack]=Math.Max(0,s.Month[monthsBack]-size);
         }
         s.Biggest.RemoveAll(f=>string.Equals(f.Path,path,StringComparison.OrdinalIgnoreCase));
         foreach(var list in s.MonthTop) list.RemoveAll(f=>string.Equals(f.Path,path,StringComparison.OrdinalIgnoreCase));
@@ -359,32 +359,32 @@ partial class MainForm:Form{
             var bin=Bin.All();
             var rows=new List<Dictionary<string,object>>();
             var used=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var life=DeletedLog.All();
+            var log=DeletedLog.All();
             // The record of what we put back, so the same one is not listed as something that was "emptied" later
             var back=new Dictionary<string,string>();
             // "RESTORED " is 9 characters, so the key is the original deletion time plus the
             // lowercased path, as written by RestoreOne.
-            foreach(var l in life){ if(l[2].StartsWith("RESTORED ")) back[l[2].Substring(9)+"|"+l[3].ToLowerInvariant()]=l[0]; }
-            foreach(var l in life.Where(x=>!x[2].StartsWith("RESTORED ")).Reverse().Take(400)){
+            foreach(var l in log){ if(l[2].StartsWith("RESTORED ")) back[l[2].Substring(9)+"|"+l[3].ToLowerInvariant()]=l[0]; }
+            foreach(var l in log.Where(x=>!x[2].StartsWith("RESTORED ")).Reverse().Take(400)){
                 DateTime when; DateTime.TryParse(l[0],null,System.Globalization.DateTimeStyles.RoundtripKind,out when);
                 long sz; long.TryParse(l[1],out sz);
                 string path=l[3];
                 // Each bin item is claimed by one record only. The match needs the same path and a
                 // gap under 300 s, and the closest one wins.
-                var h=path==""?null:bin.Where(x=>!used.Contains(x.Info)&&
+                var item=path==""?null:bin.Where(x=>!used.Contains(x.Info)&&
                     string.Equals(x.From,path,StringComparison.OrdinalIgnoreCase)&&
                     Math.Abs((x.When-when).TotalSeconds)<300).OrderBy(x=>Math.Abs((x.When-when).TotalSeconds)).FirstOrDefault();
-                if(h!=null)used.Add(h.Info);
-                string when2;
-                back.TryGetValue(l[0]+"|"+path.ToLowerInvariant(),out when2);
+                if(item!=null)used.Add(item.Info);
+                string restoredAt;
+                back.TryGetValue(l[0]+"|"+path.ToLowerInvariant(),out restoredAt);
                 string state;
                 // An empty path is a temporary-files clean-up, which is deleted for good.
                 if(path=="")state="gone";
-                else if(when2!=null)state="restored";
-                else if(h!=null)state="bin";
+                else if(restoredAt!=null)state="restored";
+                else if(item!=null)state="bin";
                 else if(File.Exists(path)||Directory.Exists(path))state="back";
                 else state="emptied";
-                rows.Add(new Dictionary<string,object>{{"when",l[0]},{"size",sz},{"from",l[2]},{"path",path},{"state",state},{"back",when2??""}});
+                rows.Add(new Dictionary<string,object>{{"when",l[0]},{"size",sz},{"from",l[2]},{"path",path},{"state",state},{"back",restoredAt??""}});
             }
             UI(()=>Send(new{type="deletedList",items=rows}));
         });
@@ -394,16 +394,16 @@ partial class MainForm:Form{
         Send(new{type="busy",text="Putting it back..."});
         ThreadPool.QueueUserWorkItem(delegate{
             DateTime when; DateTime.TryParse(whenText,null,System.Globalization.DateTimeStyles.RoundtripKind,out when);
-            var h=Bin.Find(Bin.All(),path,when);
+            var item=Bin.Find(Bin.All(),path,when);
             string to=path;
-            string err=h==null?"It is not in the Recycle Bin any more (the bin was emptied, or it was already put back)."
-                               :Bin.Restore(h,out to);
+            string err=item==null?"It is not in the Recycle Bin any more (the bin was emptied, or it was already put back)."
+                               :Bin.Restore(item,out to);
             // Mark it so it is never listed as "emptied" here later
-            if(err==null) DeletedLog.Add(path,h.Size,"RESTORED "+whenText);
+            if(err==null) DeletedLog.Add(path,item.Size,"RESTORED "+whenText);
             // If these were a program's leftovers, say that the program is listed again
-            string lefty=err==null? LeftRecs.NameFor(path):null;
+            string appName=err==null? LeftRecs.NameFor(path):null;
             // The place it was put back to is marked changed so its figures are counted again.
-            UI(()=>{ Send(new{type="restored",ok=err==null,error=err,path=path,to}); Dirty(to);Soon(); DeletedList(); if(lefty!=null) Send(new{type="notice",text=lefty+"'s leftovers are back - Talvirio Uninstaller > Leftovers lists "+lefty+" again"}); });
+            UI(()=>{ Send(new{type="restored",ok=err==null,error=err,path=path,to}); Dirty(to);Soon(); DeletedList(); if(appName!=null) Send(new{type="notice",text=appName+"'s leftovers are back - Talvirio Uninstaller > Leftovers lists "+appName+" again"}); });
         });
     }
     void SendKept(){ Send(new{type="kept",paths=Kept.All()}); }
