@@ -159,14 +159,14 @@ namespace DiskSpace
                 int len = (int)U32(b, pos + 4);
                 if (len <= 0) break;
                 if (pos + len > end) return;
-                byte named = b[pos + 8], unnamed = b[pos + 9];
-                if (t == 0x10 && named == 0 && baseRef == 0)
+                byte nonResident = b[pos + 8], nameLen = b[pos + 9];
+                if (t == 0x10 && nonResident == 0 && baseRef == 0)
                 {
                     int q = pos + U16(b, pos + 20);
                     m.Time[idx] = I64(b, q + 8);
                     if ((U32(b, q + 32) & 0x400) != 0) m.Flags[idx] |= 4;     // a reparse point: never walk in
                 }
-                else if (t == 0x30 && named == 0)
+                else if (t == 0x30 && nonResident == 0)
                 {
                     int q = pos + U16(b, pos + 20);
                     byte ns = b[q + 65];
@@ -183,11 +183,11 @@ namespace DiskSpace
                         m.Flags[id] |= 8;
                     }
                 }
-                else if (t == 0x80 && unnamed == 0)
+                else if (t == 0x80 && nameLen == 0)
                 {
                     // For a resident value its length is the size. For a non-resident one, only
                     // the piece starting at cluster zero carries the real size at offset 48.
-                    if (named == 0) { m.Size[id] = U32(b, pos + 16); }
+                    if (nonResident == 0) { m.Size[id] = U32(b, pos + 16); }
                     else if (I64(b, pos + 16) == 0) m.Size[id] = I64(b, pos + 48);
                 }
                 pos += len;
@@ -281,7 +281,7 @@ namespace DiskSpace
             var nodes = new Node[n];
             var paths = new string[n];
             var state = new byte[n];        // 0 not looked at, 1 build it, 2 skip
-            var flags0 = new byte[n];       // 1 windows folder, 2 downloads
+            var place = new byte[n];        // 1 windows folder, 2 downloads
             // In NTFS, record 5 is the root folder. It is marked built so that every parent walk
             // can end there.
             nodes[5] = s.Top; paths[5] = root; state[5] = 1;
@@ -318,7 +318,7 @@ namespace DiskSpace
                     s.Folders++;
                     state[f] = 1;
                     var low = paths[f].ToLowerInvariant();
-                    flags0[f] = (byte)((low.StartsWith(winLow) ? 1 : 0) | (low.StartsWith(dlLow) ? 2 : 0));
+                    place[f] = (byte)((low.StartsWith(winLow) ? 1 : 0) | (low.StartsWith(dlLow) ? 2 : 0));
                 }
             }
 
@@ -329,11 +329,11 @@ namespace DiskSpace
                 if ((m.Flags[i] & 11) != 9) continue;           // a file in use, with a name
                 int par = (int)m.Parent[i];
                 if (par < 0 || par >= n || state[par] != 1) continue;
-                DateTime quiet;
+                DateTime changed;
                 // A time that is zero, negative or rejected by FromFileTime is taken as now.
-                try { quiet = m.Time[i] > 0 ? DateTime.FromFileTime(m.Time[i]) : now; } catch { quiet = now; }
-                Scanner.AddFile(s, nodes[par], paths[par], m.Name[i], m.Size[i], quiet,
-                    (flags0[par] & 1) != 0, (flags0[par] & 2) != 0,
+                try { changed = m.Time[i] > 0 ? DateTime.FromFileTime(m.Time[i]) : now; } catch { changed = now; }
+                Scanner.AddFile(s, nodes[par], paths[par], m.Name[i], m.Size[i], changed,
+                    (place[par] & 1) != 0, (place[par] & 2) != 0,
                     nowMonths, yearAgo, halfAgo, true);
             }
             Scanner.AddUp(s.Top);
@@ -457,7 +457,7 @@ namespace DiskSpace
                 list.Add(k);
             }
             var rows = new List<Dictionary<string, object>>();
-            foreach (var kv in delta.Where(d => d.Value * sign >= 50L << 20).OrderByDescending(d => (long)d.Value * sign))
+            foreach (var kv in delta.Where(d => d.Value * sign >= 50L << 20).OrderByDescending(d => d.Value * sign))
             {
                 bool dup = false;
                 List<string> same;
@@ -465,10 +465,10 @@ namespace DiskSpace
                 // least 70% of its change. If a folder grew 100 MiB and a subfolder grew 80 MiB,
                 // the folder is dropped, and the subfolder is listed if it passes the 50 MiB test
                 // on its own.
-                if (kids.TryGetValue(kv.Key, out same)) foreach (var o in same) if (delta[o] * sign >= kv.Value * sign * 0.7) { dup = true; break; }
+                if (kids.TryGetValue(kv.Key, out same)) foreach (var sub in same) if (delta[sub] * sign >= kv.Value * sign * 0.7) { dup = true; break; }
                 if (dup) continue;
-                long was, is2; then.Sizes.TryGetValue(kv.Key, out was); now.Sizes.TryGetValue(kv.Key, out is2);
-                rows.Add(Row(kv.Key, was, is2));
+                long was, isNow; then.Sizes.TryGetValue(kv.Key, out was); now.Sizes.TryGetValue(kv.Key, out isNow);
+                rows.Add(Row(kv.Key, was, isNow));
                 if (rows.Count >= 14) break;
             }
             return rows;

@@ -68,9 +68,9 @@ namespace DiskSpace
                         // DeviceId is compared as a string against DiskNumber.
                         if (Convert.ToString(d["DeviceId"]) != number) continue;
                         int h = Convert.ToInt32(d["HealthStatus"]); // 0 healthy, 1 warning, 2 unhealthy
-                        int am = Convert.ToInt32(d["MediaType"]);  // 3 HDD, 4 SSD, 5 SCM
+                        int media = Convert.ToInt32(d["MediaType"]); // 3 HDD, 4 SSD, 5 SCM
                         health = h == 0 ? "Healthy" : h == 1 ? "Warning" : h == 2 ? "Unhealthy" : "Unknown";
-                        type = am == 4 ? "SSD" : am == 3 ? "HDD" : am == 5 ? "SCM" : "";
+                        type = media == 4 ? "SSD" : media == 3 ? "HDD" : media == 5 ? "SCM" : "";
                         name = Convert.ToString(d["FriendlyName"]);
                         // Say what carries it - a USB bridge is not SATA.
                         int bt = 0; try { bt = Convert.ToInt32(d["BusType"]); } catch { }
@@ -151,19 +151,19 @@ namespace DiskSpace
         // Unknown means "no": this is a deleter, and it fails closed.
         public static string BinProblem(string path, long size)
         {
-            string none = " - left alone (it would be deleted for good).";
+            string leftAlone = " - left alone (it would be deleted for good).";
             try
             {
                 string root = Path.GetPathRoot(Path.GetFullPath(path));
                 // A path starting with two backslashes is a UNC share, which has no letter and no
                 // Recycle Bin.
                 if (root.StartsWith("\\\\"))
-                    return "A network folder has no Recycle Bin" + none;
+                    return "A network folder has no Recycle Bin" + leftAlone;
                 var drive = new DriveInfo(root);
                 // This is the letter and colon, such as "C:", used only in the messages.
                 string letter = root.Substring(0, 2);
                 if (drive.DriveType != DriveType.Fixed)
-                    return "Drive " + letter + " has no Recycle Bin" + none;
+                    return "Drive " + letter + " has no Recycle Bin" + leftAlone;
 
                 // Switched off by policy (NoRecycleFiles). The key is absent on
                 // a normal PC, which is the common case.
@@ -174,7 +174,7 @@ namespace DiskSpace
                 {
                     using (var k = r.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer"))
                         if (k != null && Convert.ToString(k.GetValue("NoRecycleFiles")) == "1")
-                            return "The Recycle Bin is switched off on this PC" + none;
+                            return "The Recycle Bin is switched off on this PC" + leftAlone;
                 }
 
                 // A deleted file is only as big as this bin has room for -
@@ -193,18 +193,18 @@ namespace DiskSpace
                     int a = v.IndexOf('{'), b = v.IndexOf('}');
                     // The BitBucket key is named by the "{GUID}" part alone, braces included.
                     if (a >= 0 && b > a)
-                        using (var k2 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                        using (var binKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
                             @"Software\Microsoft\Windows\CurrentVersion\Explorer\BitBucket\Volume\" + v.Substring(a, b - a + 1)))
                         {
-                            if (k2 != null)
+                            if (binKey != null)
                             {
-                                if (Convert.ToString(k2.GetValue("NukeOnDelete")) == "1")
-                                    return "The Recycle Bin of " + letter + " is switched off" + none;
-                                object cap = k2.GetValue("MaxCapacity"); // per-drive, in MB
+                                if (Convert.ToString(binKey.GetValue("NukeOnDelete")) == "1")
+                                    return "The Recycle Bin of " + letter + " is switched off" + leftAlone;
+                                object cap = binKey.GetValue("MaxCapacity"); // per-drive, in MB
                                 // The registry hands back a DWORD as an int, so it goes through
                                 // uint to keep a value above int.MaxValue from turning negative,
                                 // then MB becomes bytes: 5000 becomes 5,242,880,000.
-                                if (cap is int) maxBin = (long)(uint)(int)cap * 1048576L;
+                                if (cap is int) maxBin = (uint)(int)cap * 1048576L;
                             }
                         }
                 }
@@ -223,7 +223,7 @@ namespace DiskSpace
                     maxBin = maxBin / 10 * 9;
                 }
                 if (size > maxBin)
-                    return "It is bigger than the Recycle Bin of " + letter + " can hold (" + (maxBin >= 1073741824L ? (maxBin / 1073741824.0).ToString("0.#") + " GB" : (maxBin / 1048576L) + " MB") + ")" + none;
+                    return "It is bigger than the Recycle Bin of " + letter + " can hold (" + (maxBin >= 1073741824L ? (maxBin / 1073741824.0).ToString("0.#") + " GB" : (maxBin / 1048576L) + " MB") + ")" + leftAlone;
                 return null;
             }
             catch { return "Windows did not say whether the Recycle Bin can take it - left alone."; }
@@ -291,7 +291,7 @@ namespace DiskSpace
     public static class DeletedLog
     {
         static readonly object gate = new object();
-        static string F { get { return Path.Combine(App.DataDir, "deleted-by-disk-space.txt"); } }
+        static string LogFile { get { return Path.Combine(App.DataDir, "deleted-by-disk-space.txt"); } }
 
         public static void Add(string path, long size, string from)
         {
@@ -301,7 +301,7 @@ namespace DiskSpace
                     Directory.CreateDirectory(App.DataDir);
                     // Each line holds four tab-separated fields. Tabs in the folder are replaced
                     // so the field count holds, and the time is in round-trip format.
-                    File.AppendAllText(F, DateTime.Now.ToString("o") + "\t" + size + "\t" + (from ?? "").Replace('\t', ' ') + "\t" + (path ?? "") + "\r\n");
+                    File.AppendAllText(LogFile, DateTime.Now.ToString("o") + "\t" + size + "\t" + (from ?? "").Replace('\t', ' ') + "\t" + (path ?? "") + "\r\n");
                 }
                 catch { }
         }
@@ -312,8 +312,8 @@ namespace DiskSpace
             lock (gate)
                 try
                 {
-                    return File.Exists(F)
-                        ? File.ReadAllLines(F).Select(l => l.Split('\t')).Where(p => p.Length >= 4).ToList()
+                    return File.Exists(LogFile)
+                        ? File.ReadAllLines(LogFile).Select(l => l.Split('\t')).Where(p => p.Length >= 4).ToList()
                         : new List<string[]>();
                 }
                 catch { return new List<string[]>(); }
@@ -321,7 +321,7 @@ namespace DiskSpace
 
         public static void Clear()
         {
-            lock (gate) try { File.Delete(F); } catch { }
+            lock (gate) try { File.Delete(LogFile); } catch { }
         }
     }
 
@@ -331,15 +331,15 @@ namespace DiskSpace
     public static class Kept
     {
         static readonly object gate = new object();
-        static string F { get { return Path.Combine(App.DataDir, "kept.txt"); } }
+        static string ListFile { get { return Path.Combine(App.DataDir, "kept.txt"); } }
 
         public static List<string> All()
         {
             lock (gate)
                 try
                 {
-                    return File.Exists(F)
-                        ? File.ReadAllLines(F).Where(l => l.Length > 2).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
+                    return File.Exists(ListFile)
+                        ? File.ReadAllLines(ListFile).Where(l => l.Length > 2).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
                         : new List<string>();
                 }
                 catch { return new List<string>(); }
@@ -350,13 +350,13 @@ namespace DiskSpace
             lock (gate)
                 try
                 {
-                    var l = File.Exists(F) ? File.ReadAllLines(F).ToList() : new List<string>();
+                    var l = File.Exists(ListFile) ? File.ReadAllLines(ListFile).ToList() : new List<string>();
                     // Every copy of the path is removed first, ignoring case, so setting keep
                     // twice still leaves one line and unsetting clears all of them.
                     l.RemoveAll(x => string.Equals(x, path, StringComparison.OrdinalIgnoreCase));
                     if (keep) l.Add(path);
                     Directory.CreateDirectory(App.DataDir);
-                    File.WriteAllLines(F, l);
+                    File.WriteAllLines(ListFile, l);
                 }
                 catch { }
         }
@@ -511,9 +511,9 @@ namespace DiskSpace
             {
                 // FileShare.ReadWrite lets a file that another program has open still be read, and
                 // the buffer is 1 MB.
-                using (var a = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20))
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 20))
                 using (var sha = System.Security.Cryptography.SHA1.Create())
-                    return BitConverter.ToString(sha.ComputeHash(a));
+                    return BitConverter.ToString(sha.ComputeHash(stream));
             }
             catch { return null; }
         }

@@ -103,7 +103,7 @@ namespace DiskSpace
         /// Deterministic hash in [0,1), so the grid grows in the same pattern every run.
         /// </summary>
         static double Rnd(int i, int k) { double v = Math.Sin(i * 127.1 + k * 311.7) * 43758.5453; return v - Math.Floor(v); }
-        static double Cl(double v) { return v < 0 ? 0 : (v > 1 ? 1 : v); }
+        static double Clamp(double v) { return v < 0 ? 0 : (v > 1 ? 1 : v); }
         /// <summary>
         /// Cubic ease-in-out: Ease(0)=0, Ease(.25)=.0625, Ease(.5)=.5, Ease(1)=1.
         /// </summary>
@@ -157,12 +157,12 @@ namespace DiskSpace
 
         // Tell the caller how far the roll has got (0..1), only when it has
         // changed noticeably.
-        void Band(double e)
+        void Band(double roll)
         {
             // lastBand starts at -1, so the first call always gets through. Exceptions from the
             // caller are swallowed so the animation keeps running.
-            if (band == null || Math.Abs(e - lastBand) < .0005) return;
-            lastBand = e; try { band(e); } catch { }
+            if (band == null || Math.Abs(roll - lastBand) < .0005) return;
+            lastBand = roll; try { band(roll); } catch { }
         }
 
         // Tell the caller, once, that the midpoint has been reached.
@@ -180,23 +180,23 @@ namespace DiskSpace
             {
                 // Speed 2 halves every phase. From skips into the timeline by that many seconds.
                 double t = (DateTime.Now - t0).TotalSeconds * Speed + From;
-                // These map to Draw's arguments. B is roll (0 shut, 1 beams at the edges), A is
-                // beam width, D is beam opacity, E is trail glow, G is grid growth, GA is grid
-                // alpha, AU is dot alpha and DOT is dot scale.
-                double A = 1, B = 0, D = 0, E = 0, G = 0, GA = 0, AU = 0, DOT = 1;
+                // These map to Draw's arguments. roll runs from 0 (shut) to 1 (beams at the edges),
+                // spread is beam width, beamP is beam opacity, glow is trail glow, grow is grid
+                // growth, ga is grid alpha, and dotAlpha and dotScale are the dot's alpha and scale.
+                double spread = 1, roll = 0, beamP = 0, glow = 0, grow = 0, ga = 0, dotAlpha = 0, dotScale = 1;
 
                 if (open)
                 {
                     // Open timeline in seconds: dot 0–.25, split .25–.5, grid .5–1.3, roll
                     // 1.3–2.35, settle 2.35–2.6, then finish.
-                    if (t < .25) { AU = Cl(t / .15); DOT = .4 + .6 * Cl(t / .20); A = 0; }   // dot fades in
-                    else if (t < .5) { double q = Ease(Cl((t - .25) / .25)); AU = 1 - q; A = q; D = q; } // split
-                    else if (t < 1.3) { D = 1; G = Cl((t - .5) / .8); GA = 1; }                      // glowing grid
-                    else if (t < 2.35) { D = 1; B = Ease(Cl((t - 1.3) / 1.05)); E = 1; G = 1; GA = 1 - B * .85; } // roll away
-                    else { B = 1; D = 1 - Cl((t - 2.35) / .25); E = D; G = 1; GA = .15 * D; }        // settle
+                    if (t < .25) { dotAlpha = Clamp(t / .15); dotScale = .4 + .6 * Clamp(t / .20); spread = 0; }   // dot fades in
+                    else if (t < .5) { double q = Ease(Clamp((t - .25) / .25)); dotAlpha = 1 - q; spread = q; beamP = q; } // split
+                    else if (t < 1.3) { beamP = 1; grow = Clamp((t - .5) / .8); ga = 1; }                      // glowing grid
+                    else if (t < 2.35) { beamP = 1; roll = Ease(Clamp((t - 1.3) / 1.05)); glow = 1; grow = 1; ga = 1 - roll * .85; } // roll away
+                    else { roll = 1; beamP = 1 - Clamp((t - 2.35) / .25); glow = beamP; grow = 1; ga = .15 * beamP; }        // settle
                     // Roll progress is reported from 1.3 s on, and the midpoint fires once when
                     // the roll starts.
-                    if (t >= 1.3) { Band(t >= 2.35 ? 1 : B); Mid(); }
+                    if (t >= 1.3) { Band(t >= 2.35 ? 1 : roll); Mid(); }
                     // Band(1) goes out before finishing, so the caller sees a fully open report
                     // even if the last frames were skipped.
                     if (t >= 2.6) { Band(1); Finish(); return; }
@@ -205,25 +205,25 @@ namespace DiskSpace
                 {
                     // Close timeline: beams fade in at full spread 0–.25, drain .25–1.1, collapse
                     // to the dot 1.1–1.35, flash 1.35–1.7.
-                    if (t < .25) { B = 1; D = Cl(t / .25); E = D; }                                  // beam back
-                    else if (t < 1.1) { B = 1 - Ease(Cl((t - .25) / .85)); D = 1; E = 1; }           // drain
-                    else if (t < 1.35) { double q = Ease(Cl((t - 1.1) / .25)); B = 0; D = 1; A = 1 - q; AU = q; } // close
+                    if (t < .25) { roll = 1; beamP = Clamp(t / .25); glow = beamP; }                                  // beam back
+                    else if (t < 1.1) { roll = 1 - Ease(Clamp((t - .25) / .85)); beamP = 1; glow = 1; }           // drain
+                    else if (t < 1.35) { double q = Ease(Clamp((t - 1.1) / .25)); roll = 0; beamP = 1; spread = 1 - q; dotAlpha = q; } // close
                     else
                     {
                         double q = (t - 1.35) / .35;
-                        B = 0;
-                        A = 0;
+                        roll = 0;
+                        spread = 0;
                         // The dot is full, dips to .2 at q .4–.55 (about 1.49–1.54 s), returns to
                         // full, then fades out over q .7–1.
-                        AU = q < .4 ? 1 : q < .55 ? .2 : q < .7 ? 1 : 1 - Cl((q - .7) / .3);
+                        dotAlpha = q < .4 ? 1 : q < .55 ? .2 : q < .7 ? 1 : 1 - Clamp((q - .7) / .3);
                         // The dot swells to 1.4 times its size at q=.5 and is back to 1 at q=1.
-                        DOT = 1 + .4 * Math.Sin(Math.PI * Cl(q));
+                        dotScale = 1 + .4 * Math.Sin(Math.PI * Clamp(q));
                     }
-                    if (t < 1.1) Band(B); else { Band(0); Mid(); }
+                    if (t < 1.1) Band(roll); else { Band(0); Mid(); }
                     if (t >= 1.7) { Finish(); return; }
                 }
 
-                Draw(B, A, D, E, G, GA, AU, DOT);
+                Draw(roll, spread, beamP, glow, grow, ga, dotAlpha, dotScale);
                 // Cover is cleared before the call so it can never run twice, even if it throws.
                 if (Cover != null) { Action a = Cover; Cover = null; a(); } // first frame is on screen
                 if (Dump != null)
@@ -278,27 +278,27 @@ namespace DiskSpace
             try { Close(); } catch { }
         }
 
-        void Draw(double e, double a, double beamP, double glow, double g, double ga, double aU, double scale)
+        void Draw(double roll, double spread, double beamP, double glow, double grow, double ga, double dotAlpha, double scale)
         {
-            using (Graphics G = Graphics.FromImage(canvas))
+            using (Graphics g = Graphics.FromImage(canvas))
             {
                 // Copy mode makes the clear write zero alpha. Blending transparency over the last
                 // frame would leave that frame in place.
-                G.CompositingMode = CompositingMode.SourceCopy;
-                G.Clear(Color.Transparent);
-                G.CompositingMode = CompositingMode.SourceOver;
+                g.CompositingMode = CompositingMode.SourceCopy;
+                g.Clear(Color.Transparent);
+                g.CompositingMode = CompositingMode.SourceOver;
                 // From here on, drawing uses report coordinates, and the glow falls into the
                 // padding.
-                G.TranslateTransform(PAD, PAD);
+                g.TranslateTransform(PAD, PAD);
                 float cy = H / 2f;
-                // Half the gap between the beams. When e=1 they sit on the top and bottom edges.
-                float r = (float)(H / 2.0 * e);
-                float half = (float)(W * a / 2.0);
+                // Half the gap between the beams. When roll=1 they sit on the top and bottom edges.
+                float r = (float)(H / 2.0 * roll);
+                float half = (float)(W * spread / 2.0);
 
-                if (Pic != null && e > .0005)
+                if (Pic != null && roll > .0005)
                 {
                     // The report itself, split and rolling apart on the same beat.
-                    float amt = (float)(H / 2.0 * Math.Min(1, e));
+                    float amt = (float)(H / 2.0 * Math.Min(1, roll));
                     // PicAt is converted from screen pixels to report-relative canvas coordinates.
                     float px = PicAt.X - (Left + PAD), py = PicAt.Y - (Top + PAD);
                     // The clip is built once and reused, so PicAt and the form's position must
@@ -317,30 +317,30 @@ namespace DiskSpace
                     }
                     // Save and restore keep the clip and interpolation settings out of the grid
                     // and beam drawing.
-                    GraphicsState gs = G.Save();
-                    G.SetClip(picClip);
-                    G.IntersectClip(new RectangleF(0, cy - amt, W, amt * 2));
+                    GraphicsState gs = g.Save();
+                    g.SetClip(picClip);
+                    g.IntersectClip(new RectangleF(0, cy - amt, W, amt * 2));
                     // Nearest neighbour with a half-pixel offset copies a 1:1 image without
                     // blurring it.
-                    G.InterpolationMode = InterpolationMode.NearestNeighbor;
-                    G.PixelOffsetMode = PixelOffsetMode.Half;
-                    G.DrawImage(Pic, new RectangleF(px, py, PicAt.Width, PicAt.Height));
-                    G.Restore(gs);
+                    g.InterpolationMode = InterpolationMode.NearestNeighbor;
+                    g.PixelOffsetMode = PixelOffsetMode.Half;
+                    g.DrawImage(Pic, new RectangleF(px, py, PicAt.Width, PicAt.Height));
+                    g.Restore(gs);
                 }
-                if (ga > .003 && g > 0) DrawGrid(G, g, ga, cy);
-                if (beamP > .003 && a > .003)
+                if (ga > .003 && grow > 0) DrawGrid(g, grow, ga, cy);
+                if (beamP > .003 && spread > .003)
                 {
-                    if (glow > .003 && r > 1) DrawTrails(G, (W - half * 2) / 2, half * 2, cy - r, cy + r, glow * beamP);
+                    if (glow > .003 && r > 1) DrawTrails(g, (W - half * 2) / 2, half * 2, cy - r, cy + r, glow * beamP);
                     float bx = (W - half * 2) / 2;
-                    Fade(G, beam, bx, cy - r - beam.Height / 2f, half * 2, beam.Height, beamP);
+                    Fade(g, beam, bx, cy - r - beam.Height / 2f, half * 2, beam.Height, beamP);
                     // The lower beam is added only once the beams have parted, so the single line
                     // at the split isn't drawn twice as bright.
-                    if (r > 0.5f) Fade(G, beam, bx, cy + r - beam.Height / 2f, half * 2, beam.Height, beamP);
+                    if (r > 0.5f) Fade(g, beam, bx, cy + r - beam.Height / 2f, half * 2, beam.Height, beamP);
                 }
-                if (aU > .003)
+                if (dotAlpha > .003)
                 {
                     float sw = (float)(dot.Width * scale);
-                    Fade(G, dot, W / 2f - sw / 2, cy - sw / 2, sw, sw, aU);
+                    Fade(g, dot, W / 2f - sw / 2, cy - sw / 2, sw, sw, dotAlpha);
                 }
             }
             IntPtr scrDC = GetDC(IntPtr.Zero);
@@ -401,7 +401,7 @@ namespace DiskSpace
         {
             double p = upward ? pUp[c] : pDn[c];
             double ww = upward ? wUp[c] : wDn[c];
-            double q = Cl((gp - p) / (1 - p));
+            double q = Clamp((gp - p) / (1 - p));
             return (float)(H / 2.0 * Ease(Math.Pow(q, ww)));
         }
         /// <summary>
@@ -548,13 +548,13 @@ namespace DiskSpace
                     }
                 }
                 // a pale blue disc with a white core
-                float MH = 10 * S, MV = 5 * S;
+                float outerRad = 10 * S, innerRad = 5 * S;
                 // The outer disc has radius 10*S at alpha 120. The inner white disc has radius
                 // 5*S.
                 using (SolidBrush outer = new SolidBrush(Color.FromArgb(120, 230, 252, 255)))
-                    g.FillEllipse(outer, rad - MH, rad - MH, MH * 2, MH * 2);
+                    g.FillEllipse(outer, rad - outerRad, rad - outerRad, outerRad * 2, outerRad * 2);
                 using (SolidBrush inner = new SolidBrush(Color.FromArgb(255, 255, 255, 255)))
-                    g.FillEllipse(inner, rad - MV, rad - MV, MV * 2, MV * 2);
+                    g.FillEllipse(inner, rad - innerRad, rad - innerRad, innerRad * 2, innerRad * 2);
             }
             return img;
         }
