@@ -94,10 +94,10 @@ namespace DiskSpace
                 // Level only ever rises across scans.
                 r.Level = Math.Max(r.Level, level);
                 // A fresh scan replaces beliefs made from an old one, but what the user has since deleted stays in the picture with its own record of when and that it is gone.
-                var now = new HashSet<string>(found.Select(x => Id(x.Kind, x.Path, x.Value)), StringComparer.OrdinalIgnoreCase);
+                var foundIds = new HashSet<string>(found.Select(x => Id(x.Kind, x.Path, x.Value)), StringComparer.OrdinalIgnoreCase);
                 // Keeps only items marked deleted that this scan did not find again; a deleted
                 // item found again is replaced by the fresh, undeleted copy added below.
-                r.Items = r.Items.Where(x => x.Deleted && !now.Contains(Id(x.Kind, x.Path, x.Value))).ToList();
+                r.Items = r.Items.Where(x => x.Deleted && !foundIds.Contains(Id(x.Kind, x.Path, x.Value))).ToList();
                 foreach (var f in found) r.Items.Add(new LeftItem { Kind = f.Kind, Path = f.Path, Value = f.Value ?? "", Place = f.Place, Why = f.Why, Sure = f.Sure });
                 // A record with nothing found and nothing deleted is not kept.
                 if (r.Items.Count == 0) all.Remove(r);
@@ -167,8 +167,8 @@ namespace DiskSpace
             {
                 foreach (var d in DeletedLog.All().Where(x => x[2] == "Uninstall leftovers" && x[3].Length > 3))
                 {
-                    string p = d[3].TrimEnd('\\'); bool dir = Directory.Exists(p);
-                    if (!dir && !File.Exists(p)) continue;
+                    string p = d[3].TrimEnd('\\'); bool isDir = Directory.Exists(p);
+                    if (!isDir && !File.Exists(p)) continue;
                     if (all.Any(q => q.Items.Any(i => i.Path.TrimEnd('\\').Equals(p, StringComparison.OrdinalIgnoreCase)))) continue;
                     // Drops one trailing helper word, e.g. "Foo-Updater" or "FooLogs" gives "Foo",
                     // so the folder files under the app it belongs to.
@@ -178,7 +178,7 @@ namespace DiskSpace
                     if (k.Length < 3 || Installed(nm, null, inst)) continue;
                     // The log date has no time of day, so one day of slack is allowed before a
                     // path counts as created after the deletion.
-                    try { DateTime when; if (DateTime.TryParse(d[0].Length >= 10 ? d[0].Substring(0, 10) : "", out when) && (dir ? Directory.GetCreationTime(p) : File.GetCreationTime(p)) > when.AddDays(1)) continue; } catch { } // created later, so not what we deleted
+                    try { DateTime when; if (DateTime.TryParse(d[0].Length >= 10 ? d[0].Substring(0, 10) : "", out when) && (isDir ? Directory.GetCreationTime(p) : File.GetCreationTime(p)) > when.AddDays(1)) continue; } catch { } // created later, so not what we deleted
                     string day = d[0].Length >= 10 ? d[0].Substring(0, 10) : DateTime.Now.ToString("yyyy-MM-dd");
                     var rec = all.FirstOrDefault(x => x.Key == k);
                     if (rec == null) { rec = new LeftRec { Key = k, Name = nm, Items = new List<LeftItem>(), Date = day, Level = 1 }; all.Add(rec); }
@@ -187,14 +187,14 @@ namespace DiskSpace
                     string pl = p.IndexOf(@"\AppData\", StringComparison.OrdinalIgnoreCase) >= 0 ? "AppData"
                               : p.IndexOf(@"\ProgramData\", StringComparison.OrdinalIgnoreCase) >= 0 ? "ProgramData"
                               : p.IndexOf(@"\Program Files", StringComparison.OrdinalIgnoreCase) >= 0 ? "Program Files" : "AppData";
-                    rec.Items.Add(new LeftItem { Kind = dir ? "dir" : "file", Path = p, Value = "", Place = pl, Why = "Safe to delete", Sure = 1, Deleted = true, DeletedOn = day });
+                    rec.Items.Add(new LeftItem { Kind = isDir ? "dir" : "file", Path = p, Value = "", Place = pl, Why = "Safe to delete", Sure = 1, Deleted = true, DeletedOn = day });
                     dirty = true;
                 }
             }
             catch (Exception e) { App.Log("leftovers (old): " + e.Message); }
             foreach (var r in all.ToList())
             {
-                int now = 0, gone = 0;
+                int left = 0, back = 0;
                 long sz = 0;
                 foreach (var i in r.Items)
                 {
@@ -212,9 +212,9 @@ namespace DiskSpace
                         { try { resurface = (i.Kind == "dir" ? Directory.GetCreationTime(i.Path) : File.GetCreationTime(i.Path)) > when.AddDays(1); } catch { } }
                     }
                     if (resurface) continue;
-                    // "gone" counts deleted items still present, sent out as "back"; "now" counts
-                    // items never deleted.
-                    if (i.Deleted) gone++; else now++;
+                    // "back" counts deleted items still present; "left" counts items never
+                    // deleted.
+                    if (i.Deleted) back++; else left++;
                     try
                     {
                         if (i.Kind == "dir") sz += Apps.FolderSize(i.Path, 60000);
@@ -225,13 +225,13 @@ namespace DiskSpace
                 // Nothing of it still exists and the record is older than 60 days: forget it.
                 DateTime rd;
                 // A record whose date does not parse is never expired here.
-                if (now + gone == 0 && DateTime.TryParse(r.Date, out rd) && (DateTime.Now - rd).TotalDays > 60)
+                if (left + back == 0 && DateTime.TryParse(r.Date, out rd) && (DateTime.Now - rd).TotalDays > 60)
                 {
                     all.Remove(r); dirty = true; continue;
                 }
                 // Records with nothing present are hidden but kept until they expire.
-                if (now + gone > 0)
-                    outp.Add(new { key = r.Key, name = r.Name, publisher = r.Publisher ?? "", icon = r.Icon ?? "", date = r.Date ?? "", left = now, back = gone, size = sz, level = r.Level });
+                if (left + back > 0)
+                    outp.Add(new { key = r.Key, name = r.Name, publisher = r.Publisher ?? "", icon = r.Icon ?? "", date = r.Date ?? "", left = left, back = back, size = sz, level = r.Level });
             }
             if (dirty) Save(all);
             return outp;
@@ -270,7 +270,7 @@ namespace DiskSpace
                 // message on.
                 return code == 0 ? o : (e.Length > 0 ? e : o);
             }
-            finally { if (p != null) ((IDisposable)p).Dispose(); }   // always collect the process, or every listing leaks a powershell handle
+            finally { if (p != null) p.Dispose(); }   // always collect the process, or every listing leaks a powershell handle
         }
         public static List<Pkg> List()
         {
@@ -317,19 +317,19 @@ namespace DiskSpace
                 // and no icon.
                 var doc = new XmlDocument(); doc.Load(Path.Combine(p.Location, "AppxManifest.xml"));
                 var ns = new XmlNamespaceManager(doc.NameTable); ns.AddNamespace("m", doc.DocumentElement.NamespaceURI);
-                Func<string, string> g = q => { var n = doc.SelectSingleNode(q, ns); return n != null ? n.InnerText.Trim() : null; };
-                string dn = g("/m:Package/m:Properties/m:DisplayName");
-                string pub = g("/m:Package/m:Properties/m:PublisherDisplayName");
-                string logo = g("/m:Package/m:Properties/m:Logo");
+                Func<string, string> textAt = q => { var n = doc.SelectSingleNode(q, ns); return n != null ? n.InnerText.Trim() : null; };
+                string dn = textAt("/m:Package/m:Properties/m:DisplayName");
+                string pub = textAt("/m:Package/m:Properties/m:PublisherDisplayName");
+                string logo = textAt("/m:Package/m:Properties/m:Logo");
                 // Values starting with "ms-resource:" are resource references, not readable text,
                 // so they are skipped.
                 if (dn != null && !dn.StartsWith("ms-resource:")) p.Display = dn;
                 if (pub != null && !pub.StartsWith("ms-resource:")) p.Publisher = pub;
                 if (logo != null)
                 {
-                    string logo2 = Path.Combine(p.Location, logo);
-                    string dir = Path.GetDirectoryName(logo2), baseN = Path.GetFileNameWithoutExtension(logo2);
-                    string path = File.Exists(logo2) ? logo2 : null;
+                    string logoFile = Path.Combine(p.Location, logo);
+                    string dir = Path.GetDirectoryName(logoFile), baseN = Path.GetFileNameWithoutExtension(logoFile);
+                    string path = File.Exists(logoFile) ? logoFile : null;
                     // The manifest path often names a file that exists only in scaled variants,
                     // e.g. "Logo.scale-100.png"; scale-100 is preferred, then scale-200, then any
                     // match.

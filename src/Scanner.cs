@@ -62,7 +62,7 @@ namespace DiskSpace
         }
 
         // Walk everything under `start` into `s`.
-        internal static void Walk(ScanData s, Node start, string startDir, bool ext)
+        internal static void Walk(ScanData s, Node start, string startDir, bool withExt)
         {
             var now = DateTime.Now;
             var yearAgo = now.AddYears(-1);
@@ -124,7 +124,7 @@ namespace DiskSpace
                         try { w = DateTime.FromFileTime(((long)fd.WrittenHi << 32) | fd.WrittenLo); }
                         catch { w = now; }
                         AddFile(s, node, dir, name, size, w, inWin, inDownloads,
-                                nowMonth, yearAgo, halfYear, ext);
+                                nowMonth, yearAgo, halfYear, withExt);
                     } while (FindNextFileW(h, out fd) && !s.Cancel);
                 }
                 finally { FindClose(h); }
@@ -142,7 +142,7 @@ namespace DiskSpace
             s.Bytes += size;   s.Files++;    s.Cat[cat] += size; s.CatCount[cat]++;
             // Created on first use, so folders with no files carry no array. OwnOut checks for
             // null.
-            if (node.OwnCatN == null) node.OwnCatN = new int[8];
+            if (node.OwnCatN == null) node.OwnCatN = new int[Cats.N];
             node.OwnCatN[cat]++;
 
             int dot = n.LastIndexOf('.');
@@ -206,7 +206,7 @@ namespace DiskSpace
                 var n = all[i];
                 if (n.Parent == null) continue;
                 n.Parent.Size += n.Size; n.Parent.Files += n.Files; n.Parent.Folders += n.Folders + 1;
-                for (int c = 0; c < 8; c++) n.Parent.Cat[c] += n.Cat[c];
+                for (int c = 0; c < Cats.N; c++) n.Parent.Cat[c] += n.Cat[c];
             }
             // Largest first, so Kids[0] is the biggest subfolder, which Notable relies on.
             foreach (var n in all) n.Kids.Sort((a, b) => b.Size.CompareTo(a.Size));
@@ -221,7 +221,7 @@ namespace DiskSpace
         {
             // Removes only per-folder counts. Sizes, file counts and categories are taken out
             // separately by Sub or Refresh.
-            if (n.OwnCatN != null) for (int c = 0; c < 8; c++) s.CatCount[c] -= n.OwnCatN[c];
+            if (n.OwnCatN != null) for (int c = 0; c < Cats.N; c++) s.CatCount[c] -= n.OwnCatN[c];
             if (n.OwnMonth != null) for (int m = 0; m < 12; m++) s.Month[m] -= n.OwnMonth[m];
             s.BigCount -= n.Big;
             s.OldBig -= n.OwnOldBig;
@@ -246,10 +246,10 @@ namespace DiskSpace
             for (var a = top.Parent; a != null; a = a.Parent)
             {
                 a.Size -= top.Size; a.Files -= top.Files; a.Folders -= top.Folders + 1;
-                for (int c = 0; c < 8; c++) a.Cat[c] -= top.Cat[c];
+                for (int c = 0; c < Cats.N; c++) a.Cat[c] -= top.Cat[c];
             }
             s.Bytes -= top.Size; s.Files -= top.Files; s.Folders -= top.Folders + 1;
-            for (int c = 0; c < 8; c++) s.Cat[c] -= top.Cat[c];
+            for (int c = 0; c < Cats.N; c++) s.Cat[c] -= top.Cat[c];
             // Per-folder counts are never folded upward, so every node in the subtree has to give
             // back its own.
             var st = new Stack<Node>(); st.Push(top);
@@ -278,17 +278,17 @@ namespace DiskSpace
                 string par = up.Length > 3 ? Path.GetDirectoryName(up) : null;
                 return par != null && par.Length >= 2 && Refresh(s, par);
             }
-            string fd = n.FullPath();
-            if (!fd.EndsWith("\\")) fd += "\\";
+            string folder = n.FullPath();
+            if (!folder.EndsWith("\\")) folder += "\\";
             var ones = new List<OneFile>();
             var dirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             FIND fi;
-            IntPtr h = FindFirstFileExW(@"\\?\" + fd + "*", 1, out fi, 0, IntPtr.Zero, 2);
+            IntPtr h = FindFirstFileExW(@"\\?\" + folder + "*", 1, out fi, 0, IntPtr.Zero, 2);
             if (h == new IntPtr(-1))
             {
                 // If the folder itself is gone, it is unhooked with its whole subtree. The root,
                 // or a folder that exists but cannot be read, falls back to a full scan.
-                if (n.Parent != null && !Directory.Exists(fd)) { Sub(s, n); n.Parent.Kids.Remove(n); Resort(n.Parent); return true; }
+                if (n.Parent != null && !Directory.Exists(folder)) { Sub(s, n); n.Parent.Kids.Remove(n); Resort(n.Parent); return true; }
                 return false;
             }
             try
@@ -310,18 +310,18 @@ namespace DiskSpace
             // kids of 7 GB leaves 3 GB of its own.
             long osz = n.Size; int ofi = n.Files;
             var oc = (long[])n.Cat.Clone();
-            foreach (var k in n.Kids) { osz -= k.Size; ofi -= k.Files; for (int c = 0; c < 8; c++) oc[c] -= k.Cat[c]; }
+            foreach (var k in n.Kids) { osz -= k.Size; ofi -= k.Files; for (int c = 0; c < Cats.N; c++) oc[c] -= k.Cat[c]; }
             for (var a = n; a != null; a = a.Parent)
             {
                 a.Size -= osz; a.Files -= ofi;
-                for (int c = 0; c < 8; c++) a.Cat[c] -= oc[c];
+                for (int c = 0; c < Cats.N; c++) a.Cat[c] -= oc[c];
             }
             s.Bytes -= osz; s.Files -= ofi;
-            for (int c = 0; c < 8; c++) s.Cat[c] -= oc[c];
+            for (int c = 0; c < Cats.N; c++) s.Cat[c] -= oc[c];
             OwnOut(s, n);
             // Cleared so AddFile below rebuilds them from the fresh listing alone.
             n.OwnCatN = null; n.OwnMonth = null; n.Big = 0; n.OwnOldBig = 0;
-            string me = fd.TrimEnd('\\');
+            string me = folder.TrimEnd('\\');
             // Only entries directly in this folder are dropped. Entries in unchanged subfolders
             // stay.
             DropLists(s, f => string.Equals(Path.GetDirectoryName(f).TrimEnd('\\'), me, StringComparison.OrdinalIgnoreCase));
@@ -330,17 +330,17 @@ namespace DiskSpace
             string winDir = Path.Combine(s.Top.Name, "Windows\\").ToLowerInvariant();
             string downloads = Path.Combine(Environment.GetFolderPath(
                                 Environment.SpecialFolder.UserProfile), "Downloads\\").ToLowerInvariant();
-            bool inWin = fd.ToLowerInvariant().StartsWith(winDir);
-            bool inDownloads = fd.ToLowerInvariant().StartsWith(downloads);
+            bool inWin = folder.ToLowerInvariant().StartsWith(winDir);
+            bool inDownloads = folder.ToLowerInvariant().StartsWith(downloads);
             // Snapshot taken after the old share is gone. AddFile grows n itself, and only the
             // difference is passed on to the ancestors below.
             long nsz = n.Size; int nfi = n.Files;
             var noc = (long[])n.Cat.Clone();
-            foreach (var f in ones) AddFile(s, n, fd, f.Name, f.Size, f.W, inWin, inDownloads, nowMonth, now.AddYears(-1), now.AddMonths(-6), false);
+            foreach (var f in ones) AddFile(s, n, folder, f.Name, f.Size, f.W, inWin, inDownloads, nowMonth, now.AddYears(-1), now.AddMonths(-6), false);
             for (var a = n.Parent; a != null; a = a.Parent)
             {
                 a.Size += n.Size - nsz; a.Files += n.Files - nfi;
-                for (int c = 0; c < 8; c++) a.Cat[c] += n.Cat[c] - noc[c];
+                for (int c = 0; c < Cats.N; c++) a.Cat[c] += n.Cat[c] - noc[c];
             }
             // Subfolders no longer on disk leave with their whole subtree.
             foreach (var k in n.Kids.Where(k => !dirs.Contains(k.Name)).ToList()) { Sub(s, k); n.Kids.Remove(k); }
@@ -352,7 +352,7 @@ namespace DiskSpace
                 // Walk fills only per-folder counts, so the new subtree is folded below the same
                 // way as in AddUp. The fold stops at index 1 so kid is not yet added to n; the
                 // loop after adds kid once to n and every ancestor.
-                Walk(s, kid, fd + x, false);
+                Walk(s, kid, folder + x, false);
                 var all = new List<Node>();
                 var st = new Stack<Node>(); st.Push(kid);
                 while (st.Count > 0) { var q = st.Pop(); all.Add(q); foreach (var k in q.Kids) st.Push(k); }
@@ -360,13 +360,13 @@ namespace DiskSpace
                 {
                     var q = all[i];
                     q.Parent.Size += q.Size; q.Parent.Files += q.Files; q.Parent.Folders += q.Folders + 1;
-                    for (int c = 0; c < 8; c++) q.Parent.Cat[c] += q.Cat[c];
+                    for (int c = 0; c < Cats.N; c++) q.Parent.Cat[c] += q.Cat[c];
                 }
                 foreach (var q in all) q.Kids.Sort((a, b) => b.Size.CompareTo(a.Size));
                 for (var a = n; a != null; a = a.Parent)
                 {
                     a.Size += kid.Size; a.Files += kid.Files; a.Folders += kid.Folders + 1;
-                    for (int c = 0; c < 8; c++) a.Cat[c] += kid.Cat[c];
+                    for (int c = 0; c < Cats.N; c++) a.Cat[c] += kid.Cat[c];
                 }
             }
             // Sizes changed along the whole path, so every level from here up is re-sorted.
@@ -443,7 +443,7 @@ namespace DiskSpace
         {
             int best = 7; long bv = -1;
             // The strict comparison keeps the lowest index on a tie.
-            for (int i = 0; i < 8; i++) if (n.Cat[i] > bv) { bv = n.Cat[i]; best = i; }
+            for (int i = 0; i < Cats.N; i++) if (n.Cat[i] > bv) { bv = n.Cat[i]; best = i; }
             return best;
         }
 

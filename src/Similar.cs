@@ -87,11 +87,11 @@ namespace DiskSpace
 
                     // Gray8 is one byte per pixel, so a row is dw bytes and dw serves as the
                     // stride below.
-                    FormatConvertedBitmap g = new FormatConvertedBitmap(src, PixelFormats.Gray8, null, 0);
-                    g.Freeze();
-                    int dw = g.PixelWidth, dh = g.PixelHeight;
+                    FormatConvertedBitmap gray = new FormatConvertedBitmap(src, PixelFormats.Gray8, null, 0);
+                    gray.Freeze();
+                    int dw = gray.PixelWidth, dh = gray.PixelHeight;
                     byte[] px = new byte[dw * dh];
-                    g.CopyPixels(px, dw, 0);
+                    gray.CopyPixels(px, dw, 0);
 
                     // 32x32 luma thumbnail by box averaging: stable when the
                     // picture is resampled, unlike a plain point sample.
@@ -283,12 +283,12 @@ namespace DiskSpace
             // The first picture of a group is the one the rest are measured against, so the
             // largest comes first. The long cast keeps W*H from overflowing int for very large
             // frames.
-            List<Pic> q = pics.OrderByDescending(p => (long)p.W * p.H)
+            List<Pic> ordered = pics.OrderByDescending(p => (long)p.W * p.H)
                 .ThenByDescending(p => p.Size).ThenBy(p => p.Made).ToList();
-            int n = q.Count;
+            int n = ordered.Count;
             // Indices sorted by proportions, so only near ones are compared.
-            int[] byAspect = Enumerable.Range(0, n).OrderBy(i => q[i].Aspect).ToArray();
-            double[] aspects = byAspect.Select(i => q[i].Aspect).ToArray();
+            int[] byAspect = Enumerable.Range(0, n).OrderBy(i => ordered[i].Aspect).ToArray();
+            double[] aspects = byAspect.Select(i => ordered[i].Aspect).ToArray();
             bool[] used = new bool[n];
             List<List<Pic>> groups = new List<List<Pic>>();
             for (int i = 0; i < n; i++)
@@ -296,7 +296,7 @@ namespace DiskSpace
                 if (used[i]) continue;
                 // Cancellation is polled once every 256 pictures.
                 if ((i & 255) == 0 && cancel()) break;
-                Pic a = q[i];
+                Pic a = ordered[i];
                 // An Aspect of 1.5 with tol 0.03 searches 1.455 to 1.545.
                 double lo = a.Aspect * (1 - tol), hi = a.Aspect * (1 + tol);
                 // Among equal aspects, BinarySearch may land on any of them, and ~start is the
@@ -312,7 +312,7 @@ namespace DiskSpace
                     // Earlier pictures have already gathered theirs, and j == i is the picture
                     // itself.
                     if (j <= i || used[j]) continue;
-                    Pic b = q[j];
+                    Pic b = ordered[j];
                     // Each picture is compared with the group's first only, never with the others
                     // in the group.
                     if (Bits(a.P ^ b.P) <= maxP && Bits(a.D ^ b.D) <= maxD)
