@@ -18,7 +18,7 @@ namespace DiskSpace
         private static string Local { get { return FakeRoot == null ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) : Path.Combine(FakeRoot, "Local"); } }
         private static string Roam  { get { return FakeRoot == null ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)      : Path.Combine(FakeRoot, "Roaming"); } }
 
-        public class B
+        public class Browser
         {
             public string Key;
             public string Name;
@@ -36,9 +36,9 @@ namespace DiskSpace
         }
 
         /// <summary>Installed browsers, found by their user-data folders.</summary>
-        public static List<B> Found()
+        public static List<Browser> Found()
         {
-            var list = new List<B>();
+            var list = new List<Browser>();
             var chromium = new[] {
                 new[] { "chrome",  "Chrome",  @"Google\Chrome\User Data",            "chrome"  },
                 new[] { "edge",    "Edge",    @"Microsoft\Edge\User Data",           "msedge"  },
@@ -51,21 +51,21 @@ namespace DiskSpace
                 if (!Directory.Exists(root)) continue;
                 // Proc holds the process name without ".exe", which is the form GetProcessesByName
                 // matches.
-                list.Add(new B { Key = c[0], Name = c[1], Root = root, Exe = c[3] + ".exe", Proc = new[] { c[3] } });
+                list.Add(new Browser { Key = c[0], Name = c[1], Root = root, Exe = c[3] + ".exe", Proc = new[] { c[3] } });
             }
             // Opera sits under AppData\Roaming and keeps its cache directly in the version folder
             {
                 var root = Path.Combine(Roam, @"Opera Software\Opera Stable");
-                if (Directory.Exists(root)) list.Add(new B { Key = "opera", Name = "Opera", Root = root, Flat = true, Exe = "opera.exe", Proc = new[] { "opera" } });
+                if (Directory.Exists(root)) list.Add(new Browser { Key = "opera", Name = "Opera", Root = root, Flat = true, Exe = "opera.exe", Proc = new[] { "opera" } });
             }
             {
                 var root = Path.Combine(Roam, @"Mozilla\Firefox\Profiles");
-                if (Directory.Exists(root)) list.Add(new B { Key = "firefox", Name = "Firefox", Root = root, Firefox = true, Exe = "firefox.exe", Proc = new[] { "firefox" } });
+                if (Directory.Exists(root)) list.Add(new Browser { Key = "firefox", Name = "Firefox", Root = root, Firefox = true, Exe = "firefox.exe", Proc = new[] { "firefox" } });
             }
             return list;
         }
 
-        private static List<string> Profiles(B b)
+        private static List<string> Profiles(Browser b)
         {
             var r = new List<string>();
             if (b.Flat) { r.Add(b.Root); return r; }
@@ -85,7 +85,7 @@ namespace DiskSpace
         }
 
         // Everything on disk the browser wrote: cache, history, logins, form fill, sessions.
-        public static List<string> Items(B b, bool full, bool autofill, bool pw)
+        public static List<string> Items(Browser b, bool full, bool autofill, bool pw)
         {
             var it = new List<string>();
             // Only paths that exist are listed, so Size and Clean never see missing entries.
@@ -95,11 +95,11 @@ namespace DiskSpace
             {
                 // Firefox keeps its cache under Local but profile data under Roaming, both in a
                 // folder of the same name. The profile folder name maps one to the other.
-                var fl = Path.Combine(Local, @"Mozilla\Firefox\Profiles");
+                var localProfiles = Path.Combine(Local, @"Mozilla\Firefox\Profiles");
                 foreach (var prof in Profiles(b))
                 {
                     var n = Path.GetFileName(prof);
-                    add(Path.Combine(fl, n, "cache2"));
+                    add(Path.Combine(localProfiles, n, "cache2"));
                     // When full is false, only caches are listed. The autofill and pw flags take
                     // effect only when full is true.
                     if (!full) continue;
@@ -132,7 +132,7 @@ namespace DiskSpace
             // path is dropped, so no file is counted or deleted twice. For example, "Service
             // Worker" absorbs "Service Worker\CacheStorage".
             it = it.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            var outr = new List<string>();
+            var kept = new List<string>();
             foreach (var p in it) {
                 bool inside = false;
                 foreach (var a in it) {
@@ -140,9 +140,9 @@ namespace DiskSpace
                     // "History-journal".
                     if (a.Length < p.Length && p.StartsWith(a + @"\", StringComparison.OrdinalIgnoreCase)) { inside = true; break; }
                 }
-                if (!inside) outr.Add(p);
+                if (!inside) kept.Add(p);
             }
-            return outr;
+            return kept;
         }
 
         public static long Size(List<string> items)
@@ -185,7 +185,7 @@ namespace DiskSpace
         }
 
         /// <summary>Is this browser running for real.</summary>
-        public static bool Running(B b)
+        public static bool Running(Browser b)
         {
             // under test a simulated browser writes <key>.running in the sandbox instead of starting a process
             if (FakeRoot != null) return File.Exists(Path.Combine(FakeRoot, b.Key + ".running"));
@@ -202,7 +202,7 @@ namespace DiskSpace
         }
 
         /// <summary>Asks it to close, waits, then makes sure. Returns true once it is really gone.</summary>
-        public static bool Close(B b)
+        public static bool Close(Browser b)
         {
             // In test mode, closing always succeeds and just removes the marker file.
             if (FakeRoot != null)
@@ -211,23 +211,23 @@ namespace DiskSpace
                 return true;
             }
             foreach (var p in b.Proc)
-                foreach (var ps in System.Diagnostics.Process.GetProcessesByName(p))
+                foreach (var proc in System.Diagnostics.Process.GetProcessesByName(p))
                 {
                     // Only processes with a main window are asked to close, which gives the
                     // browser a chance to shut down in order. Windowless helper processes are left
                     // for the kill step.
-                    try { if (ps.MainWindowHandle != IntPtr.Zero) ps.CloseMainWindow(); } catch { }
-                    ps.Dispose();
+                    try { if (proc.MainWindowHandle != IntPtr.Zero) proc.CloseMainWindow(); } catch { }
+                    proc.Dispose();
                 }
             // Waits up to 40 × 200 ms = 8 s for a voluntary exit.
             for (int i = 0; i < 40 && Running(b); i++) System.Threading.Thread.Sleep(200);
             foreach (var p in b.Proc)
-                foreach (var ps in System.Diagnostics.Process.GetProcessesByName(p))
+                foreach (var proc in System.Diagnostics.Process.GetProcessesByName(p))
                 {
                     // Whatever is still running is killed, with up to 3 s of waiting per process.
                     // A process that already exited just throws here and is ignored.
-                    try { ps.Kill(); ps.WaitForExit(3000); } catch { }
-                    ps.Dispose();
+                    try { proc.Kill(); proc.WaitForExit(3000); } catch { }
+                    proc.Dispose();
                 }
             // Gives killed processes a moment to leave the process list before the final check.
             System.Threading.Thread.Sleep(400);
@@ -235,7 +235,7 @@ namespace DiskSpace
         }
 
         /// <summary>The browser's own icon, taken from its App Paths registration.</summary>
-        public static string Icon(B b)
+        public static string Icon(Browser b)
         {
             if (FakeRoot != null) return null;
             // The per-user registration is checked before the machine-wide one.

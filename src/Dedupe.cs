@@ -175,22 +175,22 @@ namespace DiskSpace {
         // Sharing read, write and delete lets a file that another program holds open still be
         // read.
         using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16)) {
-          using (SHA1 x = SHA1.Create()) {
+          using (SHA1 sha = SHA1.Create()) {
             BHFI info;
             // id stays null when Windows gives no answer, and StillSame then relies on the print
             // alone.
             if (GetFileInformationByHandle(f.SafeFileHandle, out info))
               id = info.Vol.ToString("x") + ":" + info.IdxHi.ToString("x") + ":" + info.IdxLo.ToString("x");
             var b = new byte[1 << 16];
-            int n = Fill(f, b); x.TransformBlock(b, 0, n, null, 0);
+            int n = Fill(f, b); sha.TransformBlock(b, 0, n, null, 0);
             // Files over 128 KB hash their first and last 64 KB, so a 200 KB file hashes bytes
             // 0-64K and 136K-200K. Up to 128 KB the second read takes whatever follows the first
             // block, so the whole file is hashed. That includes every file between the 100 KB
             // floor and 128 KB.
-            if (size > 2 * b.Length) { f.Seek(-b.Length, SeekOrigin.End); n = Fill(f, b); x.TransformBlock(b, 0, n, null, 0); }
-            else { n = Fill(f, b); x.TransformBlock(b, 0, n, null, 0); }
-            x.TransformFinalBlock(new byte[0], 0, 0);
-            return BitConverter.ToString(x.Hash);
+            if (size > 2 * b.Length) { f.Seek(-b.Length, SeekOrigin.End); n = Fill(f, b); sha.TransformBlock(b, 0, n, null, 0); }
+            else { n = Fill(f, b); sha.TransformBlock(b, 0, n, null, 0); }
+            sha.TransformFinalBlock(new byte[0], 0, 0);
+            return BitConverter.ToString(sha.Hash);
           }
         }
       } catch { return null; }
@@ -203,11 +203,11 @@ namespace DiskSpace {
     public static string Full(string path, Action<long> read, Func<bool> cancel) {
       try {
         using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 20)) {
-          using (SHA1 x = SHA1.Create()) {
+          using (SHA1 sha = SHA1.Create()) {
             var b = new byte[1 << 20]; int n;
-            while ((n = f.Read(b, 0, b.Length)) > 0) { if (cancel()) return null; x.TransformBlock(b, 0, n, null, 0); read(n); }
-            x.TransformFinalBlock(new byte[0], 0, 0);
-            return BitConverter.ToString(x.Hash);
+            while ((n = f.Read(b, 0, b.Length)) > 0) { if (cancel()) return null; sha.TransformBlock(b, 0, n, null, 0); read(n); }
+            sha.TransformFinalBlock(new byte[0], 0, 0);
+            return BitConverter.ToString(sha.Hash);
           }
         }
       } catch { return null; }
@@ -289,7 +289,7 @@ namespace DiskSpace {
     public static void Check(Action<string> done) {   // the newer version, null when current, or "failed" - never throws
       if (Fake != null) { ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep(600); done(Fake); }); return; }
       ThreadPool.QueueUserWorkItem(delegate {
-        string a = "failed";
+        string answer = "failed";
         try {
           // |= adds TLS 1.2 to the protocols already on, since .NET 4.5 does not offer it by
           // default.
@@ -303,14 +303,14 @@ namespace DiskSpace {
             string v = null, line;
             while ((line = r.ReadLine()) != null)
               if (line.Trim().StartsWith("version=")) v = line.Trim().Substring(8).Trim();
-            Version n;
+            Version parsed;
             // "1.0.1" comes back as it is, "1.0.0" gives null, and a missing or unparseable value
             // gives "failed".
-            a = v != null && Version.TryParse(v, out n) ? (n > new Version(App.Version) ? v : null) : "failed";
+            answer = v != null && Version.TryParse(v, out parsed) ? (parsed > new Version(App.Version) ? v : null) : "failed";
           }
-        } catch { a = "failed"; }
+        } catch { answer = "failed"; }
         // Every failure is caught above, so done is called exactly once.
-        done(a);   // null when current
+        done(answer);   // null when current
       });
     }
 

@@ -84,7 +84,7 @@ namespace DiskSpace {
         try {
           while (!p.WaitForExit(250)) if (stop != null && stop()) return -3;
           return p.ExitCode;
-        } finally { if (p != null) (p as IDisposable).Dispose(); }
+        } finally { if (p != null) p.Dispose(); }
       } catch (System.ComponentModel.Win32Exception ex) {
         // 1223 is ERROR_CANCELLED, the code reported when the elevation prompt is refused.
         return ex.NativeErrorCode == 1223 ? -2 : -1;
