@@ -358,10 +358,10 @@ namespace DiskSpace
                     if (level >= 2 && pubOwn) using (RegistryKey k = Open(sw + "\\" + sub, false)) if (AddKey(l, sw + "\\" + sub, "Registry", 3, k)) continue;
                     string[] subs2;
                     using (RegistryKey k = Open(sw + "\\" + sub, false)) { if (k == null) continue; try { subs2 = k.GetSubKeyNames(); } catch { continue; } }
-                    foreach (string s2 in subs2)
+                    foreach (string sub2 in subs2)
                     {
-                        int ss = sure(s2);
-                        if (ss > 0) using (RegistryKey k = Open(sw + "\\" + sub + "\\" + s2, false)) AddKey(l, sw + "\\" + sub + "\\" + s2, "Registry", ss, k);
+                        int ss = sure(sub2);
+                        if (ss > 0) using (RegistryKey k = Open(sw + "\\" + sub + "\\" + sub2, false)) AddKey(l, sw + "\\" + sub + "\\" + sub2, "Registry", ss, k);
                     }
                 }
             }

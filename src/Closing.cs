@@ -49,7 +49,7 @@ namespace DiskSpace
 
         private static double Cl(double v) { return v < 0 ? 0 : v > 1 ? 1 : v; }
         private static double Seg(double t, double a, double b) { return Cl((t - a) / (b - a)); }
-        private static double Sm(double k) { return k * k * (3 - 2 * k); }
+        private static double Smooth(double k) { return k * k * (3 - 2 * k); }
         private static double Ease(double k) { return k < 0.5 ? 4 * k * k * k : 1 - Math.Pow(-2 * k + 2, 3) / 2; }
 
         public void Run()
@@ -78,11 +78,11 @@ namespace DiskSpace
                 double v = sw.Elapsed.TotalSeconds / Fast;
                 int my = win.Y + win.Height / 2;
                 // dec stays 1 until C0, then eases to 0 by C1, and off is each line's distance
-                // from the middle row. mg is the remaining line's width fraction and runs from 1
-                // to 0 between 2.9 and J1.
+                // from the middle row. remain is the remaining line's width fraction and runs from
+                // 1 to 0 between 2.9 and J1.
                 double dec = 1 - Ease(Seg(v, C0, C1));
                 double off = win.Height / 2.0 * dec;
-                double mg = 1 - Ease(Seg(v, 2.9, J1));
+                double remain = 1 - Ease(Seg(v, 2.9, J1));
 
                 // band is called only when the fraction has moved by more than 0.0005. Once dec
                 // reaches 0.002 the window is hidden and band is not called again.
@@ -97,7 +97,7 @@ namespace DiskSpace
                     }
 
                 // Alpha rises from 0 to 255 between LIT0 and LIT1.
-                int a = (int)Math.Round(255.0 * Sm(Seg(v, LIT0, LIT1)));
+                int a = (int)Math.Round(255.0 * Smooth(Seg(v, LIT0, LIT1)));
                 if (v < C1)
                 {
                     int yu = (int)Math.Round(my - off) - half, yd = (int)Math.Round(my + off) - half;
@@ -130,9 +130,9 @@ namespace DiskSpace
                         down.Gone();
                         down = null;
                     }
-                    double w = win.Width * mg;
+                    double w = win.Width * remain;
                     if (up != null)
-                        if (mg <= 0.004)
+                        if (remain <= 0.004)
                         {
                             up.Gone();
                             up = null;
@@ -146,16 +146,17 @@ namespace DiskSpace
 
                 if (v >= 3.0)
                 {
-                    // aim fades the dot in from 3.0 to J1 and out from 3.38 to END. kk swells the
-                    // dot to 1.35 times at 3.15 and shrinks it to 0.30 times as core rises. core
-                    // squared sinks the dot up to 62 px below the middle on a 1060 px wide window.
-                    double core = Sm(Seg(v, 3.18, END));
-                    double aim = Sm(Seg(v, 3.00, J1)) * (1 - Sm(Seg(v, 3.38, END)));
-                    double kk = (1 + 0.35 * Math.Sin(Math.PI * Seg(v, 3.00, 3.30))) * (1 - 0.70 * core);
-                    Glow.Dot(dot, dw, kk, S);
+                    // dotAlpha fades the dot in from 3.0 to J1 and out from 3.38 to END. dotScale
+                    // swells the dot to 1.35 times at 3.15 and shrinks it to 0.30 times as core
+                    // rises. core squared sinks the dot up to 62 px below the middle on a 1060 px
+                    // wide window.
+                    double core = Smooth(Seg(v, 3.18, END));
+                    double dotAlpha = Smooth(Seg(v, 3.00, J1)) * (1 - Smooth(Seg(v, 3.38, END)));
+                    double dotScale = (1 + 0.35 * Math.Sin(Math.PI * Seg(v, 3.00, 3.30))) * (1 - 0.70 * core);
+                    Glow.Dot(dot, dw, dotScale, S);
                     dot.Present(win.X + win.Width / 2 - dw,
                         (int)Math.Round(my + 62.0 * win.Width / 1060.0 * core * core) - dw,
-                        (int)Math.Round(255.0 * aim));
+                        (int)Math.Round(255.0 * dotAlpha));
                 }
 
                 if (v >= END)

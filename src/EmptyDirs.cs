@@ -90,10 +90,10 @@ namespace DiskSpace
                 // under one.
                 foreach (FileSystemInfo e in ents)
                 {
-                    string nm0 = e.Name.ToLowerInvariant();
+                    string nm = e.Name.ToLowerInvariant();
                     // Returning false also makes every parent count as full, which keeps the trees
                     // above a project out of the list.
-                    if (Array.IndexOf(ProjectMarks, nm0) >= 0 || ProjectFile.IsMatch(nm0)) return false;
+                    if (Array.IndexOf(ProjectMarks, nm) >= 0 || ProjectFile.IsMatch(nm)) return false;
                 }
 
                 bool empty = true;

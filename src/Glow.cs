@@ -57,19 +57,19 @@ namespace DiskSpace
                     double b = 0;
                     if (inb < 1 && d >= 0 && d <= wd)
                     {
-                        double s2 = Math.Sqrt(inb);
+                        double r = Math.Sqrt(inb);
                         // b lights an ellipse with half-width hb and half-height hy. It is 0.55 at
                         // the center, falls to 0.16 at 45% of the way to the rim, and reaches 0 at
                         // the rim, giving alpha 140 at the center.
-                        b = s2 < 0.45 ? 0.55 - 0.39 * s2 / 0.45 : 0.16 * (1 - (s2 - 0.45) / 0.55);
+                        b = r < 0.45 ? 0.55 - 0.39 * r / 0.45 : 0.16 * (1 - (r - 0.45) / 0.55);
                     }
-                    double m2 = mb * wx[x], ee = yw * ex[x];
+                    double band = mb * wx[x], core = yw * ex[x];
                     // Each pixel gets three passes: the broad ellipse and the blurred band in
                     // blue, then the near-white core on top. Weights at or below 0.002 are
                     // skipped.
                     if (b > 0.002) l.Over(x, y, 63, 230, 255, (int)(255 * b + 0.5));
-                    if (m2 > 0.002) l.Over(x, y, 63, 230, 255, (int)(255 * m2 + 0.5));
-                    if (ee > 0.002) l.Over(x, y, 242, 255, 255, (int)(255 * ee + 0.5));
+                    if (band > 0.002) l.Over(x, y, 63, 230, 255, (int)(255 * band + 0.5));
+                    if (core > 0.002) l.Over(x, y, 242, 255, 255, (int)(255 * core + 0.5));
                 }
             }
         }
@@ -93,9 +93,9 @@ namespace DiskSpace
                     if (D <= 5) { l.Over(x, y, 242, 255, 255, 255); continue; }
                     if (D < 6)
                     {
-                        double gk = (D - 5) / 1.0;
-                        l.Over(x, y, (int)(242 + (110 - 242) * gk), (int)(255 + (190 - 255) * gk), 255,
-                               (int)(255.0 * (1 - (1 - 0.72) * gk)));
+                        double rim = (D - 5) / 1.0;
+                        l.Over(x, y, (int)(242 + (110 - 242) * rim), (int)(255 + (190 - 255) * rim), 255,
+                               (int)(255.0 * (1 - (1 - 0.72) * rim)));
                         continue;
                     }
                     double a = D < 18 ? 0.72 - (0.72 - 0.24) * (D - 6) / 12 : 0.24 * (1 - (D - 18) / (41 - 18.0));

@@ -141,8 +141,8 @@ namespace DiskSpace {
       } catch(Exception e) { return e.Message; }
     }
 
-    public static bool ParseFile(string re, out long freed, out string why) {
-      why=long.TryParse(re,out freed) ? null : (re ?? "");
+    public static bool ParseFile(string result, out long freed, out string why) {
+      why=long.TryParse(result,out freed) ? null : (result ?? "");
       return why==null;
     }
 

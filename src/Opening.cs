@@ -126,12 +126,12 @@ namespace DiskSpace
                         down.Present(win.X, (int)Math.Round(cy) - R, 255);
                     }
                     double sp = Ease(Seg(t, SplitA, SplitB));
-                    // halst runs from 0 to half the window height, which puts the lines on the
+                    // spread runs from 0 to half the window height, which puts the lines on the
                     // window's top and bottom edges at SplitB. band gets the same eased fraction
                     // but stays below 1 until the final step sends exactly 1.0.
-                    int halst = (int)Math.Round(win.Height / 2.0 * sp);
-                    up.MoveTo(win.X, (int)Math.Round(cy) - halst - R);
-                    down.MoveTo(win.X, (int)Math.Round(cy) + halst - R);
+                    int spread = (int)Math.Round(win.Height / 2.0 * sp);
+                    up.MoveTo(win.X, (int)Math.Round(cy) - spread - R);
+                    down.MoveTo(win.X, (int)Math.Round(cy) + spread - R);
                     band(Math.Min(0.998, sp));
                     if (t >= SplitB)
                     {

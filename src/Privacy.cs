@@ -11,7 +11,7 @@ namespace DiskSpace {
   // PRIVATE FACTS WINDOWS KEEPS ABOUT YOU: recent files, jump lists, the open/save and run dialogs, the typed paths in Explorer, and the
   // clipboard history. Count shows what is there without opening anything.
   public static class Privacy {
-    static readonly string Ex="Software\\Microsoft\\Windows\\CurrentVersion\\Explorer";
+    static readonly string ExplorerKey="Software\\Microsoft\\Windows\\CurrentVersion\\Explorer";
     static string Recent { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"Microsoft\\Windows\\Recent"); } }
 
     public static string[] Keys={"recent","jump","opensave","run","typed","clipboard"};
@@ -39,11 +39,11 @@ namespace DiskSpace {
 
     public static int Count(string key) {
       switch(key) {
-        case "recent":  return Files(Recent,"*.lnk") + Values(Ex+"\\RecentDocs",true);
+        case "recent":  return Files(Recent,"*.lnk") + Values(ExplorerKey+"\\RecentDocs",true);
         case "jump":    return Files(Path.Combine(Recent,"AutomaticDestinations"),"*") + Files(Path.Combine(Recent,"CustomDestinations"),"*");
-        case "opensave":return Values(Ex+"\\ComDlg32\\OpenSavePidlMRU",true) + Values(Ex+"\\ComDlg32\\LastVisitedPidlMRU",false) + Values(Ex+"\\ComDlg32\\LastVisitedPidlMRULegacy",false);
-        case "run":     return Values(Ex+"\\RunMRU",false);
-        case "typed":   return Values(Ex+"\\TypedPaths",false) + Values(Ex+"\\WordWheelQuery",false);
+        case "opensave":return Values(ExplorerKey+"\\ComDlg32\\OpenSavePidlMRU",true) + Values(ExplorerKey+"\\ComDlg32\\LastVisitedPidlMRU",false) + Values(ExplorerKey+"\\ComDlg32\\LastVisitedPidlMRULegacy",false);
+        case "run":     return Values(ExplorerKey+"\\RunMRU",false);
+        case "typed":   return Values(ExplorerKey+"\\TypedPaths",false) + Values(ExplorerKey+"\\WordWheelQuery",false);
         case "clipboard": return -1; // the history lives behind an API, not in the registry: can be ON while the list is empty
       }
       // Unknown keys also give -1, meaning not countable rather than zero.
@@ -52,10 +52,10 @@ namespace DiskSpace {
 
     static string[] RegKeys(string key) {
       switch(key) {
-        case "recent":   return new[]{Ex+"\\RecentDocs"};
-        case "opensave": return new[]{Ex+"\\ComDlg32\\OpenSavePidlMRU", Ex+"\\ComDlg32\\LastVisitedPidlMRU", Ex+"\\ComDlg32\\LastVisitedPidlMRULegacy"};
-        case "run":      return new[]{Ex+"\\RunMRU"};
-        case "typed":    return new[]{Ex+"\\TypedPaths", Ex+"\\WordWheelQuery"};
+        case "recent":   return new[]{ExplorerKey+"\\RecentDocs"};
+        case "opensave": return new[]{ExplorerKey+"\\ComDlg32\\OpenSavePidlMRU", ExplorerKey+"\\ComDlg32\\LastVisitedPidlMRU", ExplorerKey+"\\ComDlg32\\LastVisitedPidlMRULegacy"};
+        case "run":      return new[]{ExplorerKey+"\\RunMRU"};
+        case "typed":    return new[]{ExplorerKey+"\\TypedPaths", ExplorerKey+"\\WordWheelQuery"};
       }
       return new string[0];
     }
@@ -66,17 +66,17 @@ namespace DiskSpace {
       var before=Math.Max(0,Count(key));
       // Dry mode reports what would go and touches nothing.
       if(Dry) return before;
-      foreach(var key2 in RegKeys(key)) {
+      foreach(var regKey in RegKeys(key)) {
         try {
           // An absent key is skipped, so no backup is written for it.
-          using(var k=Registry.CurrentUser.OpenSubKey(key2)) { if(k==null) continue; }
+          using(var k=Registry.CurrentUser.OpenSubKey(regKey)) { if(k==null) continue; }
           Directory.CreateDirectory(backupDir);
           // The backup is named after the last path segment, such as RunMRU.reg. /y overwrites the
           // earlier one, and the wait is capped at 15 s. A key whose backup failed is kept.
-          using(var p=Process.Start(new ProcessStartInfo("reg.exe","export \"HKCU\\"+key2+"\" \""+Path.Combine(backupDir,key2.Substring(key2.LastIndexOf('\\')+1)+".reg")+"\" /y"){UseShellExecute=false,CreateNoWindow=true})) if(!p.WaitForExit(15000)||p.ExitCode!=0) continue;
-          Registry.CurrentUser.DeleteSubKeyTree(key2,false);
+          using(var p=Process.Start(new ProcessStartInfo("reg.exe","export \"HKCU\\"+regKey+"\" \""+Path.Combine(backupDir,regKey.Substring(regKey.LastIndexOf('\\')+1)+".reg")+"\" /y"){UseShellExecute=false,CreateNoWindow=true})) if(!p.WaitForExit(15000)||p.ExitCode!=0) continue;
+          Registry.CurrentUser.DeleteSubKeyTree(regKey,false);
           // The key is recreated empty, so it still exists after clearing.
-          Registry.CurrentUser.CreateSubKey(key2).Dispose();
+          Registry.CurrentUser.CreateSubKey(regKey).Dispose();
         } catch {}
       }
       if(key=="recent" || key=="jump") {
@@ -98,8 +98,8 @@ namespace DiskSpace {
     public static bool Stopped(string key) {
       switch(key) {
         // An absent value reads as 1, tracking on. recent and jump share this one switch.
-        case "recent": case "jump": return Dw(Ex+"\\Advanced","Start_TrackDocs",1)==0;
-        case "run":     return Dw(Ex+"\\Advanced","Start_TrackProgs",1)==0;
+        case "recent": case "jump": return Dw(ExplorerKey+"\\Advanced","Start_TrackDocs",1)==0;
+        case "run":     return Dw(ExplorerKey+"\\Advanced","Start_TrackProgs",1)==0;
         // Policy values default to 0, so an absent value means not stopped.
         case "opensave":return Dw("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Comdlg32","NoFileMru",0)==1;
         case "typed":   return Dw("Software\\Policies\\Microsoft\\Windows\\Explorer","DisableSearchBoxSuggestions",0)==1;
@@ -110,8 +110,8 @@ namespace DiskSpace {
 
     public static void Stop(string key,bool stop) {
       switch(key) {
-        case "recent": case "jump": SetDw(Ex+"\\Advanced","Start_TrackDocs",stop?0:1); break;
-        case "run":     SetDw(Ex+"\\Advanced","Start_TrackProgs",stop?0:1); break;
+        case "recent": case "jump": SetDw(ExplorerKey+"\\Advanced","Start_TrackDocs",stop?0:1); break;
+        case "run":     SetDw(ExplorerKey+"\\Advanced","Start_TrackProgs",stop?0:1); break;
         // Turning the policy off deletes the value instead of writing 0.
         case "opensave": if(stop) SetDw("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Comdlg32","NoFileMru",1); else Del("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Comdlg32","NoFileMru"); break;
         case "typed":   if(stop) SetDw("Software\\Policies\\Microsoft\\Windows\\Explorer","DisableSearchBoxSuggestions",1); else Del("Software\\Policies\\Microsoft\\Windows\\Explorer","DisableSearchBoxSuggestions"); break;

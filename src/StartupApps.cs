@@ -10,8 +10,8 @@ namespace DiskSpace {
   // EVERYTHING THAT STARTS WITH WINDOWS: Run-keys and Startup folders, together with their on/off bit (StartupApproved)...
   public static class StartupApps {
 
-    static readonly string RunK="Software\\Microsoft\\Windows\\CurrentVersion\\Run";
-    static readonly string ApK="Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\";
+    static readonly string RunKey="Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+    static readonly string ApprovedKey="Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\";
 
     public class Item {
       public string Id;
@@ -39,22 +39,22 @@ namespace DiskSpace {
             var cmd=Convert.ToString(k.GetValue(v));
             list.Add(Make(v, cmd, machine, wow?"Run32":"Run", v, (machine?"HKLM":"HKCU")+"\\"+key)); } } } catch {}
       };
-      addRun(Registry.CurrentUser, RunK, false, false);
-      addRun(Registry.LocalMachine, RunK, true, false);
+      addRun(Registry.CurrentUser, RunKey, false, false);
+      addRun(Registry.LocalMachine, RunKey, true, false);
       // Entries from the 32-bit view get the group "Run32", the StartupApproved subkey their
       // switch is kept under.
       addRun(Registry.LocalMachine, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run", true, true);
       // Startup folders - the state bit is StartupApproved\StartupFolder, value = file name.
       foreach(var f in new[]{
-        new{P=Environment.GetFolderPath(Environment.SpecialFolder.Startup),M=false},
-        new{P=Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup),M=true}}) {
-        try { if(!Directory.Exists(f.P)) continue;
-          foreach(var file in Directory.GetFiles(f.P)) { var name=Path.GetFileName(file);
+        new{Dir=Environment.GetFolderPath(Environment.SpecialFolder.Startup),Machine=false},
+        new{Dir=Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup),Machine=true}}) {
+        try { if(!Directory.Exists(f.Dir)) continue;
+          foreach(var file in Directory.GetFiles(f.Dir)) { var name=Path.GetFileName(file);
             if(name.Equals("desktop.ini",StringComparison.OrdinalIgnoreCase)) continue;
             var exe = name.EndsWith(".lnk",StringComparison.OrdinalIgnoreCase) ? Lnk(file) : file;
             // Value is the file name with its extension, the name StartupApproved\StartupFolder
             // keys on. A shortcut that can't be resolved leaves the .lnk path as the command.
-            list.Add(Make(Path.GetFileNameWithoutExtension(name), exe ?? file, f.M, "StartupFolder", name, file)); } } catch {}
+            list.Add(Make(Path.GetFileNameWithoutExtension(name), exe ?? file, f.Machine, "StartupFolder", name, file)); } } catch {}
       }
       return list;
     }
@@ -121,7 +121,7 @@ namespace DiskSpace {
     }
 
     static bool Approved(bool machine,string group,string value) {
-      try { using(var k=(machine?Registry.LocalMachine:Registry.CurrentUser).OpenSubKey(ApK+group)) {
+      try { using(var k=(machine?Registry.LocalMachine:Registry.CurrentUser).OpenSubKey(ApprovedKey+group)) {
         var b=k==null?null:k.GetValue(value) as byte[];
         // No key, no value or empty data reads as on. A set low bit in the first byte means off
         // (03) and a clear one means on (02). A read failure also reads as on.
@@ -138,7 +138,7 @@ namespace DiskSpace {
       if(Dry) { lock(dry) dry[(machine?"M|":"U|")+group+"|"+value]=on; return; }
       // CreateSubKey makes the approval key if it is missing. Writing under HKLM needs admin, and
       // a failure reaches the caller.
-      using(var k=(machine?Registry.LocalMachine:Registry.CurrentUser).CreateSubKey(ApK+group)) {
+      using(var k=(machine?Registry.LocalMachine:Registry.CurrentUser).CreateSubKey(ApprovedKey+group)) {
         var b=new byte[12]; b[0]= (byte)(on?0x02:0x03);
         // The FILETIME fills bytes 4 to 11, the last 8 of the 12.
         if(!on) { var ft=BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()); Array.Copy(ft,0,b,4,8); }
